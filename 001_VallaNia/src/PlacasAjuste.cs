@@ -367,7 +367,7 @@ internal static class PlacasAjuste
         _diagProximo = Time.unscaledTime + 10f;
         _diagSentados++;
         int logados = 0;
-        foreach (var r in Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None))
+        foreach (var r in UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None))
         {
             if (r == null || !r.enabled) continue;
             string rn = r.name;

@@ -38,8 +38,9 @@ internal static class BuiltInSponsors
                 // The rest of the resource name is used both as the sponsor id and as the file
                 // name.
                 var rel = res[Prefix.Length..];
-                Directory.CreateDirectory(dir);
                 var dest = Path.Combine(dir, rel);
+                // rel may hold a sub-folder (<lang>/<id>.png): the file's own folder is created.
+                Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 using (var s = asm.GetManifestResourceStream(res)!)
                 using (var ms = new MemoryStream())
                 {

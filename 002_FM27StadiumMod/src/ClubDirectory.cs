@@ -95,6 +95,8 @@ internal static class ClubDirectory
     {
         if (_started || GameData.Data == null) return;
         _started = true;
+        // The store these bindings live in; Restart compares it to tell a recreated store.
+        _dataPtr = GameData.DataPtr;
 
         // The user's club: the game root the caller is standing in.
         B("Human.Club.Name", v => User.Name = GameData.Text(v) ?? User.Name);
@@ -258,6 +260,35 @@ internal static class ClubDirectory
         Bind($"{tp}.Stadium.YearBuilt", v => { club.YearBuilt = (int)(GameData.Id(v) ?? club.YearBuilt); Register(); });
         // Callers hold this object, and Canonical maps it to the registered entry by ClubId.
         return club;
+    }
+
+    /// <summary>
+    /// Releases every binding and temp node and reads everything again: the user's club, the
+    /// club sources, the browse levels and the search. Handles of a store the game has recreated
+    /// are only dropped, since that store no longer knows them. Calls within two seconds of the
+    /// last restart do nothing.
+    /// </summary>
+    public static void Restart()
+    {
+        if (UnityEngine.Time.unscaledTime - _restartedAt < 2f) return;
+        _restartedAt = UnityEngine.Time.unscaledTime;
+        if (GameData.DataPtr == _dataPtr)
+        {
+            Clear(_binds, _nodes); Clear(_levelBinds, _levelNodes); Clear(_teamBinds, _teamNodes); Clear(_searchBinds, _searchNodes);
+        }
+        else
+        {
+            foreach (var b in _binds.Concat(_levelBinds).Concat(_teamBinds).Concat(_searchBinds)) GameData.Drop(b);
+            foreach (var l in new[] { _binds, _nodes, _levelBinds, _levelNodes, _teamBinds, _teamNodes, _searchBinds, _searchNodes }) l.Clear();
+        }
+        _byClub.Clear(); _league.Clear(); _sourcesDone.Clear();
+        Nations.Clear(); Comps.Clear(); Teams.Clear();
+        NationsLoading = CompsLoading = TeamsLoading = false;
+        _started = _nationsStarted = _searchBound = false;
+        // The user may have loaded another save: the club is read afresh.
+        User.Name = User.Short = User.Stadium = User.Nation = User.Division = null;
+        User.ClubId = User.TeamId = 0; User.Capacity = User.YearBuilt = 0;
+        Start();
     }
 
     // ---- browse levels ----------------------------------------------------------------------
@@ -494,7 +525,7 @@ internal static class ClubDirectory
                     // Drop the previous query now that its results are out — only one set is
                     // ever alive, so repeated searches can't accumulate temp nodes.
                     foreach (var b in _searchBinds) GameData.Unbind(b);
-                    foreach (var n in _searchNodes) GameData.Remove(n);
+                    foreach (var nd in _searchNodes) GameData.Remove(nd);
                     _searchBinds.Clear();
                     _searchNodes.Clear();
                     Plugin.Logger.LogInfo($"Clubs: search '{_sentQuery}' -> {items.Count} clubs");

@@ -306,6 +306,8 @@ internal static class Effects
         // Unscaled time keeps the show running while the game's time scale is changed or paused.
         _showStart = Time.unscaledTime;
         ShowActive = true;
+        // A track in music/ (if any) then drives the show and sets its length.
+        StartMusic();
         Plugin.Logger.LogInfo($"Light show: {_lights.Count} floodlights, {seconds:0}s");
     }
 
@@ -411,7 +413,7 @@ internal static class Effects
                         if (l == null) continue;
                         // Loudness sets the brightness over a small floor; the
                         // two colours swap between neighbouring lamps on each beat.
-                        float k = shutting ? GeometryUtility.Clamp01((t - (_showLen - 3f)) / 3f)
+                        float k = shutting ? Mathf.Clamp01((t - (_showLen - 3f)) / 3f)
                                            : 0.08f + _level * 1.3f * ((_beatCount + i) % 2 == 0 ? 1f : 0.55f);
                         // In music mode brightness is 0.08 plus 1.3 × loudness, with every other
                         // lamp at 55%; the 0.02 floor keeps lamps from going fully dark.
@@ -439,7 +441,7 @@ internal static class Effects
                     else if (t < 12f)
                         k = Mathf.Repeat(t * 4f, 2f) < 1f ? 1.1f : 0.08f;
                     else
-                        k = t < _showLen - 3f ? 0.6f + 0.5f * Mathf.Sin(t * 3f + i * 1.7f) : GeometryUtility.Clamp01((t - (_showLen - 3f)) / 3f);
+                        k = t < _showLen - 3f ? 0.6f + 0.5f * Mathf.Sin(t * 3f + i * 1.7f) : Mathf.Clamp01((t - (_showLen - 3f)) / 3f);
                     l.intensity = inten * Mathf.Max(0.02f, k);
                     bool shutting = t >= _showLen - 3f;
                     // Outside the fade, neighbouring lamps take opposite show colours, swapping

@@ -48,6 +48,33 @@ internal static partial class GameData {
     public static ulong SetText(string path, string text) =>
         Set(path, TypedValue.Create(text ?? ""));
 
+    // Store a value at a path through the store's native Set; returns the node key, or 0 when
+    // there is no store or nothing was stored. Only the mod's own subtree (Prefix) and the
+    // GameWritable paths may be written: any other path throws.
+    public static unsafe ulong Set(string path, TypedValue value) {
+        if (!path.StartsWith(Prefix, StringComparison.Ordinal) && !GameWritable.Contains(path))
+            throw new InvalidOperationException($"GameData: the mod does not write '{path}'");
+        var data = Data;
+        if (data == null) return 0;
+        // Same key layout as Bind: unmanaged UTF-16 copy of the path, pointer and length on the
+        // stack, freed as soon as the native call returns.
+        var chars = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(path);
+        try {
+            byte* keyVar = stackalloc byte[16]; // (ptr, len, 0)
+            *(IntPtr*)keyVar = chars;
+            *(int*)(keyVar + 8) = path.Length;
+            int nodeFlags = 0, setFlags = 0;    // no flags: a plain node, a plain write
+            var args = stackalloc void*[4];     // (byref Key, value, NodeFlags, SetFlags)
+            args[0] = keyVar;
+            args[1] = (void*)IL2CPP.Il2CppObjectBaseToPtrNotNull(value);
+            args[2] = &nodeFlags;
+            args[3] = &setFlags;
+            return Invoke(SetPtr, data, args);
+        } finally {
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(chars);
+        }
+    }
+
     // ---- Reads ------------------------------------------------------------------
 
     // Live store access — NEVER cache: the client can dispose + recreate the

@@ -1,6 +1,6 @@
 /*
- * Entry point loaded by BepInEx. Load stores the logger and data folder, binds the debug settings
- * and installs the seat-colour Harmony hooks. It then registers StadiumController with IL2CPP and
+ * Entry point loaded by BepInEx. Load stores the logger and data folder, binds the debug and web settings
+ * and installs the seat-colour and goal Harmony hooks. It then registers StadiumController with IL2CPP and
  * attaches it to a persistent hidden object.
  */
 using System;
@@ -24,8 +24,12 @@ namespace FM27StadiumMod
         public const string Version = "1.0.0";
         internal static ManualLogSource Logger;
         internal static string DataDir;
+        /// <summary>Root of the mod's temporary nodes in the game's data store.</summary>
+        internal static string Root => GameData.Prefix;
         internal static ConfigEntry<bool> AutoDump;
         internal static ConfigEntry<int> MaxDepth;
+        internal static ConfigEntry<string> WikidataApi;
+        internal static ConfigEntry<string> FlagBase;
 
         public override void Load()
         {
@@ -36,6 +40,8 @@ namespace FM27StadiumMod
             // Defaults apply on the first run; the values are kept in the BepInEx config file.
             AutoDump = Config.Bind("Debug", "AutoDumpStadium", true, "Write the stadium hierarchy to dumps\\ when a stadium is ready and again ~60s later.");
             MaxDepth = Config.Bind("Debug", "MaxDepth", 12, "Max hierarchy depth in dumps.");
+            WikidataApi = Config.Bind("Web", "WikidataApi", "https://www.wikidata.org/w/api.php", "Wikidata API address used by the sponsor lookup.");
+            FlagBase = Config.Bind("Web", "FlagBase", "https://flagcdn.com", "Flag image service address; flags are fetched from <address>/w160/<code>.png.");
             Log.LogInfo($"{Name} {Version} loaded. Data folder: {DataDir}");
             Log.LogInfo($"Unity {Application.unityVersion}, game version {Application.version}");
             Log.LogInfo($"Stadium config: {ConfigStore.FilePath} ({(File.Exists(ConfigStore.FilePath) ? "found" : "not found, game defaults")})");
@@ -43,6 +49,9 @@ namespace FM27StadiumMod
             // A hook failure is logged and only seat colours are lost; loading continues.
             try { SeatColorOverride.Install(harmony); }
             catch (Exception e) { Log.LogError($"Harmony hooks failed, seat colours disabled: {e}"); }
+            // The goal hook is the primary goal detection; without it GoalWatcher.Poll still runs.
+            try { GoalWatcher.Install(harmony); }
+            catch (Exception e) { Log.LogError($"Goal hook failed, goals detected by polling only: {e}"); }
             // Registration must come before AddComponent, which cannot create an injected type
             // that is not registered.
             ClassInjector.RegisterTypeInIl2Cpp<StadiumController>();

@@ -256,7 +256,7 @@ internal static class SponsorData
             foreach (var lang in new[] { "en", "tr", "de", "es", "it", "fr" })
             {
                 var search = await GetAsync(
-                    $"https://www.wikidata.org/w/api.php?action=wbsearchentities&format=json&type=item&limit=8&language={lang}&uselang={lang}&search={Uri.EscapeDataString(club)}");
+                    $"{Plugin.WikidataApi.Value}?action=wbsearchentities&format=json&type=item&limit=8&language={lang}&uselang={lang}&search={Uri.EscapeDataString(club)}");
                 using var doc = JsonDocument.Parse(search);
                 var hits = doc.RootElement.GetProperty("search")
                     .EnumerateArray().Select(x => x.GetProperty("id").GetString()).ToList();
@@ -269,7 +269,7 @@ internal static class SponsorData
             if (qid != null)
             {
                 entry.Qid = qid;
-                var ent = await GetAsync($"https://www.wikidata.org/w/api.php?action=wbgetentities&format=json&props=claims&ids={qid}");
+                var ent = await GetAsync($"{Plugin.WikidataApi.Value}?action=wbgetentities&format=json&props=claims&ids={qid}");
                 using var doc2 = JsonDocument.Parse(ent);
                 var claims = doc2.RootElement.GetProperty("entities").GetProperty(qid).GetProperty("claims");
                 var sponsorIds = new List<string>();
@@ -302,7 +302,7 @@ internal static class SponsorData
                     // At most 40 distinct IDs are requested; IDs beyond that are absent from the
                     // response and get skipped by the TryGetProperty check in the loop.
                     var labels = await GetAsync(
-                        $"https://www.wikidata.org/w/api.php?action=wbgetentities&format=json&props=labels&languages=en|tr|de|es|it|fr&ids={string.Join("|", sponsorIds.Distinct().Take(40))}");
+                        $"{Plugin.WikidataApi.Value}?action=wbgetentities&format=json&props=labels&languages=en|tr|de|es|it|fr&ids={string.Join("|", sponsorIds.Distinct().Take(40))}");
                     using var doc3 = JsonDocument.Parse(labels);
                     foreach (var sid in sponsorIds.Distinct())
                     {
@@ -342,7 +342,7 @@ internal static class SponsorData
     private static async Task<string> FirstClub(List<string> ids)
     {
         var q = await GetAsync(
-            $"https://www.wikidata.org/w/api.php?action=wbgetentities&format=json&props=claims&ids={string.Join("|", ids)}");
+            $"{Plugin.WikidataApi.Value}?action=wbgetentities&format=json&props=claims&ids={string.Join("|", ids)}");
         using var doc = JsonDocument.Parse(q);
         var ents = doc.RootElement.GetProperty("entities");
         foreach (var id in ids)

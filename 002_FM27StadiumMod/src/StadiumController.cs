@@ -120,6 +120,8 @@ namespace FM27StadiumMod
             SponsorData.Tick();
             FlagStore.Tick();
             Effects.Tick();
+            // Seat research: watches the crowd seating of each new stadium for its first 25 s.
+            SeatProbe.Tick();
 
             // Scoreboards are refreshed at most once a second, and only after settling.
             if (_ready && Time.unscaledTime > _boardAt)
@@ -204,6 +206,7 @@ namespace FM27StadiumMod
                     StadiumApplier.Forget();
                     AdBoards.ForgetAll();
                     GoalWatcher.ForgetUi();
+                    SeatProbe.Reset();
                     _stadiumInstance = instanceId;
                     _stadium = current;
                     _ready = false;
@@ -245,18 +248,18 @@ namespace FM27StadiumMod
                 { _secondDumpDone = true; StadiumDumper.DumpAll("auto-after-kickoff"); }
 
                 // A reload or version change restores previous changes to the stadium and its ad
-                // boards before applying with reapply true; on every other scan Apply still runs,
-                // with reapply false.
+                // boards before applying verbosely, so the re-apply is always logged; on every other
+                // scan Apply still runs quietly.
                 if (reloaded || _appliedConfigVersion != ConfigStore.Version)
                 {
                     StadiumApplier.RestoreAll();
                     AdBoards.Restore();
                     _appliedConfigVersion = ConfigStore.Version;
-                    StadiumApplier.Apply(current, ConfigStore.For(id), reapply: true);
+                    StadiumApplier.Apply(current, ConfigStore.For(id), verbose: true);
                 }
                 else
                 {
-                    StadiumApplier.Apply(current, ConfigStore.For(id), reapply: false);
+                    StadiumApplier.Apply(current, ConfigStore.For(id), verbose: false);
                 }
             }
             catch (Exception e)
@@ -468,6 +471,49 @@ namespace FM27StadiumMod
                 Plugin.Logger.LogInfo((object)$"Fireworks ({mine}-{yours}{(GoalWatcher.TitleOnTheLine ? ", title" : "")})");
             }
             catch (Exception e) { Plugin.Logger.LogWarning((object)$"Fireworks: {e.Message}"); }
+        }
+
+        /// <summary>
+        /// Releases a logo the live boards hold for placement, so only the studio's preview board
+        /// holds one.
+        /// </summary>
+        public static void DropHolding()
+        {
+            if (Instance == null) return;
+            foreach (var l in Instance._leds) if (l.Holding != null) l.Hold(null);
+        }
+
+        /// <summary>
+        /// Places one logo on the live boards at once (a null offset centres it), ahead of the
+        /// studio's next save, when the studio edits this match's stadium. The stored config is
+        /// not touched: the boards get a configured copy, and the save reconfigures them.
+        /// </summary>
+        public static void LiveSetLogoMark(string file, int[] offset)
+        {
+            var ctrl = Instance;
+            var ads = ctrl != null && file != null && StadiumWindow.EditsLive ? ctrl.CurrentAds() : null;
+            if (ads == null || ctrl._leds.Count == 0) return;
+            var live = ConfigStore.Clone(ctrl.WithHomeSponsors(ads));
+            if (offset == null) live.LogoOffsets?.Remove(file);
+            else (live.LogoOffsets ??= new Dictionary<string, int[]>())[file] = offset;
+            live.NoFolderLogos = !ConfigStore.HasOwn(ctrl._stadium.StadiumID);
+            foreach (var l in ctrl._leds) l.Configure(live);
+        }
+
+        /// <summary>
+        /// Rebuilds the live stadium's roof sign at once from the studio's working copy, when the
+        /// studio edits this match's stadium and a roof-text setting differs between old and now;
+        /// true when it did. The save that follows applies the same settings again.
+        /// </summary>
+        public static bool LiveRebuildRoofText(StandsConfig old, StandsConfig now, StadiumConfig work)
+        {
+            var ctrl = Instance;
+            if (ctrl == null || !ctrl._ready || ctrl._stadium == null || now == null || work == null || !StadiumWindow.EditsLive) return false;
+            if (old != null && old.RoofText == now.RoofText && old.RoofTextSlot == now.RoofTextSlot && old.RoofTextColor == now.RoofTextColor
+                && old.RoofTextMode == now.RoofTextMode && old.RoofLogo == now.RoofLogo) return false;
+            StadiumExtras.Apply(ctrl._stadium, work);
+            Plugin.Logger.LogInfo($"Roof text rebuilt live: '{now.RoofText}' on {now.RoofTextSlot ?? "top"}");
+            return true;
         }
 
         // Fireworks on demand in the home colours.

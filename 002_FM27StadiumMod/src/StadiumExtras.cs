@@ -9,6 +9,7 @@
  */
 using FM.Graphics.StadiumBuilder;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace FM27StadiumMod;
 
@@ -514,13 +515,13 @@ internal static class StadiumExtras
                 bg = new Color(0.7f, 0f, 0f);
             var pitchCentre = PitchCentre(s);
             // The slot list is comma-separated, with blanks dropped and spaces trimmed, so "top,
-            // bottom" builds two signs. Both "roof" and "giant" mode set overRoof, and only
-            // "giant" sets the giant flag.
+            // bottom" builds two signs. Both "roof" and "giant" mode set onRoof ("front" puts the
+            // letters along the stand's front), and only "giant" sets the giant flag.
             foreach (var slot in (st.RoofTextSlot ?? "top")
                 .Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries))
                 if (RoofSign.Build(SlotTransform(s, slot), pitchCentre, st.RoofText, txt, bg,
-                    overRoof: st.RoofTextMode is "roof" or "giant",
-                    giant: st.RoofTextMode == "giant", logo: RoofLogoPath(st)) != null)
+                    onRoof: st.RoofTextMode is "roof" or "giant",
+                    giant: st.RoofTextMode == "giant", logoPath: RoofLogoPath(st)) != null)
                     applied++;
         }
         applied += Decor(s, st);

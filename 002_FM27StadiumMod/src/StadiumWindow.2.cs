@@ -75,13 +75,15 @@ internal static partial class StadiumWindow
         if (cards.Count == 0) return;
         string? sel = _rightTab;
         // A remembered tab whose card no longer exists falls back to the first card's key.
-        if (sel == null || !cards.Any(c => c.key == sel)) sel = cards[0].key;
+        if (sel == null || !cards.Any(c => c.page == sel)) sel = cards[0].page;
         var buttons = new List<(Button b, VisualElement strip, string key)>();
+        // The strip shows one card's page and marks its button (TabStrip.Show).
+        var tabs = new TabStrip { cards = _cards, buttons = buttons };
         var groups = NavGroups.ToList();
         // Any category not assigned to a group still gets a tab (under DİĞER).
-        var grouped = new HashSet<string>(NavGroups.SelectMany(x => x.names));
+        var grouped = new HashSet<string>(NavGroups.SelectMany(x => x.pages));
         // Keys are taken in _cards order, so leftover tabs follow card order.
-        var leftover = cards.Select(c => c.key).Where(k => !grouped.Contains(k)).ToArray();
+        var leftover = cards.Select(c => c.page).Where(k => !grouped.Contains(k)).ToArray();
         if (leftover.Length > 0) groups.Add(("DİĞER", leftover));
         foreach (var (gname, names) in groups)
         {
@@ -98,7 +100,7 @@ internal static partial class StadiumWindow
             {
                 // Group entries without a matching card are skipped, so a group with no cards
                 // shows only its header.
-                if (!cards.Any(c => c.key == t)) continue;
+                if (!cards.Any(c => c.page == t)) continue;
                 // Each click handler captures its own copy of the key.
                 var tab = t;
                 var b = new Button();
@@ -118,13 +120,13 @@ internal static partial class StadiumWindow
                 Size(strip, 3f, 14f); Radius(strip, 2f); Bg(strip, Accent);
                 b.Add(strip);
                 // Storing _rightTab lets a later FinishTabs reopen the same category.
-                b.clicked += (Il2CppSystem.Action)new Action(() => { _rightTab = tab; ShowTab(tab); });
+                b.clicked += (Il2CppSystem.Action)new Action(() => { _rightTab = tab; tabs.Show(tab); });
                 buttons.Add((b, strip, t));
                 bar.Add(b);
             }
         }
         // The chosen tab is shown once every button exists.
-        ShowTab(sel);
+        tabs.Show(sel);
     }
 
     private static bool ApplyTeamColours(StadiumConfig c, StadiumRegistry.Rec rec)

@@ -192,8 +192,8 @@ namespace FM27StadiumMod
                         // `ApplyTeamColours` writes straight into `_work`, not through a reader.
                         // Its true/false result chooses between the success and "no colours"
                         // status messages.
-                        if (ApplyTeamColours(_work, selRec0)) Status($"Rails ve slotlara {selRec0.HomeBg}+{selRec0.HomeFg} uygulandı (yeniden kur ya da Kaydet).", false);
-                        else Status("Bu takımın renkleri ClubCatalog'da yok.", false);
+                        if (ApplyTeamColours(_work, selRec0)) Status($"Rails ve slotlara {selRec0.HomeBg}+{selRec0.HomeFg} uygulandı (yeniden kur ya da Kaydet).");
+                        else Status("Bu takımın renkleri ClubCatalog'da yok.");
                     }));
                     var a1 = new VisualElement(); Size(a1, 18, 18); Radius(a1, 9);
                     ConfigStore.TryColor(selRec0.HomeBg, out var ca); Bg(a1, ca);
@@ -355,9 +355,9 @@ namespace FM27StadiumMod
                 {
                     s.Color = first.value;
                     s.ConcreteColor = concrete.value;
-                    // A seat colour is kept only if it matches `ColorRegex`. Anything else,
-                    // including empty, clears it.
-                    s.SeatColor = !string.IsNullOrEmpty(seat.value) && ColorRegex().IsMatch(seat.value) ? seat.value : null;
+                    // A seat colour is kept only if `ConfigStore.TryColor` reads it. Anything
+                    // else, including empty, clears it.
+                    s.SeatColor = ConfigStore.TryColor(seat.value, out _) ? seat.value : null;
                     s.SeatsOnly = seatsOnlySw.value ? true : null;
                     s.Layout = layout == "default" ? null : layout;
                     // A positive manual capacity wins over the chips and is clamped to
@@ -397,40 +397,34 @@ namespace FM27StadiumMod
                         sk.Capacity = c0.value ? 0 : null;
                     }
                     foreach (var read in standRead) read();
-                    // All six seat-text fields are cleared, then refilled from whichever side
+                    // All three seat-text fields are cleared, then refilled from whichever side
                     // fields are non-empty after trimming.
                     s.SeatText = null;
                     s.SeatTextSlot = null;
-                    s.SeatTextTop = null;
-                    s.SeatTextBottom = null;
-                    s.SeatTextLeft = null;
-                    s.SeatTextRight = null;
+                    s.SeatTexts = null;
                     var seatTextCfg = new List<(string, string)>();
                     foreach (var kv in seatFields)
                     {
                         string t = (kv.Value.value ?? "").Trim();
                         if (t != "") seatTextCfg.Add((kv.Key, t));
                     }
-                    // With several filled fields, if every one repeats the top stand's text it is
-                    // stored once as `SeatText` with slot "top". Otherwise each side goes into its
-                    // own field. If top is empty, `single` starts null and the loop forces the
+                    // With all four fields filled with the top stand's text it is stored once as
+                    // `SeatText` with slot "all". Otherwise each side goes into `SeatTexts` under
+                    // its slot. If top is empty, `single` starts null and the loop forces the
                     // per-side branch.
                     if (seatTextCfg.Count > 1)
                     {
                         string single = seatTextCfg.FirstOrDefault(x => x.Item1 == "top").Item2;
                         foreach (var st in seatTextCfg)
                             if (st.Item2 != single) { single = null; break; }
-                        if (single != null)
+                        if (single != null && seatTextCfg.Count == 4)
                         {
                             s.SeatText = single;
-                            s.SeatTextSlot = "top";
+                            s.SeatTextSlot = "all";
                         }
                         else
                         {
-                            s.SeatTextTop = seatTextCfg.FirstOrDefault(x => x.Item1 == "top").Item2;
-                            s.SeatTextBottom = seatTextCfg.FirstOrDefault(x => x.Item1 == "bottom").Item2;
-                            s.SeatTextLeft = seatTextCfg.FirstOrDefault(x => x.Item1 == "left").Item2;
-                            s.SeatTextRight = seatTextCfg.FirstOrDefault(x => x.Item1 == "right").Item2;
+                            s.SeatTexts = seatTextCfg.ToDictionary(x => x.Item1, x => x.Item2);
                         }
                     }
                     else if (seatTextCfg.Count == 1)
@@ -438,7 +432,7 @@ namespace FM27StadiumMod
                         s.SeatText = seatTextCfg[0].Item2;
                         s.SeatTextSlot = seatTextCfg[0].Item1 == "top" ? null : seatTextCfg[0].Item1;
                     }
-                    s.SeatTextColor = !string.IsNullOrEmpty(seatTextCol.value) && ColorRegex().IsMatch(seatTextCol.value) ? seatTextCol.value : null;
+                    s.SeatTextColor = ConfigStore.TryColor(seatTextCol.value, out _) ? seatTextCol.value : null;
                 });
             }
 
@@ -473,8 +467,8 @@ namespace FM27StadiumMod
             // Çatı
             {
                 // Roof and lighting card. Its reader is registered after the stands reader, so
-                // whatever it writes to `Roof` replaces the per-stand choices on every existing
-                // slot.
+                // when the "all roofs" switch was flipped, its value replaces the per-stand
+                // choices on all eight slots; otherwise the per-stand choices stay.
                 var card = Card(_left, "ÇATI & IŞIK");
                 var c = new ScrollView(); c.style.flexGrow = 1;
                 card.Add(c);
@@ -483,10 +477,6 @@ namespace FM27StadiumMod
                 bool allRoofs = new[] { "top", "bottom", "left", "right", "topLeft", "topRight", "bottomLeft", "bottomRight" }
                     .All(k => !s.Slots.TryGetValue(k, out var so) || so?.Roof != false);
                 var roofAll = Switch(c, "Tüm tribünlere çatı", allRoofs);
-                // The `Roof` value of each of the eight slots is captured at build time, with null
-                // for missing slots. The reader restores these values when the switch is off.
-                var roofRawAll = new[] { "top", "bottom", "left", "right", "topLeft", "topRight", "bottomLeft", "bottomRight" }
-                    .ToDictionary(k => k, k => s.Slots.TryGetValue(k, out var so) ? so?.Roof : null);
                 var roofCol = ColorRow(c, "Çatı rengi", s.RoofColor);
                 c.Add(Caption("Çatı yazısı (ör. stad adı)"));
                 var roofText = new TextField { value = s.RoofText ?? "" };
@@ -500,7 +490,7 @@ namespace FM27StadiumMod
                     c.Add(Ghost("Stad adını kullan", () => { roofText.value = _stadName;
                         // The old roof-text settings are copied before `s` is changed, so
                         // `LiveRebuildRoofText` receives both the old and the new state.
-                        var oldLive = new StadiumConfig { RoofText = s.RoofText, RoofTextSlot = s.RoofTextSlot, RoofTextColor = s.RoofTextColor, RoofTextMode = s.RoofTextMode, RoofLogo = s.RoofLogo };
+                        var oldLive = new StandsConfig { RoofText = s.RoofText, RoofTextSlot = s.RoofTextSlot, RoofTextColor = s.RoofTextColor, RoofTextMode = s.RoofTextMode, RoofLogo = s.RoofLogo };
                         s.RoofText = _stadName;
                         // When unset, the slot and colour get defaults ("top,bottom" and white),
                         // and any roof logo is cleared. The live call runs at once, and
@@ -547,11 +537,9 @@ namespace FM27StadiumMod
 
                 _readers.Add(() =>
                 {
-                    foreach (string k in new[] { "top", "bottom", "left", "right", "topLeft", "topRight", "bottomLeft", "bottomRight" })
-                    {
-                        if (!s.Slots.TryGetValue(k, out var so) || so == null) continue;
-                        so.Roof = roofAll.value ? null : roofRawAll[k];
-                    }
+                    if (roofAll.value != allRoofs)
+                        foreach (string k in new[] { "top", "bottom", "left", "right", "topLeft", "topRight", "bottomLeft", "bottomRight" })
+                            Slot(s, k).Roof = roofAll.value;
                     s.RoofText = string.IsNullOrWhiteSpace(roofText.value) ? null : roofText.value.Trim();
                     s.RoofLogo = string.IsNullOrWhiteSpace(roofLogo) ? null : roofLogo;
                     s.RoofTextSlot = roofSlot == "top" ? null : roofSlot;
@@ -771,7 +759,7 @@ namespace FM27StadiumMod
                     // `cur` is this row's background key. It defaults to "auto" and changes
                     // through the background chips.
                     string cur = logoBg.TryGetValue(file, out string bg) ? bg : "auto";
-                    thumbBtn.Add(ImageBox(full, 96, 34, Bg01(cur), 1f));
+                    thumbBtn.Add(ImageBox(full, 96, 34, qc(cur), 1f));
                     head.Add(thumbBtn);
                     var nameCell = new VisualElement(); nameCell.style.flexGrow = 1;
                     head.Add(nameCell);
@@ -786,7 +774,7 @@ namespace FM27StadiumMod
                     void Preview(string bgKey, int pct)
                     {
                         big.Clear();
-                        big.Add(ImageBox(full, 2048, 220, Bg01(bgKey), pct / 100f));
+                        big.Add(ImageBox(full, 2048, 220, qc(bgKey), pct / 100f));
                     }
                     Preview(cur, curZoom);
                     pinSw.Add((file, Switch(bigSlot, "Her arada göster (sabit sponsor)", pinned.Contains(file))));
@@ -809,15 +797,15 @@ namespace FM27StadiumMod
                     // same object.
                     _logoZoom = logoScale;
                     var acts = Row(); acts.style.flexWrap = Wrap.Wrap;
-                    // Placement starts by dropping any logo already held, then marks this file and
-                    // rebuilds from `_work` so the button label shows the change.
-                    acts.Add(Ghost(LedPreview.Holding == file ? "✓ Konumlanıyor" : "Konumla", () => { StadiumController.DropHolding(); LedPreview.Holding = file; Rebuild(_work); }));
-                    // Centring removes the file's saved mark and clears it in the live scene.
-                    // Nothing is cleared when there was no mark.
-                    acts.Add(Ghost("Ortala", () => { if (_work.Ads.LogoMarks?.Remove(file) == true) StadiumController.LiveSetLogoMark(file, null); Status(Loc.T("Ortaya dönecek.")); }));
-                    // Deletion errors are ignored. The cached image is dropped and another file is
-                    // selected before the rebuild.
-                    acts.Add(Danger("Sil", () => { try { File.Delete(full); } catch { } _logoCache.Remove(full); _selLogo = files.FirstOrDefault(f => f != file); Rebuild(_work); }));
+                    // Placement drops any logo the live boards hold, then toggles this file's hold
+                    // (ToggleHold rebuilds from `_work` so the button label shows the change).
+                    acts.Add(Ghost(LedPreview.Holding == file ? "✓ Konumlanıyor" : "Konumla", () => { StadiumController.DropHolding(); ToggleHold(file); }));
+                    // Centring removes the file's saved offset and clears it on the live boards.
+                    // Nothing is cleared when there was no offset.
+                    acts.Add(Ghost("Ortala", () => { if (_work.Ads.LogoOffsets?.Remove(file) == true) StadiumController.LiveSetLogoMark(file, null); Status(Loc.T("Ortaya dönecek.")); }));
+                    // DeleteLogo moves the file to ads/silinen and drops every reference to it. The
+                    // cached image is dropped and another file is selected before its rebuild.
+                    acts.Add(Danger("Sil", () => { _thumbs.Remove(full); _thumbRT.Remove(full); _selLogo = files.FirstOrDefault(f => f != file); DeleteLogo(adsDir, file); }));
                     bigSlot.Add(acts);
                     // Clicking a thumbnail only changes the selection and toggles row visibility,
                     // with no rebuild.
@@ -836,28 +824,8 @@ namespace FM27StadiumMod
                     a.LogoBackgrounds = new Dictionary<string, string>(logoBg);
                 });
                 ShowSelected();
-                scroll.Add(Ghost("+  Logo ekle…", () =>
-                {
-                    try
-                    {
-                        // The native open dialog starts in the ads folder when it exists. Errors
-                        // from the dialog or the copy are swallowed.
-                        var f = UI.OpenFileName(Loc.T("Sponsor logosu seç"), "PNG\0*.png;*.jpg\0\0", Directory.Exists(adsDir) ? adsDir : Plugin.DataDir);
-                        if (f != null && File.Exists(f))
-                        {
-                            string dest = Path.Combine(adsDir, Path.GetFileName(f));
-                            // The copy overwrites a file of the same name. The cache entry is
-                            // removed so the new image loads, and the new logo becomes both
-                            // selected and held for placement.
-                            File.Copy(f, dest, true);
-                            _logoCache.Remove(dest);
-                            _selLogo = Path.GetFileName(dest);
-                            LedPreview.Holding = Path.GetFileName(dest);
-                            Rebuild(_work);
-                            Status(Loc.T("Logo eklendi ve yerleştirme açık, önizlemeye tıklayıp 'Sol/Sağ/Ortala' ile konumla."));
-                        }
-                    } catch { }
-                }));
+                // The game's file dialog picks a file; AddLogo copies it into ads/ and lists it.
+                scroll.Add(Ghost("+  Logo ekle…", () => AddLogo(adsDir)));
 
                 // Kulüp sponsorları
                 var builtIn = BuiltInSponsors.Files();

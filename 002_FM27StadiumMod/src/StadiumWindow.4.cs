@@ -239,6 +239,8 @@ namespace FM27StadiumMod
             // same button both starts and ends placement.
             bool start = LedPreview.Holding != file;
             LedPreview.Hold(start ? file : null);
+            // The rebuild relabels the placement button; the status line follows it.
+            Rebuild(_work);
             Status(start ? $"{file}: önizlemede sürükleyerek yerini ayarla, bitince tekrar 'Konumla'."
                          : "Konumlama bitti.");
         }
@@ -383,6 +385,10 @@ namespace FM27StadiumMod
                         // replaced above.
                         if (!list.Contains(name)) list.Add(name);
                         _work.Ads.Logos = list.ToArray();
+                        // A replaced file's cached image is dropped so the new one shows, and the
+                        // new logo is the one selected.
+                        var full = System.IO.Path.Combine(adsDir, name);
+                        _thumbs.Remove(full); _thumbRT.Remove(full); _selLogo = name;
                         Rebuild(_work);
                         // Clearing the baseline makes the next LiveSave store the new logo list.
                         _lastJson = null;

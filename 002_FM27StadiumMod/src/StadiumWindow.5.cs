@@ -7,7 +7,7 @@
  * pause label in step, reconfigures the shared LedPreview board only when the serialized ads or
  * the previewed team change, then renders and blits it into the strip. The Preview methods play
  * demo sequences on that same board, while Card, Switch, Chips and ColorRow build the inputs,
- * returning an Sw or a getter that the caller reads when saving.
+ * returning an Sw or a text field that the caller reads when saving.
  */
 using System;
 using System.Collections.Generic;
@@ -628,10 +628,10 @@ internal static partial class StadiumWindow
 
     /// <summary>
     /// Colour row: hex field + an "Oyun" button for the game's own colour + a row of
-    /// swatches for one-tap picks. Returns a getter so the caller reads the chosen
-    /// hex when saving.
+    /// swatches for one-tap picks. Returns the hex field, whose value the caller reads
+    /// when saving.
     /// </summary>
-    static Func<string> ColorRow(VisualElement parent, string label, string current, string note)
+    static TextField ColorRow(VisualElement parent, string label, string current, string note = "")
     {
         // TRANSLATE control label
         label = Loc.T(label);
@@ -699,8 +699,8 @@ internal static partial class StadiumWindow
         }
         parent.Add(sw);
         PaintDots();
-        // The getter reads the field at call time, so it returns whatever was typed or picked
-        // last, not the value the row was built with.
-        return () => field.value;
+        // The caller reads the field's value at save time, so it gets whatever was typed or
+        // picked last, not the value the row was built with.
+        return field;
     }
 }

@@ -53,7 +53,7 @@ namespace FM27StadiumMod
         /// </summary>
         static readonly ConcurrentQueue<Action> _main = new ConcurrentQueue<Action>();
         static readonly List<Action> _readers = new List<Action>();
-        static readonly List<(VisualElement card, string page, VisualElement body)> _cards = new List<(VisualElement, string, VisualElement)>();
+        static readonly List<(VisualElement col, string page, VisualElement card)> _cards = new List<(VisualElement, string, VisualElement)>();
 
         /// <summary>
         /// Each hub key owns an ordered list of page keys, and every page key is also a key in
@@ -477,9 +477,9 @@ namespace FM27StadiumMod
         static VisualElement Row() =>
             new VisualElement { style = { flexDirection = new StyleEnum<FlexDirection>(FlexDirection.Row), alignItems = new StyleEnum<Align>(Align.Center) } };
 
-        static Label Lbl(string t, float size, Color c, bool bold)
+        static Label Lbl(string t, float size, Color c, bool bold = false, bool uppercase = false)
         {
-            var l = new Label(Loc.T(t));
+            var l = new Label(uppercase ? Loc.T(t)?.ToUpper(System.Globalization.CultureInfo.GetCultureInfo(Loc.En ? "en-US" : "tr-TR")) : Loc.T(t));
             l.style.fontSize = Px(size);
             l.style.color = new StyleColor(c);
             if (bold) l.style.unityFontStyleAndWeight = new StyleEnum<FontStyle>(FontStyle.Bold);

@@ -236,6 +236,37 @@ internal static partial class StadiumWindow
         internal void Click() => outer.outer.Show(tt);
     }
 
+    /// <summary>
+    /// The order list that DesignForm.RebuildOrder draws, shared by its rows.
+    /// </summary>
+    private sealed class eb
+    {
+        public DesignForm yv;
+        public List<string> list;
+    }
+
+    /// <summary>
+    /// One order row: yy moves its item up and yz moves it down; the list goes back to the form's
+    /// order and the rows are drawn again. A move past either end does nothing.
+    /// </summary>
+    private sealed class ec
+    {
+        public eb yw;
+        public int idx;
+
+        internal void yy() => Move(idx - 1);
+
+        internal void yz() => Move(idx + 1);
+
+        private void Move(int j)
+        {
+            if (j < 0 || j >= yw.list.Count) return;
+            (yw.list[idx], yw.list[j]) = (yw.list[j], yw.list[idx]);
+            yw.yv.order = yw.list;
+            yw.yv.RebuildOrder();
+        }
+    }
+
     private sealed partial class DesignForm
     {
         /// <summary>

@@ -230,8 +230,7 @@ internal static partial class StadiumWindow
     /// </summary>
     private static void UpdateView()
     {
-        bool managed = CurrentStadiumId != 0 && (Key == CurrentStadiumId.ToString() || Key == "*"
-            || ResolveRec(Key) == StadiumRegistry.Get(CurrentStadiumId) && StadiumRegistry.Get(CurrentStadiumId) != null);
+        bool managed = EditsLive;
         _hint.style.display = Display(false);
         if (managed)
         {
@@ -256,6 +255,24 @@ internal static partial class StadiumWindow
         // view falls back to the flat schema image.
         if (_live3d || _preview3d) _view.style.backgroundImage = new StyleBackground(Background.FromRenderTexture(StudioCamera.Texture));
         else RefreshSchema();
+    }
+
+    /// <summary>
+    /// True when the edited key targets the stadium loaded in the game (the test UpdateView
+    /// describes).
+    /// </summary>
+    internal static bool EditsLive => CurrentStadiumId != 0 && (Key == CurrentStadiumId.ToString() || Key == "*"
+        || ResolveRec(Key) == StadiumRegistry.Get(CurrentStadiumId) && StadiumRegistry.Get(CurrentStadiumId) != null);
+
+    /// <summary>
+    /// After a live change to the match's stadium: the view switches to the live camera and the
+    /// next LiveSave writes the working copy. Other keys are left as they are.
+    /// </summary>
+    private static void GoLiveIfMatch()
+    {
+        if (!EditsLive) return;
+        _lastJson = null;
+        if (!_live3d) UpdateView();
     }
 
     /// <summary>

@@ -112,7 +112,7 @@ internal static class FlagStore
                 // 15 seconds.
                 _http ??= new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
                 var bytes = await _http.GetByteArrayAsync(
-                    $"https://flagcdn.com/w160/{code}.png");
+                    $"{Plugin.FlagBase.Value}/w160/{code}.png");
                 Directory.CreateDirectory(Dir);
                 // Written before queuing, so a later run's Get finds the file and skips the
                 // network.

@@ -1,0 +1,20 @@
+using Xunit;
+
+namespace Tests;
+
+public class CargaTests
+{
+    [Fact]
+    public void AsDuasClassesCarregamPeloChainloaderEVigiaTrabalha()
+    {
+        var h = Ambiente.H;
+        var plugins = BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins;
+        Assert.Contains("tao.stadiummod", plugins.Keys);
+        Assert.Contains("tao.stadiummod.guarda", plugins.Keys);
+        Assert.Equal(Path.Combine(Ambiente.Pasta, "VallaNia.dll"), plugins["tao.stadiummod"].Location);
+        var log = Ambiente.LogDurante(() => { h.Executar("match 700 capacity=20000"); h.Esperar(8); h.Executar("end"); h.Esperar(1); });
+        // Vigia found the stadium and, 6 s later, ran the repaint window.
+        Assert.Contains("estádio montado (id 700)", log);
+        Assert.Contains("estádio 700: sem receita, 0 material(is) pintado(s)", log);
+    }
+}
