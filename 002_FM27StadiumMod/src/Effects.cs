@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx.Logging;
 using FM.Graphics;
+using StadiumBuilder = FM.Graphics.StadiumBuilder;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -18,7 +18,7 @@ using UnityEngine.Rendering;
 
 namespace SI.Match
 {
-    public enum CompetitionType { Unknown = 0, League = 1, Cup = 2, ContinentalClub = 3, SeleccaoInternacional = 4, Friendly = 5, UEFAChampionsLeague = 6, UEFAEuropaLeague = 7, UEFAConferenceLeague = 8 }
+    public enum CompetitionType { Unknown = 0, League = 1, Cup = 2, ContinentalClub = 3, SeleccaoInternacional = 4, Friendly = 5, UEFAChampionsLeague = 6, UEFAEuropaLeague = 7, UEFAConferenceLeague = 8, MatchDay = 9, LCD = 10, International = 11, Play_off = 12, ByeLCD = 13, ByeCup = 14 }
     public enum StageType { None = 0, Group = 1, Knockout = 2, Final = 3 }
     public enum EntityKind { None = 0, Team = 1, Player = 2, Official = 3 }
 
@@ -84,6 +84,10 @@ namespace SI.Match
         public Color HomeSecondaryColour;
         public Color AwayPrimaryColour;
         public Color AwaySecondaryColour;
+        public Color HomeTeamBackgroundColour;
+        public Color HomeTeamForegroundColour;
+        public Color AwayTeamBackgroundColour;
+        public Color AwayTeamForegroundColour;
     }
 
     public struct MatchInfo
@@ -95,7 +99,8 @@ namespace SI.Match
         public int competitionYear;
         public int viewableMatchType;
         public int matchGender;
-        public long userTeamId;
+        /// <summary>The user's side: 0 home, 1 away, anything else neither.</summary>
+        public int userTeamId;
         public int homePreviousLegGoals;
         public int awayPreviousLegGoals;
     }

@@ -176,11 +176,13 @@ namespace Jogo
                 StadiumPrimaryColour = Cor(op, "stadium1", new Color(0.8f, 0.1f, 0.1f)), StadiumSecondaryColour = Cor(op, "stadium2", Color.white),
                 HomePrimaryColour = Cor(op, "home1", Color.red), HomeSecondaryColour = Cor(op, "home2", Color.white),
                 AwayPrimaryColour = Cor(op, "away1", Color.blue), AwaySecondaryColour = Cor(op, "away2", Color.white),
+                HomeTeamBackgroundColour = Cor(op, "home1", Color.red), HomeTeamForegroundColour = Cor(op, "home2", Color.white),
+                AwayTeamBackgroundColour = Cor(op, "away1", Color.blue), AwayTeamForegroundColour = Cor(op, "away2", Color.white),
             };
             var info = new MatchInfo
             {
                 competitionType = Enum.TryParse<CompetitionType>(O(op, "type"), true, out var ct) ? ct : CompetitionType.League,
-                stageType = StageType.Group, competitionYear = 2026, userTeamId = L(op, "user", casa),
+                stageType = StageType.Group, competitionYear = 2026, userTeamId = I(op, "side", 0),
             };
             var w = SI_Match_IPluginMatchInterface_NativeWrapper.Instancia;
             w.Setup = new MatchStadiumSetup { stadiumSetupInfo = setup, pitchSetupInfo = campo };
@@ -199,7 +201,8 @@ namespace Jogo
             p.Info = w.GetMatchInfo(p.Handle);
             Etapa?.Invoke(p, "setup");
 
-            p.Construtor.Setup(p.Setup);
+            // The 3D builder initialises the match (the stadium API and the builder's Setup).
+            FM.Match.MotorDaPartida.Iniciar(new MatchStadiumSetup { stadiumSetupInfo = p.Setup, pitchSetupInfo = p.Campo }, p.Cores, p.Info);
             Etapa?.Invoke(p, "estadio");
 
             p.MontarTorcida(op);
@@ -273,6 +276,7 @@ namespace Jogo
         public void Encerrar()
         {
             Etapa?.Invoke(this, "fim");
+            FM.Match.MotorDaPartida.Encerrar();
             SceneManager.Descarregar(Cena);
             if (Atual == this) Atual = null;
         }

@@ -164,6 +164,13 @@ namespace FM.Graphics.Crowd
         private void UpdateRenderBuffers(bool hasCameraMoved) { }
     }
 
+    /// <summary>The seats part of the crowd: how many seat instances it placed.</summary>
+    public sealed class CrowdSeatsController : Il2CppSystem.Object
+    {
+        public int TotalSeatInstances { get; internal set; }
+        public bool IsBuilding { get; internal set; }
+    }
+
     /// <summary>Builds the crowd on the seat locators from the config cache and the match data.</summary>
     public sealed class CrowdController : MonoBehaviour
     {
@@ -172,6 +179,7 @@ namespace FM.Graphics.Crowd
         public CrowdMatchData? m_crowdMatchData { get; set; }
         public Il2CppSystem.Object? m_crowdRender { get; set; }
         public bool m_isBuilding { get; set; }
+        public CrowdSeatsController m_crowdSeatsController { get; } = new();
         public CrowdMatchData.CrowdConfigCache? Cache { get; private set; }
         public List<Stadium.StandData> Tribunas { get; } = new();
         public int Pessoas { get; private set; }
@@ -211,6 +219,7 @@ namespace FM.Graphics.Crowd
             float fracao = Math.Clamp(d._MatchAttendance_k__BackingField, 0f, 1f) * cache.CrowdAttendanceScalar;
             Tribunas.Clear();
             Pessoas = 0;
+            m_crowdSeatsController.IsBuilding = true;
             foreach (var s in stands)
             {
                 Tribunas.Add(s);
@@ -225,6 +234,8 @@ namespace FM.Graphics.Crowd
                 r.AltaFidelidade = cache.AllowHighFidelityCrowd;
                 r.Sombras = cache.AllowCrowdReceiveShadows;
             }
+            m_crowdSeatsController.TotalSeatInstances = Tribunas.Sum(s => s.Pessoas);
+            m_crowdSeatsController.IsBuilding = false;
             m_isBuilding = false;
         }
 

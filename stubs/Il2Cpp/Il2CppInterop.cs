@@ -216,7 +216,8 @@ namespace Il2CppInterop.Runtime
         {
             if (t.IsByRef) t = t.GetElementType()!;
             if (typeof(Il2CppObjectBase).IsAssignableFrom(t)) return Objeto(p);
-            if (t == typeof(IntPtr)) return p; // a by-ref key: the method reads it at this address
+            if (t == typeof(IntPtr)) return p;
+            if (t.IsEnum) return Enum.ToObject(t, System.Runtime.InteropServices.Marshal.ReadInt32(p)); // a by-ref key: the method reads it at this address
             if (t.IsValueType) return System.Runtime.InteropServices.Marshal.PtrToStructure(p, t);
             return Objeto(p);
         }

@@ -552,6 +552,8 @@ namespace UnityEngine
         public static event Action<Exception, string>? Erro;
         /// <summary>Runs after LateUpdate and before the cameras draw (the game's own per-frame work).</summary>
         public static event Action? AntesDeDesenhar;
+        /// <summary>Runs at the start of each frame, before Start/Update (the input devices take the host's input here).</summary>
+        public static event Action? InicioDoQuadro;
 
         internal static MethodInfo? Metodo(Type t, string nome)
         {
@@ -671,6 +673,7 @@ namespace UnityEngine
             Time.unscaledTime += dt;
             Time.deltaTime = dt * Time.timeScale;
             Time.time += Time.deltaTime;
+            InicioDoQuadro?.Invoke();
             foreach (var mb in Ativos())
                 if (!mb.Iniciado) { mb.Iniciado = true; Chamar(mb, "Start"); }
             foreach (var mb in Ativos()) if (!mb.Destruido && mb.isActiveAndEnabled) Chamar(mb, "Update");

@@ -205,6 +205,7 @@ namespace UnityEngine
         public int vertexCount => _v.Length;
         public Vector3[] vertices { get => (Vector3[])_v.Clone(); set { _v = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public Vector3[] normals { get => (Vector3[])_n.Clone(); set => _n = (Vector3[])value.Clone(); }
+        public Vector4[] tangents { get; set; } = Array.Empty<Vector4>();
         public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])value.Clone(); }
         public Color[] colors { get => (Color[])_cores.Clone(); set => _cores = (Color[])value.Clone(); }
         public int[] triangles
@@ -442,8 +443,8 @@ namespace UnityEngine
     public sealed class Texture2D : Texture, ICopiavel
     {
         public Texture2D(int w, int h) : this(w, h, TextureFormat.RGBA32, true) { }
-        public Texture2D(int w, int h, TextureFormat f, bool mip) : this(w, h, f, mip, false) { }
-        public Texture2D(int w, int h, TextureFormat f, bool mip, bool linear) { Alocar(w, h); format = f; for (int i = 0; i < Px.Length; i++) Px[i] = new Color32(205, 205, 205, 205); }
+        public Texture2D(int w, int h, TextureFormat f, bool mipChain) : this(w, h, f, mipChain, false) { }
+        public Texture2D(int w, int h, TextureFormat f, bool mipChain, bool linear) { Alocar(w, h); format = f; for (int i = 0; i < Px.Length; i++) Px[i] = new Color32(205, 205, 205, 205); }
         public Texture2D(int w, int h, TextureFormat f, int mips, bool linear) : this(w, h, f, mips > 1, linear) { }
         public Texture2D(IntPtr p) : base(p) { Alocar(1, 1); }
         Object ICopiavel.Copia() { var t = new Texture2D(L, A, format, false) { name = name }; Array.Copy(Px, t.Px, Px.Length); return t; }
@@ -477,9 +478,7 @@ namespace UnityEngine
         {
             for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, c[j * w + i]);
         }
-        public void Apply() { }
-        public void Apply(bool mips) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         public bool Reinitialize(int w, int h) { Alocar(w, h); return true; }
         public bool Reinitialize(int w, int h, TextureFormat f, bool mip) { format = f; Alocar(w, h); return true; }
         public bool Resize(int w, int h) => Reinitialize(w, h);
@@ -509,7 +508,7 @@ namespace UnityEngine
     public static class ImageConversion
     {
         public static bool LoadImage(Texture2D t, byte[] dados) => LoadImage(t, dados, false);
-        public static bool LoadImage(Texture2D t, byte[] dados, bool naoLer)
+        public static bool LoadImage(Texture2D t, byte[] dados, bool markNonReadable)
         {
             try
             {
