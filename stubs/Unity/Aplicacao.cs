@@ -102,7 +102,7 @@ namespace UnityEngine
     {
         /// <summary>Every live object of the type, scene objects and loaded assets alike.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Vivos<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type t) => Object.Vivos<Object>().Where(t.IsInstanceOfType).ToArray();
+        public static Object[] FindObjectsOfTypeAll(Il2CppSystem.Type t) => Object.Vivos<Object>().Where(t.Gerenciado.IsInstanceOfType).ToArray();
         public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation(true);
         public static T? Load<T>(string caminho) where T : Object => Object.Vivos<T>().FirstOrDefault(o => o.name == Path.GetFileName(caminho));
     }
