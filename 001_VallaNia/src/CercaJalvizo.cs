@@ -153,7 +153,7 @@ namespace VallaNia
             if (!Ligado)
             {
                 Plugin.L.LogInfo(
-                    "cerca do Jalvizo desligada (BepInEx/config/tao.stadiummod.cfg, Compatibilidade.CercaJalvizo)");
+                    "cerca do Jalvizo desligada (BepInEx/config/tao.stadiummod.cfg, Compatibilidade.CercaZeca)");
                 return;
             }
             _h = h;

@@ -358,8 +358,8 @@ internal static class Ganchos
             // stadium, with or without a recipe.
             CercaJalvizo.Decidir(s.stadiumID, temMalha);
             TorcidaForcada.Decidir(s.stadiumID, temMalha);
-            // Sem config ou com modelo 3D: o setup do jogo fica como está.
-            if (receita?.Config == null || !string.IsNullOrWhiteSpace(receita.Modelo3d)) return;
+            // Sem config nem malha, ou com modelo 3D: o setup do jogo fica como está.
+            if ((receita?.Config == null && string.IsNullOrWhiteSpace(receita?.Malha)) || !string.IsNullOrWhiteSpace(receita.Modelo3d)) return;
             // Malha que não existe: fica o estadio do jogo.
             if (!string.IsNullOrWhiteSpace(receita.Malha) && !Malha.Existe(receita.Malha))
             {
@@ -369,7 +369,7 @@ internal static class Ganchos
 
             // Aplicar and TribunasDaMalha edit the local s and campo through ref and each return a
             // count of changes, summed for the log.
-            var mudancas = Aplicador.Aplicar(ref s, ref campo, receita.Config);
+            var mudancas = receita.Config == null ? 0 : Aplicador.Aplicar(ref s, ref campo, receita.Config);
             mudancas += Aplicador.TribunasDaMalha(ref s, receita.Config, receita.Malha);
             // The edited values go back into __result here; without these assignments the game
             // would receive its own setup.

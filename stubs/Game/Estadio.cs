@@ -322,23 +322,24 @@ namespace FM.Graphics.StadiumBuilder
 
         /// <summary>The best piece for a stand: its override, else the catalogue piece whose range holds the capacity.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public StandScriptableObject? GetBestStand(StandAttributes standData, StandScriptableObject? current)
+        public StandScriptableObject? GetBestStand(StandAttributes stand, StandScriptableObject? current)
         {
-            if (standData.StandOverride != null) return standData.StandOverride;
+            if (stand.StandOverride != null) return stand.StandOverride;
             StandScriptableObject? melhor = current;
-            float nota = current != null ? EvaluateStandForSide(current, standData.Type, standData, 0f, 0f, false, 0) : float.MinValue;
+            float nota = current != null ? EvaluateStandForSide(current, stand.Type, stand, 0f, 0f, false, 0) : float.MinValue;
             foreach (var so in Pecas.Catalogo)
             {
-                var n = EvaluateStandForSide(so, standData.Type, standData, 0f, 0f, false, 0);
+                var n = EvaluateStandForSide(so, stand.Type, stand, 0f, 0f, false, 0);
                 if (n > nota) { nota = n; melhor = so; }
             }
             return melhor;
         }
 
-        /// <summary>Scores a piece for a side (higher is better; a wrong type scores lowest).</summary>
+        /// <summary>Scores a piece for a side (higher is better; a wrong type scores lowest; the stand's override beats all).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float EvaluateStandForSide(StandScriptableObject sso, StandType standType, StandAttributes standData, float sideLength, float depth, bool isCorner, int seed)
         {
+            if (standData.StandOverride != null) return sso == standData.StandOverride ? 1000f : -1000f;
             if (sso.m_standType != standType) return -1000f;
             if (standData.Capacity < sso.m_minCapacity) return -(sso.m_minCapacity - standData.Capacity) / 1000f;
             if (standData.Capacity > sso.m_maxCapacity) return -(standData.Capacity - sso.m_maxCapacity) / 1000f;
@@ -577,6 +578,9 @@ namespace FM.Graphics.StadiumBuilder
             var concrete = Mat("Concrete[c]_Stand", "Universal Render Pipeline/Lit", new Color(0.62f, 0.6f, 0.57f));
             float larg = canto ? 14f : comprimento;
             var degraus = Caixa("Chairs_Seating", inst.transform, new Vector3(0, altura / 2, 0), new Vector3(larg, altura, profundidade), seatMat, concrete);
+            // The game colours each stand's seats on the renderer's own copy (as Unity's renderer.material makes it).
+            var sr = degraus.GetComponent<MeshRenderer>()!;
+            sr.sharedMaterials = new[] { new Material(seatMat) { name = seatMat.name + " (Instance)" }, concrete };
             // Slope: the back (local +z, away from the pitch) is high.
             var malha = degraus.GetComponent<MeshFilter>()!.sharedMesh!;
             malha.vertices = malha.vertices.Select(v => new Vector3(v.x, v.y < 0 ? v.y : v.y * (0.15f + 0.85f * (v.z / profundidade + 0.5f)), v.z)).ToArray();
