@@ -75,6 +75,15 @@ public sealed class Hospedeiro
             case "crowd":
                 FM.Graphics.URPQualityManager.Instance.OpcaoTorcida = Enum.Parse<FM.Graphics.IURPQualityManager.CrowdQuality>(arg[0], true);
                 break;
+            case "camera":
+                {
+                    // The TV camera moves there and looks at the centre spot.
+                    var cam = global::Jogo.Partida.Atual?.CameraTv;
+                    if (cam == null) break;
+                    cam.transform.position = new Vector3(float.Parse(arg[0], CultureInfo.InvariantCulture), float.Parse(arg[1], CultureInfo.InvariantCulture), float.Parse(arg[2], CultureInfo.InvariantCulture));
+                    cam.transform.LookAt(Vector3.zero);
+                    break;
+                }
             case "scene": saida = Cena.Descrever(); break;
             case "quit": Application.Sair(); _log.Fechar(); break;
             default: throw new ArgumentException($"comando desconhecido: {partes[0]}");

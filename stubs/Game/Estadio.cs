@@ -186,7 +186,8 @@ namespace FM.Graphics.StadiumBuilder
         public const float PointComparisonTolerance = 0.01f;
         public const float LineNormalRotationTolerance = 5f;
 
-        public struct SeatLocators
+        /// <summary>An IL2CPP struct with array fields: the interop wraps it as a class (a boxed value).</summary>
+        public sealed class SeatLocators : Il2CppSystem.Object
         {
             public Il2CppStructArray<float4>? unvarying;
             public Il2CppStructArray<float4>? leftEndCapOff;
@@ -198,10 +199,10 @@ namespace FM.Graphics.StadiumBuilder
 
         public StadiumSeats() { }
         public StadiumSeats(IntPtr p) : base(p) { }
-        public SeatLocators m_primary { get; set; }
-        public SeatLocators m_secondary { get; set; }
-        public SeatLocators m_standing { get; set; }
-        public SeatLocators m_disabled { get; set; }
+        public SeatLocators m_primary { get; set; } = new();
+        public SeatLocators m_secondary { get; set; } = new();
+        public SeatLocators m_standing { get; set; } = new();
+        public SeatLocators m_disabled { get; set; } = new();
         public SeatLocators Primary => m_primary;
         public SeatLocators Secondary => m_secondary;
         public SeatLocators Standing => m_standing;
@@ -476,7 +477,9 @@ namespace FM.Graphics.StadiumBuilder
             // Surrounds: dugouts on the bottom touchline (+x), side walks.
             var sur = Vazio("PitchSurrounds[Holder]", raiz);
             st.m_surroundsRoot = sur;
-            foreach (var (nome, z) in new[] { ("Dugout_Home", -8f), ("Dugout_Away", 8f) })
+            // The substitutes are the match's people, not the dugout's: the game seats them every frame.
+            var reservas = Vazio("Substitutes", raiz).AddComponent<Jogo.Reservas>();
+            foreach (var (nome, z) in new[] { ("Dugout_Home(Clone)", -8f), ("Dugout_Away(Clone)", 8f) })
             {
                 var d = Vazio(nome, sur.transform);
                 d.transform.localPosition = new Vector3(meiaL + 3.5f, 0, z);
@@ -487,7 +490,9 @@ namespace FM.Graphics.StadiumBuilder
                 for (int i = 0; i < 6; i++)
                 {
                     Caixa($"DugoutChair_{i}", d.transform, new Vector3(0.2f, 0.55f, -2.5f + i), new Vector3(0.5f, 0.8f, 0.5f), chairMat);
-                    var gente = Caixa($"Player_Sub_{i}", d.transform, new Vector3(0.2f, 0.9f, -2.5f + i), new Vector3(0.45f, 1.2f, 0.3f), Mat("Player_Kit", "Universal Render Pipeline/Lit", Color.red));
+                    var lugar = d.transform.localPosition + new Vector3(0.2f, 0.9f, -2.5f + i);
+                    var gente = Caixa($"Player_Sub_{i}(Clone)", reservas.transform, lugar, new Vector3(0.45f, 1.2f, 0.3f), Mat("Player_Kit", "Universal Render Pipeline/Lit", Color.red));
+                    reservas.Lugares.Add((gente.transform, lugar));
                 }
             }
             Caixa("SideWalk_Top", sur.transform, new Vector3(-meiaL - gap / 2, 0.02f, 0), new Vector3(gap - 1, 0.04f, b.PitchSize.y + 2 * gap), Mat("SideWalk_Concrete", "Universal Render Pipeline/Lit", new Color(0.6f, 0.6f, 0.6f)));
