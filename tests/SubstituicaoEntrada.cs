@@ -85,7 +85,7 @@ public static class Arena
     public static readonly string Partida = $"match {Id} home={Mandante}";
 
     static string Pasta => Ambiente.Pasta;
-    static string Receita(int id) => Path.Combine(Pasta, "estadios", $"t7_{id}.json");
+    public static string Receita(int id) => Path.Combine(Pasta, "estadios", $"t7_{id}.json");
 
     /// <summary>As partes da malha (quadro da malha: x = largura, top em −x; z = comprimento).</summary>
     public static List<GlbEscritor.Parte> Partes()

@@ -64,6 +64,7 @@ public class SubstituicaoTests : IDisposable
     [Fact]
     public void V8_MalhaDoGlbNoLugarDasTribunasEAjustadaAoCampo()
     {
+        File.WriteAllText(Arena.Receita(Arena.Id), $"{{\"Chave\":\"{Arena.Id}\",\"Malha\":\"{Arena.Slug}\",\"MalhaOpcoes\":{{\"EsconderTorcida\":true}}}}");
         Jogar(Arena.Partida + " length=110 width=70", 8.5f, log =>
         {
             var partes = Enumerable.Range(0, Raiz.childCount).Select(i => Raiz.GetChild(i).name).ToList();
@@ -73,11 +74,12 @@ public class SubstituicaoTests : IDisposable
             Assert.Equal(3, mats.Count);
             var azul = mats.Single(m => m.name == "TaoMalha_cor:#1E3A8A");
             Assert.Equal("1E3A8AFF", ColorUtility.ToHtmlStringRGBA(((Texture2D)azul.GetTexture("_BaseMap")!).GetPixel(0, 0)));
-            // As tribunas do jogo e o entorno dentro da malha somem; o chão e os bancos ficam.
+            // As tribunas do jogo, o entorno dentro da malha e (pelas opções) a torcida do jogo somem; o chão e os bancos ficam.
             var main = Gerador.Find("Main Stands")!;
             Assert.All(Enumerable.Range(0, main.childCount).Select(main.GetChild), t => Assert.Equal(t.name == "Ground[Holder]", t.gameObject.activeSelf));
             Assert.False(Gerador.Find("PitchSurrounds[Holder]/Bench_Kiosk")!.gameObject.activeSelf);
             Assert.True(Gerador.Find("PitchSurrounds[Holder]/Dugout_Home(Clone)")!.gameObject.activeSelf);
+            Assert.False(Gerador.Find("Crowd")!.gameObject.activeSelf);
             // Campo 110 x 70 e espaço das placas: a frente do top sai de 36 para 36 + 1 + 1,8 m, a do left de 55 para 55 + 2,5 + 2,3.
             Assert.Contains("espaço das placas top=1.8 bottom=1.8 left=2.3 right=2.3 m", log);
             Assert.Equal(-38.8f, Raiz.Find("lado_top")!.GetComponent<MeshFilter>()!.sharedMesh!.vertices.Max(v => v.x), 3);

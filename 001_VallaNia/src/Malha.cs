@@ -103,7 +103,8 @@ internal static class Malha
     {
         // builder is null when no StadiumBuilder was found; then nothing is toggled.
         var crowd = builder != null ? builder.transform.Find("Crowd") : null;
-        if (crowd == null) return;
+        // A torcida que as opções da malha esconderam (EsconderTorcida) fica escondida.
+        if (crowd == null || _escondidos.Contains(crowd.gameObject)) return;
         // Example: a match opened with "x|1" sets _chaveInicial to "x|1"; a hot swap to "y|1"
         // hides the crowd, and swapping back to "x|1" shows it again.
         var vale = chave == _chaveInicial;
@@ -283,7 +284,8 @@ internal static class Malha
             // Montada is set only after everything above succeeded; if Faixas.Montar throws next,
             // the catch rolls back and replaces it with the failure key.
             Montada = chave;
-            // Runs after the stands are hidden, so the crowd's visibility depends only on the key.
+            // Runs after the stands are hidden; unless the options hid the crowd, its visibility
+            // depends only on the key.
             TorcidaDaPartida(builder, chave);
             Faixas.Montar(_raiz.transform, doador, r.Malha);
         }
