@@ -276,7 +276,7 @@ public class SetupTests
             Ambiente.H.Executar("match 9214");
             Ambiente.H.Esperar(6.5f);
             Material Assento() => Estadio.TopStand!.Find("Chairs_Seating")!.GetComponent<Renderer>()!.sharedMaterials[0]!;
-            Material Banco() => Estadio.m_surroundsRoot!.transform.Find("Dugout_Home/DugoutBase")!.GetComponent<Renderer>()!.sharedMaterials[0]!;
+            Material Banco() => Estadio.m_surroundsRoot!.transform.Find("Dugout_Home(Clone)/DugoutBase")!.GetComponent<Renderer>()!.sharedMaterials[0]!;
             Assert.Equal(Color.green, Assento().GetColor("_PrimerColor"));
             Assert.Equal(new Color(0x22 / 255f, 0x22 / 255f, 0x22 / 255f), Banco().GetColor("_BaseColor"));
             Assert.False(Estadio.BottomStand!.gameObject.activeSelf);
