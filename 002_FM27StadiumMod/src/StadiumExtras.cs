@@ -251,7 +251,7 @@ internal static class StadiumExtras
             foreach (var (p, v) in _pitchSaved)
                 if (v is Color c) _pitchMat.SetColor(p, c);
                 else if (v is float f) _pitchMat.SetFloat(p, f);
-                else if (v is Texture t) _pitchMat.SetTexture(p, t);
+                else if (v is Texture t) _pitchMat.SetTexture(p[1..], t); // key "T" + property
         _pitchSaved.Clear();
         _pitchMat = null;
     }

@@ -448,6 +448,9 @@ namespace FM.Graphics.StadiumBuilder
             var dp = pitch.AddComponent<DynamicPitch>();
             var matCampo = Mat("T_SDM_GEN_Pitch_Natural_Ryegrass", "FM/Pitch/DynamicPitch", new Color(0.2f, 0.45f, 0.18f));
             dp.PitchMaterial = matCampo;
+            // Ryegrass on the base layer, Kentucky grass on the blend layer (shown where the pitch wears).
+            foreach (var (props, f) in new[] { (new[] { "_BaseColorized", "_BaseColor_Map", "_BaseMap", "_Normal", "_HAOM" }, "Natural_Ryegrass"), (new[] { "_BlendColorized", "_BaseColorBlend", "_NormalBlend", "_HAOMBlend" }, "Natural_Kentucky") })
+                foreach (var p in props) matCampo.SetTexture(p, Jogo.Inicio.Gramados[$"{f}_{(p.Contains("Normal") ? "N" : p.Contains("HAOM") ? "HAOS" : "COL")}"]);
             var quad = Caixa("Quad", pitch.transform, Vector3.zero, new Vector3(b.PitchSize.x + 8, 0.02f, b.PitchSize.y + 8), matCampo);
             st.PitchRoot = pitch;
             Caixa("Goal_Home", pitch.transform, new Vector3(0, 1.2f, -meioC - 1), new Vector3(7.3f, 2.44f, 2), Mat("Goal", "Universal Render Pipeline/Lit", Color.white));
@@ -491,7 +494,8 @@ namespace FM.Graphics.StadiumBuilder
                 chairMat.SetColor("_ColorA", new Color(0.1f, 0.1f, 0.4f)); chairMat.SetColor("_ColorB", Color.white); chairMat.SetColor("_ColorC", Color.gray);
                 for (int i = 0; i < 6; i++)
                 {
-                    Caixa($"DugoutChair_{i}", d.transform, new Vector3(0.2f, 0.55f, -2.5f + i), new Vector3(0.5f, 0.8f, 0.5f), chairMat);
+                    // Chairs get per-renderer instances of the chair material, as the stands' seats do.
+                    _ = Caixa($"DugoutChair_{i}", d.transform, new Vector3(0.2f, 0.55f, -2.5f + i), new Vector3(0.5f, 0.8f, 0.5f), chairMat).GetComponent<MeshRenderer>()!.materials;
                     var gente = Caixa($"Player_Sub_{i}", d.transform, new Vector3(0.2f, 0.9f, -2.5f + i), new Vector3(0.45f, 1.2f, 0.3f), Mat("Player_Kit", "Universal Render Pipeline/Lit", Color.red));
                 }
             }
@@ -524,7 +528,7 @@ namespace FM.Graphics.StadiumBuilder
                 switch (k++) { case 0: st.Corner = f; break; case 1: st.CornerZ = f; break; case 2: st.CornerX = f; break; default: st.CornerXZ = f; break; }
             }
 
-            // Match lights: four floodlights and the sun.
+            // Match lights: four floodlights; the sun belongs to the preset lighting, not to the rig.
             var luzes = Vazio("MatchLights", raiz);
             foreach (var (x, z) in new[] { (-1, -1), (-1, 1), (1, -1), (1, 1) })
             {
@@ -534,7 +538,7 @@ namespace FM.Graphics.StadiumBuilder
                 var luz = l.AddComponent<Light>();
                 luz.type = LightType.Spot; luz.intensity = 8; luz.range = 200; luz.spotAngle = 60;
             }
-            var sol = Vazio("Sun", luzes.transform);
+            var sol = Vazio("Sun", Vazio("PresetLighting", raiz).transform);
             sol.transform.rotation = Quaternion.Euler(50, -30, 0);
             var ls = sol.AddComponent<Light>();
             ls.type = LightType.Directional; ls.intensity = 1.2f;
@@ -582,6 +586,8 @@ namespace FM.Graphics.StadiumBuilder
             var concrete = Mat("Concrete[c]_Stand", "Universal Render Pipeline/Lit", new Color(0.62f, 0.6f, 0.57f));
             float larg = canto ? 14f : comprimento;
             var degraus = Caixa("Chairs_Seating", inst.transform, new Vector3(0, altura / 2, 0), new Vector3(larg, altura, profundidade), seatMat, concrete);
+            // Each stand gets its own instances of its materials (its seat and primer colours), named "(Instance)".
+            _ = degraus.GetComponent<MeshRenderer>()!.materials;
             // Slope: the back (local +z, away from the pitch) is high.
             var malha = degraus.GetComponent<MeshFilter>()!.sharedMesh!;
             malha.vertices = malha.vertices.Select(v => new Vector3(v.x, v.y < 0 ? v.y : v.y * (0.15f + 0.85f * (v.z / profundidade + 0.5f)), v.z)).ToArray();

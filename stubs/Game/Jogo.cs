@@ -29,6 +29,8 @@ namespace Jogo
     {
         private static bool _feito;
         public static CityConfigBuilder Cidades { get; private set; } = null!;
+        /// <summary>Pitch surface textures by "&lt;surface&gt;_&lt;COL|N|HAOS&gt;".</summary>
+        public static readonly Dictionary<string, Texture2D> Gramados = new();
 
         public static void Preparar()
         {
@@ -52,12 +54,16 @@ namespace Jogo
             Shader.Declarar("FM/Pitch/DynamicPitch",
                 ("_BaseMap", T, Texture2D.whiteTexture), ("_BaseColor", C, new Color(0.2f, 0.45f, 0.18f)), ("_PitchPatternOverlay", T, Texture2D.blackTexture),
                 ("_PitchPatternIntensity", F, 1f), ("_LineColor", C, Color.white), ("_LineThickness", F, 1f), ("_LineSharpness", F, 1f),
-                ("_SnowIntensity", F, 0f), ("_FrostIntensity", F, 0f), ("_BaseColorBlend", F, 0f), ("_BlendColorized", F, 0f),
-                ("_BaseColorized", C, Color.white), ("_BaseColor_Map", T, Texture2D.whiteTexture), ("_BlendStrength", F, 0.5f),
-                ("_MaskStrength", F, 0.5f), ("_NormalBlend", F, 0.5f), ("_HAOM", T, Texture2D.whiteTexture), ("_HAOMBlend", F, 0.5f),
+                ("_SnowIntensity", F, 0f), ("_FrostIntensity", F, 0f), ("_BaseColorBlend", T, Texture2D.whiteTexture), ("_BlendColorized", T, Texture2D.whiteTexture),
+                ("_BaseColorized", T, Texture2D.whiteTexture), ("_BaseColor_Map", T, Texture2D.whiteTexture), ("_BlendStrength", F, 0.5f),
+                ("_MaskStrength", F, 0.5f), ("_NormalBlend", T, Texture2D.grayTexture), ("_HAOM", T, Texture2D.whiteTexture), ("_HAOMBlend", T, Texture2D.whiteTexture),
                 ("_HAOS", T, Texture2D.whiteTexture), ("_COL", T, Texture2D.whiteTexture), ("_N", T, Texture2D.grayTexture),
                 ("_Normal", T, Texture2D.grayTexture), ("_Snow", T, Texture2D.whiteTexture), ("_Frost", T, Texture2D.whiteTexture));
             Shader.Declarar("Skybox/Procedural", ("_Tint", C, Color.gray), ("_Exposure", F, 1.3f));
+            // Pitch surface textures (colour, normal, height/AO) of the grasses and sand the game ships.
+            foreach (var f in new[] { "Natural_Ryegrass", "Natural_Kentucky", "Artificial_Hybrid", "Sand_Compact" })
+                foreach (var k in new[] { "COL", "N", "HAOS" })
+                    Gramados[$"{f}_{k}"] = new Texture2D(4, 4) { name = $"T_SDM_GEN_Pitch_{f}_{k}", hideFlags = HideFlags.DontUnloadUnusedAsset };
             RenderSettings.skybox = new Material(Shader.Find("Skybox/Procedural")!) { name = "Skybox_Game" };
             UniversalRenderPipeline.asset = new UniversalRenderPipelineAsset { name = "URP_High" };
 
