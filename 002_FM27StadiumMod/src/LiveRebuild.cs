@@ -1,14 +1,14 @@
 /*
  * Shows seat-colour edits in the running stadium without waiting for a new match. The game only
  * takes the seat colours at setup (SeatColorOverride), so ApplySeatGlobals just records the wanted
- * primary and secondary colour and marks them pending. Tick, run every frame from the menu as well
- * as in a match, finds the stadium and writes the colours into its seat materials: every material
- * named *Seat* (the dugout chairs are DugoutChair* and belong to StadiumApplier) gets the primary
- * colour in _ColorA and the secondary in _ColorB, the colour slots the game's chair materials use,
- * or the primary in _BaseColor when it has no _ColorA. The first value of each slot is kept, so
- * clearing a colour writes the game's back; they are also written back when the stadium goes,
- * because seat materials may be shared assets that outlive the scene. Tick rescans every 3 s,
- * since the crowd seats can appear after the first pass.
+ * primary and secondary colour for the stadium in the scene and marks them pending. Tick, run every
+ * frame from the menu as well as in a match, finds that stadium and writes the colours into its seat
+ * materials: every material named *Seat* (the dugout chairs are DugoutChair* and belong to
+ * StadiumApplier) gets the primary colour in _ColorA and the secondary in _ColorB, the colour slots
+ * the game's chair materials use, or the primary in _BaseColor when it has no _ColorA. The first
+ * value of each slot is kept, so clearing a colour writes the game's back; they are also written
+ * back when the stadium goes, because seat materials may be shared assets that outlive the scene.
+ * Tick rescans every 3 s, since the crowd seats can appear after the first pass.
  */
 using System;
 using System.Collections.Generic;
@@ -31,14 +31,20 @@ namespace FM27StadiumMod
         private static int _stadium;
         private static readonly Dictionary<(Material m, int prop), Color> _orig = new();
 
-        /// <summary>Records the seat colours of the config; Tick applies them.</summary>
+        /// <summary>Instance id of the stadium the wanted colours were given for.</summary>
+        private static int _for;
+
+        /// <summary>Records the seat colours of the config for the stadium in the scene; Tick applies them.</summary>
         public static void ApplySeatGlobals(StandsConfig st)
         {
             Color? a = ConfigStore.TryColor(st?.SeatColor, out var c1) ? c1 : null;
             Color? b = ConfigStore.TryColor(st?.SeatSecondaryColor, out var c2) ? c2 : null;
-            if (a == _seat && b == _seat2) return;
+            var s = UnityEngine.Object.FindFirstObjectByType<FM.Graphics.StadiumBuilder.Stadium>();
+            int f = s != null ? s.GetInstanceID() : 0;
+            if (a == _seat && b == _seat2 && f == _for) return;
             _seat = a;
             _seat2 = b;
+            _for = f;
             _pending = true;
         }
 
@@ -53,8 +59,9 @@ namespace FM27StadiumMod
                 var s = UnityEngine.Object.FindFirstObjectByType<FM.Graphics.StadiumBuilder.Stadium>();
                 int id = s != null ? s.GetInstanceID() : 0;
                 if (id != _stadium) { Restore(); _stadium = id; }
-                // Without a stadium the colours stay pending for the next one.
-                if (s == null) return;
+                // The colours belong to the stadium whose config gave them; a later stadium, whose
+                // config may have none, keeps the colours it was built with.
+                if (s == null || id != _for) return;
                 _pending = false;
                 int n = 0;
                 foreach (var r in s.GetComponentsInChildren<Renderer>(true))
