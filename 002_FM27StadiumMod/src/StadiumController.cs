@@ -176,6 +176,7 @@ namespace FM27StadiumMod
                     // Texture refs from old decks must not survive a forced
                     // re-init (Cleanup would leave them referenced).
                     StadiumApplier.Forget();
+                    AdBoards.Restore();
                     AdBoards.Forget();
                 }
                 // Only the first Stadium found is managed; with sorting disabled, which one that
@@ -643,15 +644,15 @@ namespace FM27StadiumMod
         /// <summary>
         /// Names from the config take priority; otherwise the home club's sponsor list goes into a
         /// clone. While the club's sponsor data is missing, one handler is registered (guarded by
-        /// _sponsorWait) that resets _ledConfigVersion so UpdateLed reconfigures once the data
-        /// arrives.
+        /// _sponsorWait) that resets _ledConfigVersion and _gameAdsVersion so UpdateLed
+        /// reconfigures, game adverts included, once the data arrives.
         /// </summary>
         private AdsConfig WithHomeSponsors(AdsConfig ads)
         {
             if (ads.SponsorNames != null && ads.SponsorNames.Length > 0) return ads;
             var club = ClubDirectory.FindById(SeatColorOverride.HomeTeamId); if (club?.Name == null) return ads;
             var sp = SponsorData.Get(club.Name);
-            if (sp == null) { if (!_sponsorWait) { _sponsorWait = true; SponsorData.Updated += _ => { _ledConfigVersion = -1; }; } return ads; }
+            if (sp == null) { if (!_sponsorWait) { _sponsorWait = true; SponsorData.Updated += _ => { _ledConfigVersion = _gameAdsVersion = -1; }; } return ads; }
             if (sp.Sponsors.Count == 0) return ads;
             var clone = ConfigStore.Clone(new StadiumConfig { Ads = ads }).Ads;
             clone.SponsorClub = club.Name; clone.SponsorNames = sp.Sponsors.ToArray();

@@ -21,6 +21,7 @@
  *   "clubs": [ { "id": 12, "team": 1012,          // team: UniqueId of the main team (default: id)
  *                "name": "Galatasaray", "short": "Galatasaray", "nation": 90,
  *                "logo": "logos/12.png",          // relative to the JSON file's folder
+ *                "adverts": ["ads/12_a.png"],     // its adverts on the home boards (same folder rule)
  *                "stadium": { "id": 512, "name": "RAMS Park", "capacity": 52223, "built": 2011,
  *                             "city": "İstanbul" },
  *                "players": [ { "id": 7001, "name": "Muslera", "shirtName": "MUSLERA",
@@ -422,6 +423,7 @@ namespace SI.Bindable
             [JsonPropertyName("short")] public string? Curto { get; set; }
             [JsonPropertyName("nation")] public long Nacao { get; set; }
             [JsonPropertyName("logo")] public string? Logo { get; set; }
+            [JsonPropertyName("adverts")] public List<string> Anuncios { get; set; } = new();
             [JsonPropertyName("stadium")] public EstadioJson? Estadio { get; set; }
             [JsonPropertyName("players")] public List<Jogador> Jogadores { get; set; } = new();
             /// <summary>UniqueId of the main team.</summary>
@@ -592,5 +594,8 @@ namespace SI.Bindable
 
         /// <summary>The club's logo file, full path (null when it has none).</summary>
         internal static string? ArquivoDoLogo(Clube c) => string.IsNullOrEmpty(c.Logo) ? null : Path.Combine(_pasta, c.Logo);
+
+        /// <summary>The club's advert images, full paths.</summary>
+        internal static IEnumerable<string> ArquivosDosAnuncios(Clube c) => c.Anuncios.Select(a => Path.Combine(_pasta, a));
     }
 }

@@ -499,21 +499,8 @@ namespace FM.Graphics.StadiumBuilder
             Caixa("Ground_Track", sur.transform, new Vector3(0, 0.01f, 0), new Vector3(b.PitchSize.x + 2 * gap - 1, 0.02f, b.PitchSize.y + 2 * gap - 1), Mat("Ground_Grass", "Universal Render Pipeline/Lit", new Color(0.25f, 0.4f, 0.2f)));
             Caixa("Bench_Kiosk", sur.transform, new Vector3(-meiaL - gap + 0.5f, 1, meioC + gap - 1), new Vector3(2, 2, 2), Mat("Kiosk", "Universal Render Pipeline/Lit", Color.yellow));
 
-            // Advertising boards: along both touchlines and behind both goals, 1 m high, 2 m in front of the stands.
-            var ads = Vazio("Adboards", raiz);
-            var adMat = Mat("Static Ad Material", "FM/Adboards/Adboard");
-            adMat.SetTexture("_BaseMap", Texture2D.grayTexture);
-            int nAd = 0;
-            for (float z = -meioC + 5; z <= meioC - 5; z += 10)
-            {
-                Caixa($"Adboard_{nAd++}", ads.transform, new Vector3(-meiaL - 4, 0.5f, z), new Vector3(0.1f, 1, 9.6f), adMat);
-                if (Math.Abs(z) > 12) Caixa($"Adboard_{nAd++}", ads.transform, new Vector3(meiaL + 4, 0.5f, z), new Vector3(0.1f, 1, 9.6f), adMat);
-            }
-            for (float x = -meiaL + 5; x <= meiaL - 5; x += 10)
-            {
-                Caixa($"Adboard_{nAd++}", ads.transform, new Vector3(x, 0.5f, -meioC - 4.5f), new Vector3(9.6f, 1, 0.1f), adMat);
-                Caixa($"Adboard_{nAd++}", ads.transform, new Vector3(x, 0.5f, meioC + 4.5f), new Vector3(9.6f, 1, 0.1f), adMat);
-            }
+            // Advertising boards, the centre board and the stand hoardings (Placas.cs).
+            Placas.Montar(raiz, st, meiaL, meioC);
 
             // Corner flags
             var cantos = Vazio("Corners[Holder]", raiz);
