@@ -195,6 +195,7 @@ namespace FM27StadiumMod
                     }
                     _ready = false;
                     _stadium = null;
+                    StadiumWindow.CurrentStadiumId = 0;   // no stadium loaded: the studio is back on the menu
                     return;
                 }
 

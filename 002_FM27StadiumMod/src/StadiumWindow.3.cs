@@ -189,10 +189,12 @@ namespace FM27StadiumMod
                     var row = Row();
                     row.Add(Ghost("Takım renklerini uygula", () =>
                     {
-                        // `ApplyTeamColours` writes straight into `_work`, not through a reader.
-                        // Its true/false result chooses between the success and "no colours"
-                        // status messages.
-                        if (ApplyTeamColours(_work, selRec0)) Status($"Rails ve slotlara {selRec0.HomeBg}+{selRec0.HomeFg} uygulandı (yeniden kur ya da Kaydet).");
+                        // `ApplyTeamColours` writes straight into `_work`, not through a reader, so
+                        // the cards are redrawn from `_work` (after reading the controls) and the
+                        // next LiveSave writes it. Its true/false result chooses between the success
+                        // and "no colours" status messages.
+                        Snapshot();
+                        if (ApplyTeamColours(_work, selRec0)) { Rebuild(_work); _lastJson = null; Status($"Rails ve slotlara {selRec0.HomeBg}+{selRec0.HomeFg} uygulandı (yeniden kur ya da Kaydet)."); }
                         else Status("Bu takımın renkleri ClubCatalog'da yok.");
                     }));
                     var a1 = new VisualElement(); Size(a1, 18, 18); Radius(a1, 9);
@@ -487,17 +489,20 @@ namespace FM27StadiumMod
                 // the key is numeric. Without a name, no button is shown.
                 string _stadName = curClub?.Stadium ?? (int.TryParse(Key, out var sidN) ? StadiumRegistry.Get(sidN)?.Name : null);
                 if (!string.IsNullOrEmpty(_stadName))
-                    c.Add(Ghost("Stad adını kullan", () => { roofText.value = _stadName;
-                        // The old roof-text settings are copied before `s` is changed, so
-                        // `LiveRebuildRoofText` receives both the old and the new state.
+                    c.Add(Ghost("Stad adını kullan", () => { Snapshot(); roofText.value = _stadName;
+                        // The controls are read first, then the old roof-text settings are copied
+                        // before `s` is changed, so `LiveRebuildRoofText` receives both the old and
+                        // the new state.
                         var oldLive = new StandsConfig { RoofText = s.RoofText, RoofTextSlot = s.RoofTextSlot, RoofTextColor = s.RoofTextColor, RoofTextMode = s.RoofTextMode, RoofLogo = s.RoofLogo };
                         s.RoofText = _stadName;
                         // When unset, the slot and colour get defaults ("top,bottom" and white),
-                        // and any roof logo is cleared. The live call runs at once, and
-                        // `GoLiveIfMatch` follows only if it returns true.
+                        // and any roof logo is cleared. The cards are redrawn from `s`, so the
+                        // readers keep these values and the next LiveSave writes them. The live
+                        // call runs at once, and `GoLiveIfMatch` follows only if it returns true.
                         if (string.IsNullOrEmpty(s.RoofTextSlot)) s.RoofTextSlot = "top,bottom";
                         if (string.IsNullOrEmpty(s.RoofTextColor)) s.RoofTextColor = "#FFFFFF";
                         s.RoofLogo = null;
+                        Rebuild(_work); _lastJson = null;
                         if (StadiumController.LiveRebuildRoofText(oldLive, s, _work)) GoLiveIfMatch(); }));
                 // Yazının nerede duracağı: çatı önü / çatı / dev
                 string roofMode = (s.RoofTextMode == "roof" || s.RoofTextMode == "giant") ? s.RoofTextMode : "front";

@@ -107,9 +107,11 @@ namespace FM27StadiumMod
                 cfg.Stadiums?.Remove(Key);
                 ConfigStore.Save(cfg);
                 // The store is re-read before the window is rebuilt, so the rebuilt controls show
-                // the settings that are still left after the removal.
+                // the settings that are still left after the removal. Team colours the rebuild
+                // prefills are shown but not saved back over the removal.
                 ConfigStore.Poll();
                 Rebuild();
+                _lastJson = Snapshot();
                 StadiumController.PollNow();     // this very instant, not on the next poll
                 Status(Key == "*" ? "Genel ayar silindi." : $"Stadyum {Key} ayarı silindi.");
             }

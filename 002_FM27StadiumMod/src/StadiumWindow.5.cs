@@ -228,7 +228,7 @@ internal static partial class StadiumWindow
         if (!next)
             LedPreview.Hold(null);
         if (_pauseBtn != null)
-            _pauseBtn.text = next ? "Oynat" : "Durdur";
+            _pauseBtn.text = Loc.T(next ? "Oynat" : "Durdur");
     }
 
     static void TickLedPreview()
@@ -252,7 +252,7 @@ internal static partial class StadiumWindow
         if (_pauseBtn != null)
         {
             // Keep the label honest about whether the board is actually being held still.
-            var want = LedPreview.Paused || LedPreview.Holding != null ? "Oynat" : "Durdur";
+            var want = Loc.T(LedPreview.Paused || LedPreview.Holding != null ? "Oynat" : "Durdur");
             // The text is written only when it differs, which also corrects the label when a hold
             // starts or ends through the zoom sliders rather than through the button.
             if (_pauseBtn.text != want)

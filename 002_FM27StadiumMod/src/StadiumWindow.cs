@@ -295,9 +295,9 @@ internal static partial class StadiumWindow
             // For example, current 40,000 and new 45,500 shows "→ yeni 45,500 (+5,500)". A drop to
             // 38,000 shows "(-2,000)", because the negative difference formats with its own minus
             // sign. Equal values add no suffix. Digit grouping follows the current culture.
-            _capLbl.text = cur > 0
+            _capLbl.text = Loc.T(cur > 0
                 ? $"Mevcut kapasite {cur:N0}  →  yeni {newCap:N0}" + (newCap > cur ? $"  (+{newCap - cur:N0})" : newCap < cur ? $"  ({newCap - cur:N0})" : "")
-                : $"Kapasite {newCap:N0}";
+                : $"Kapasite {newCap:N0}");
         }
         catch { /* best-effort */ }
     }

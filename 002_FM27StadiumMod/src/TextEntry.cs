@@ -4,8 +4,9 @@
  * that was clicked to Begin instead. Tick then reads the Input System keyboard each frame: the
  * keys pressed this frame are turned into characters from a US-layout table (Shift gives the
  * upper row), inserted at a caret kept here, and Backspace, Delete, the arrows, Home and End edit
- * or move that caret. Enter or Esc finishes the edit, as does a click elsewhere (End). The box
- * being edited gets a pink underline while it owns the keyboard.
+ * or move that caret. Esc finishes the edit, as does Enter in a one-line box (in a multiline box
+ * it starts a new line) and a click elsewhere (End). The box being edited gets a pink underline
+ * while it owns the keyboard.
  */
 using System;
 using System.Collections.Generic;
@@ -80,7 +81,8 @@ namespace FM27StadiumMod
             if (f.panel == null) { End(); return; }
             var kb = Keyboard.current;
             if (kb == null) return;
-            if (kb[Key.Enter].wasPressedThisFrame || kb[Key.NumpadEnter].wasPressedThisFrame || kb[Key.Escape].wasPressedThisFrame)
+            bool enter = kb[Key.Enter].wasPressedThisFrame || kb[Key.NumpadEnter].wasPressedThisFrame;
+            if (kb[Key.Escape].wasPressedThisFrame || (enter && !f.multiline))
             {
                 End();
                 return;
@@ -94,6 +96,7 @@ namespace FM27StadiumMod
             if (!ctrl)
                 foreach (var (key, plain, shifted) in Chars)
                     if (kb[key].wasPressedThisFrame) typed.Append(shift ? shifted : plain);
+            if (enter) typed.Append('\n');
             if (typed.Length > 0) { s = s.Insert(_caret, typed.ToString()); _caret += typed.Length; }
             if (kb[Key.Backspace].wasPressedThisFrame && _caret > 0) { s = s.Remove(_caret - 1, 1); _caret--; }
             if (kb[Key.Delete].wasPressedThisFrame && _caret < s.Length) s = s.Remove(_caret, 1);
