@@ -82,6 +82,15 @@ public sealed class Hospedeiro
     private static UnityEngine.UIElements.VisualElement Achar(string texto) =>
         UnityEngine.UIElements.UIElementsStandIn.FindByText(texto) ?? throw new ArgumentException($"nada na tela com '{texto}'");
 
+    /// <summary>The switch beside a label: the text-less button on the label's row (the pill a player clicks).</summary>
+    private static UnityEngine.UIElements.VisualElement Interruptor(string texto)
+    {
+        var linha = Achar(texto).hierarchy.parent;
+        for (int i = 0; linha != null && i < linha.hierarchy.childCount; i++)
+            if (linha.hierarchy.ElementAt(i) is UnityEngine.UIElements.Button b && string.IsNullOrEmpty(b.text)) return b;
+        throw new ArgumentException($"nenhum interruptor ao lado de '{texto}'");
+    }
+
     /// <summary>What the screen shows: each document's visible tree and the active camera.</summary>
     public static string Tela()
     {
@@ -138,6 +147,7 @@ public sealed class Hospedeiro
                     break;
                 }
             case "click": UnityEngine.UIElements.UIElementsStandIn.Click(Achar(string.Join(' ', arg))); Motor.Quadro(Passo); Motor.Quadro(Passo); break;
+            case "switch": UnityEngine.UIElements.UIElementsStandIn.Click(Interruptor(string.Join(' ', arg))); Motor.Quadro(Passo); Motor.Quadro(Passo); break;
             case "type":
                 UnityEngine.UIElements.UIElementsStandIn.Click(UnityEngine.UIElements.UIElementsStandIn.FindAll<UnityEngine.UIElements.TextField>().FirstOrDefault() ?? throw new ArgumentException("nenhum campo de texto na tela"));
                 Motor.Quadro(Passo);

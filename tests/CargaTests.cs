@@ -27,7 +27,7 @@ public class EstudioCargaTests
         var h = Ambiente.H;
         var p = BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins["fm27.stadiummod"];
         Assert.Equal(Path.Combine(Ambiente.Plugins, "SyveRia", "VallaNia", "FM27StadiumMod.dll"), p.Location);
-        var log = Ambiente.LogDurante(() => { h.Executar("match 701 capacity=20000"); h.Esperar(7); h.Executar("end"); });
+        var log = Ambiente.LogDurante(() => { h.Executar("match 701 capacity=20000"); h.Esperar(8.5f); h.Executar("end"); });
         // StadiumController found the stadium and, after its 6 s settle, read its config.
         Assert.Contains("Stadium detected", log);
         Assert.Contains("Stadium ready: id=701", log);

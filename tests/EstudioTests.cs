@@ -258,6 +258,9 @@ public class EstudioTests : IDisposable
         Assert.Equal("checks", (string?)Entrada("*")?["pitch"]?["pattern"]);
         H.Esperar(1.5f);
         Assert.Equal(v + 1, ConfigStore.Version);
+        Clicar("Stands"); H.Executar("switch All-seater (no standing terraces)"); H.Esperar(1);
+        Assert.Equal(v + 2, ConfigStore.Version);
+        Assert.True((bool?)Entrada("*")?["stands"]?["seatsOnly"]);
         Clicar("Reset to default"); Clicar("Sure? Click again"); H.Esperar(1);
         Assert.Null(Entrada("*"));
     }
