@@ -82,12 +82,15 @@ public sealed class Hospedeiro
     private static UnityEngine.UIElements.VisualElement Achar(string texto) =>
         UnityEngine.UIElements.UIElementsStandIn.FindByText(texto) ?? throw new ArgumentException($"nada na tela com '{texto}'");
 
-    /// <summary>The switch beside a label: the text-less button on the label's row (the pill a player clicks).</summary>
+    /// <summary>The switch beside a label: the text-less button on the row of the first visible label with that text (the pill a player clicks).</summary>
     private static UnityEngine.UIElements.VisualElement Interruptor(string texto)
     {
-        var linha = Achar(texto).hierarchy.parent;
-        for (int i = 0; linha != null && i < linha.hierarchy.childCount; i++)
-            if (linha.hierarchy.ElementAt(i) is UnityEngine.UIElements.Button b && string.IsNullOrEmpty(b.text)) return b;
+        foreach (var l in UnityEngine.UIElements.UIElementsStandIn.FindAll<UnityEngine.UIElements.Label>().Where(l => l.text.Trim() == texto.Trim()))
+        {
+            var linha = l.hierarchy.parent;
+            for (int i = 0; linha != null && i < linha.hierarchy.childCount; i++)
+                if (linha.hierarchy.ElementAt(i) is UnityEngine.UIElements.Button b && string.IsNullOrEmpty(b.text)) return b;
+        }
         throw new ArgumentException($"nenhum interruptor ao lado de '{texto}'");
     }
 

@@ -152,6 +152,8 @@ public class EstudioTests : IDisposable
         Clicar("Stadium");
         Assert.Contains("Label '○ Changes apply at this stadium's next match'", Tela());
         Assert.DoesNotContain("Button 'This match'", Tela());
+        Tecla("Escape");
+        Assert.Null(GameObject.Find("FM27StadiumMod_Preview"));
     }
 
     [Fact]
