@@ -82,6 +82,18 @@ public sealed class Hospedeiro
     private static UnityEngine.UIElements.VisualElement Achar(string texto) =>
         UnityEngine.UIElements.UIElementsStandIn.FindByText(texto) ?? throw new ArgumentException($"nada na tela com '{texto}'");
 
+    /// <summary>The switch beside a label: the text-less button on the row of the first visible label with that text (the pill a player clicks).</summary>
+    private static UnityEngine.UIElements.VisualElement Interruptor(string texto)
+    {
+        foreach (var l in UnityEngine.UIElements.UIElementsStandIn.FindAll<UnityEngine.UIElements.Label>().Where(l => l.text.Trim() == texto.Trim()))
+        {
+            var linha = l.hierarchy.parent;
+            for (int i = 0; linha != null && i < linha.hierarchy.childCount; i++)
+                if (linha.hierarchy.ElementAt(i) is UnityEngine.UIElements.Button b && string.IsNullOrEmpty(b.text)) return b;
+        }
+        throw new ArgumentException($"nenhum interruptor ao lado de '{texto}'");
+    }
+
     /// <summary>What the screen shows: each document's visible tree and the active camera.</summary>
     public static string Tela()
     {
@@ -147,6 +159,7 @@ public sealed class Hospedeiro
                     break;
                 }
             case "click": UnityEngine.UIElements.UIElementsStandIn.Click(Achar(string.Join(' ', arg))); Motor.Quadro(Passo); Motor.Quadro(Passo); break;
+            case "switch": UnityEngine.UIElements.UIElementsStandIn.Click(Interruptor(string.Join(' ', arg))); Motor.Quadro(Passo); Motor.Quadro(Passo); break;
             case "type":
                 UnityEngine.UIElements.UIElementsStandIn.Click(UnityEngine.UIElements.UIElementsStandIn.FindAll<UnityEngine.UIElements.TextField>().FirstOrDefault() ?? throw new ArgumentException("nenhum campo de texto na tela"));
                 Motor.Quadro(Passo);
