@@ -12,7 +12,7 @@ namespace Tests;
 
 internal sealed class Cenario : IDisposable
 {
-    public const string Partida = "match 512 home=1012 away=1014 home1=#C81E1E home2=#FAC800 away1=#002878 away2=#FFFFFF";
+    public const string Partida = "match 512 home=2012 away=2014 home1=#C81E1E home2=#FAC800 away1=#002878 away2=#FFFFFF";
     public static readonly Color32 Casa = new(200, 30, 30, 255);
     private static string Clubes => Path.Combine(SponsorLibrary.Dir, "clubs.txt");
     private readonly List<string> _feitos = new();
@@ -33,13 +33,16 @@ internal sealed class Cenario : IDisposable
             string Elenco(int id0, string nome) => string.Join(",", Enumerable.Range(0, 12).Select(i =>
                 $$"""{"id":{{id0 + i}},"name":"{{(i == 0 ? "Kaleci" : i == 11 ? "Yedek" : nome + i)}}","number":{{(i == 11 ? 20 : i + 1)}},"keeper":{{(i == 0 ? "true" : "false")}},"bench":{{(i == 11 ? "true" : "false")}}}"""));
             File.WriteAllText(Path.Combine(pasta, "dados.json"), $$"""
-                {"user":12,"nations":[{"id":90,"name":"Türkiye","continent":"Europe","playable":true}],
-                 "competitions":[{"id":300,"name":"Süper Lig","nation":90,"league":true,"teams":[12,14]}],
-                 "clubs":[{"id":12,"team":1012,"name":"Aslanspor","short":"Aslan","nation":90,"logo":"12.png","adverts":["12_a.png","12_b.png"],"players":[{{Elenco(7000, "Oyuncu")}}]},
-                          {"id":14,"team":1014,"name":"Kartalspor","short":"Kartal","nation":90,"players":[{{Elenco(8000, "Joueur")}}]}],
-                 "nextMatch":{"home":14,"away":12,"date":"Sat 18 Oct","competition":300} }
+                {"user":22,"nations":[{"id":90,"name":"Türkiye","continent":"Europe","playable":true}],
+                 "competitions":[{"id":300,"name":"Süper Lig","nation":90,"league":true,"teams":[22,24]}],
+                 "clubs":[{"id":22,"team":2012,"name":"Aslanspor","short":"Aslan","nation":90,"logo":"12.png","adverts":["12_a.png","12_b.png"],"players":[{{Elenco(7000, "Oyuncu")}}]},
+                          {"id":24,"team":2014,"name":"Kartalspor","short":"Kartal","nation":90,"players":[{{Elenco(8000, "Joueur")}}]}],
+                 "nextMatch":{"home":24,"away":22,"date":"Sat 18 Oct","competition":300} }
                 """);
             SI.Bindable.Loja.Carregar(Path.Combine(pasta, "dados.json"));
+            // The studio's club directory reads the new store afresh (Restart waits 2 s between calls).
+            Ambiente.H.Esperar(2.1f);
+            ClubDirectory.Restart();
         }
         // The home club's sponsors come from clubs.txt unless a test asks otherwise, so no test
         // waits on the network for them.
