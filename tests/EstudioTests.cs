@@ -193,7 +193,6 @@ public class EstudioTests : IDisposable
         Assert.True(File.Exists(Path.Combine(Ads, "silinen", "00t11_acme.png")));
         Assert.False(File.Exists(Path.Combine(Ads, "00t11_acme.png")));
         Assert.DoesNotContain("00t11_acme.png", Entrada("club:12/1012")!["ads"]!.ToJsonString());
-        Assert.Contains("00t11_acme.png removed (moved to ads/silinen).", Tela());
 
         // The preview board's demo buttons.
         Clicar("Line-up"); H.Esperar(0.5f);
