@@ -115,7 +115,7 @@ namespace Jogo
     /// topLeft/topRight/bottomLeft/bottomRight (stand capacities), roof (0/1 for all stands),
     /// home, away (team ids), homeclub, awayclub, competition (id), type (CompetitionType),
     /// length, width, seat1, seat2 (#RRGGBB), attendance (0..1), homefans, awayfans, region,
-    /// population, seed, gap, enclosed, digital, heating, user (team id).
+    /// population, seed, gap, enclosed, digital, heating, side (the user's side: 0 home, 1 away), stadium1/2, home1/2, away1/2 (colours).
     /// </summary>
     public sealed class Partida
     {

@@ -216,12 +216,7 @@ namespace UnityEngine
             // Like the real loader: a managed MonoBehaviour must be registered before the runtime can make it.
             if (projeto && !ClassInjector.IsTypeRegisteredInIl2Cpp(t))
                 throw new Il2CppInterop.Runtime.Il2CppException($"AddComponent<{t.Name}>: tipo não registrado no IL2CPP (ClassInjector.RegisterTypeInIl2Cpp)");
-            var ctor = t.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, new[] { typeof(IntPtr) });
-            var c = (Component)(ctor != null ? ctor.Invoke(new object[] { IntPtr.Zero }) : Activator.CreateInstance(t, true)!);
-            c.Dono = this;
-            _componentes.Add(c);
-            Motor.NovoComponente(c);
-            return c;
+            return AddComponentSemChecar(t);
         }
 
         internal void RemoverComponente(Component c) => _componentes.Remove(c);
