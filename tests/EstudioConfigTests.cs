@@ -90,11 +90,12 @@ public class EstudioConfigTests
     public void R3_ConfigVaiAoEstadioVivoEVoltaNaEdicao()
     {
         const string clube = "'club:93010/9301':{'stands':{'roofText':'CLUBE','roofTextMode':'front'},'effects':{'lightShow':false}}";
-        Estudio.Gravar("{'stadiums':{'*':{'stands':{'roofColor':'#010203'}}," + clube + ",'9301':{" +
+        const string estadio = "'9301':{" +
             "'pitch':{'pattern':'stripes','count':10,'intensity':3,'lineColor':'#FF0000','surface':'artificial','surround':'track'}," +
             "'stands':{'color':'#FF0000','concreteColor':'#00FF00','roofColor':'#0000FF','roofText':'ARENA','roofTextMode':'roof','seatText':'GOL'," +
             "'flags':'team','flagPoles':true,'bigFlag':true,'scoreboard':'left','slots':{'topLeft':{'hidden':true},'left':{'renovation':true}}}," +
-            "'dugouts':{'seatColors':['#FFFF00'],'style':'box'},'lighting':{'kelvin':3000,'intensity':150,'sun':50},'effects':{'lightShow':false}}}}");
+            "'dugouts':{'seatColors':['#FFFF00'],'style':'box'},'lighting':{'kelvin':3000,'intensity':150,'sun':50},'effects':{'lightShow':false}}";
+        Estudio.Gravar("{'stadiums':{'*':{'stands':{'roofColor':'#010203'}}," + clube + "," + estadio + "}}");
         // A light show an earlier match left running owns the lamps until it ends.
         Effects.StopLightShow();
         try
@@ -133,6 +134,16 @@ public class EstudioConfigTests
             Assert.Equal((8f, 1.2f), Luzes(s));
             Assert.Single(s.TopStand!.GetComponentsInChildren<Transform>(), t => t.name == "FM27StadiumMod_RoofText");
             Assert.DoesNotContain(s.LeftStand!.GetComponentsInChildren<Transform>(), t => t.name.StartsWith("FM27StadiumMod_"));
+
+            // The entry comes back and builds again; removed with no other entry left, all it built goes.
+            Estudio.Gravar("{'stadiums':{" + estadio + "}}");
+            Estudio.Ate("Applied config to stadium 9301", 6);
+            Assert.Equal(Color.green, Estudio.Mat(s.TopStand!, "Chairs_Seating", 1).GetColor("_BaseColor"));
+            Assert.True(Vestidos() > 10);
+            Estudio.Gravar("{'stadiums':{}}");
+            Assert.Contains("Restored", Ambiente.LogDurante(() => Ambiente.H.Esperar(3)));
+            Assert.NotEqual(Color.green, Estudio.Mat(s.TopStand!, "Chairs_Seating", 1).GetColor("_BaseColor"));
+            Assert.Equal(0, Vestidos());
         }
         finally { Ambiente.H.Executar("end"); Estudio.Apagar(); }
     }
@@ -142,6 +153,10 @@ public class EstudioConfigTests
         var banco = s.transform.Find("PitchSurrounds[Holder]")!.Cast<Transform>().First(t => t.name.StartsWith("Dugout"));
         return banco.Cast<Transform>().First(t => t.name.StartsWith("DugoutChair")).GetComponent<MeshRenderer>()!.sharedMaterials[0]!;
     }
+
+    /// <summary>The dressing parts in the scene.</summary>
+    private static int Vestidos() => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+        .Count(t => t.name == "FM27StadiumMod_Dress");
 
     /// <summary>A floodlight's intensity and the sun's.</summary>
     private static (float, float) Luzes(Stadium s)

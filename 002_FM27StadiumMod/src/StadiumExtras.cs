@@ -51,7 +51,7 @@ internal static class StadiumExtras
 
     /// <summary>
     /// Original stand concrete colours, filled by Dressing.TintConcrete and written back at the
-    /// start of every roof rebuild.
+    /// start of every roof rebuild and by Restore.
     /// </summary>
     private static readonly System.Collections.Generic.Dictionary<Material, Color>
         _concreteSaved = new();
@@ -79,13 +79,10 @@ internal static class StadiumExtras
     /// <summary>Put shared materials back.</summary>
     public static void Restore()
     {
-        // Writes back every saved roof colour, light, pitch property and dugout colour, and
-        // destroys badges and signs. It nulls the roof and dugout keys so the next Apply rebuilds
-        // from scratch instead of seeing an unchanged key.
-        foreach (var (m, c) in _roofSaved)
-            if (m != null) m.SetColor("_BaseColor", c);
-        _roofSaved.Clear();
-        RoofSign.RemoveAll();
+        // Writes back every saved roof and concrete colour, light, pitch property and dugout
+        // colour, and destroys badges, signs and the stand dressing. It nulls the roof and dugout
+        // keys so the next Apply rebuilds from scratch instead of seeing an unchanged key.
+        UndoRoofs();
         foreach (var (m, (c, k)) in _lightSaved)
             if (m != null) { m.color = c; m.intensity = k; }
         _lightSaved.Clear();
@@ -471,6 +468,21 @@ internal static class StadiumExtras
     /// </summary>
     private static string _roofKey;
 
+    /// <summary>Writes back the roof and concrete colours and destroys the signs and the stand
+    /// dressing of the last roof pass.</summary>
+    private static void UndoRoofs()
+    {
+        foreach (var (m, c) in _roofSaved)
+            if (m != null) m.SetColor("_BaseColor", c);
+        _roofSaved.Clear();
+        RoofSign.RemoveAll(); // covers "colour cleared" too
+        StandDecor.Clear();
+        Dressing.ForgetBoards();
+        foreach (var (m, c) in _concreteSaved)
+            if (m != null) m.SetColor("_BaseColor", c);
+        _concreteSaved.Clear();
+    }
+
     private static void ApplyRoofs(Stadium s, StandsConfig st)
     {
         // A comma list of slots flagged for renovation, such as "left,right"; it feeds the key and
@@ -487,15 +499,7 @@ internal static class StadiumExtras
         if (key == _roofKey) return;
         // Undoes everything from the last pass before building, so removed settings leave nothing
         // behind.
-        foreach (var (m, c) in _roofSaved)
-            if (m != null) m.SetColor("_BaseColor", c);
-        _roofSaved.Clear();
-        RoofSign.RemoveAll(); // rebuilt below; covers "colour cleared" too
-        StandDecor.Clear();
-        Dressing.ForgetBoards();
-        foreach (var (m, c) in _concreteSaved)
-            if (m != null) m.SetColor("_BaseColor", c);
-        _concreteSaved.Clear();
+        UndoRoofs();
         // With no stands config, the undo above is the whole job.
         if (st == null) { _roofKey = key; return; }
 
