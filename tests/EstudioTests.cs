@@ -129,6 +129,18 @@ public class EstudioTests : IDisposable
         Assert.Equal("#A90432", (string?)Entrada("club:12/1012")?["stands"]?["seatColor"]);
         Assert.Equal("#FDB912", (string?)Entrada("club:12/1012")?["stands"]?["color"]);
 
+        // A sponsor refresh waiting on the seat colour field keeps what was typed since the last
+        // live save (0.5 s apart) when Enter ends the edit and the panels are rebuilt.
+        UIElementsStandIn.Click(UIElementsStandIn.FindAll<TextField>()[0]); H.Esperar(0.1f);
+        Tecla("Backspace"); Tecla("Backspace");
+        typeof(StadiumWindow).GetField("_sponsorRefresh", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, true);
+        while (Campo<float>("_nextLive") - Time.unscaledTime < 0.45f) H.Esperar(Hospedeiro.Passo);
+        Digitar("11\n");
+        Assert.False(Campo<bool>("_sponsorRefresh"));
+        H.Esperar(1);
+        Assert.Equal("#A90411", UIElementsStandIn.FindAll<TextField>()[0].value);
+        Assert.Equal("#A90411", (string?)Entrada("club:12/1012")?["stands"]?["seatColor"]);
+
         // "Use stadium name": the roof sign is rebuilt live and saved on both main stands.
         log = Ambiente.LogDurante(() => { Clicar("Çatı & Işık"); Clicar("Use stadium name"); H.Esperar(1); });
         Assert.Contains("Roof text rebuilt live: 'RAMS Park' on top,bottom", log);

@@ -123,7 +123,7 @@ internal static partial class StadiumWindow
             TickFieldFocus();
             // A sponsor change rebuilds the panels from the working copy, but it waits while a
             // text field is active, so the user's typing is not replaced mid-edit.
-            if (_sponsorRefresh && TextEntry.Active == null) { _sponsorRefresh = false; Rebuild(_work); _lastJson = null; }
+            if (_sponsorRefresh && TextEntry.Active == null) { _sponsorRefresh = false; Snapshot(); Rebuild(_work); _lastJson = null; }
             TickLogoDrag();
             TickLedPreview();
         }
