@@ -284,6 +284,12 @@ public class PlacasEMomentosTests
         var fixos = led.PinnedFrames(6f);
         Assert.Equal(6f, Assert.Single(fixos).Seconds);
 
+        // A listed or pinned file that is missing is no content of its own; a good one beside it is.
+        led.Configure(new AdsConfig { Logos = new[] { "i10_falta.png" }, Pinned = new[] { "i10_sem.png" } });
+        Assert.False(led.HasOwnContent);
+        led.Configure(new AdsConfig { Logos = new[] { "i10_falta.png", "i10_a.png" } });
+        Assert.True(led.HasOwnContent);
+
         // With one text, the pinned logo comes after every other item (the built-in sponsor included).
         led.Configure(new AdsConfig { Order = new[] { "texts" }, Texts = new[] { "UM" }, Pinned = new[] { "i10_p.png" }, Seconds = 1, Transition = "none" });
         var cores = new List<Color32>();

@@ -182,7 +182,7 @@ namespace FM27StadiumMod
                 logos.Add(new Entry { Name = "[sponsor] " + sp, Key = rel ?? sp, Path = rel != null ? SponsorLibrary.FullPath(rel) : null, Text = sp });
             }
             var texts = (a.Texts ?? Array.Empty<string>()).Where(t => !string.IsNullOrWhiteSpace(t)).Select(t => t.Trim()).ToList();
-            HasOwnContent = logos.Count > 0 || _pinned.Count > 0 || texts.Count > 0;
+            HasOwnContent = logos.Select(Single).Concat(_pinned).Any(Ready) || texts.Count > 0;
 
             // The order's keys; the ones naming game data this board has no source for (goals,
             // titles, league, form, talk, upset, poll, milestone, scores) add nothing.
