@@ -24,8 +24,11 @@ public class EstudioTests : IDisposable
     private static string Ads => Path.Combine(Dados, "ads");
     private static string Idioma => Path.Combine(Dados, "ui_language.txt");
 
+    // Patrocinadores do clubs.txt: sem busca na rede, nenhuma resposta tardia reconstrói o estúdio no meio do teste.
+    private readonly Cenario _patrocinio;
+
     // Força o host (e o plug-in do jogo) antes de qualquer método que cite tipos do plug-in.
-    public EstudioTests() { _ = Ambiente.H; }
+    public EstudioTests() { _ = Ambiente.H; _patrocinio = new(jogo: false, clubes: "Galatasaray = Sarı Banka\nAston Villa = Claret Bank"); }
 
     /// <summary>Carrega na loja do jogo um mundo pequeno; o clube do usuário é 'usuario'.</summary>
     private static void Carregar(long usuario = 12)
@@ -89,6 +92,7 @@ public class EstudioTests : IDisposable
 
     public void Dispose()
     {
+        _patrocinio.Dispose();
         for (int i = 0; i < 3 && Aberto; i++) Tecla("Escape");
         H.Executar("end");
         foreach (var f in new[] { Config, Idioma }) if (File.Exists(f)) File.Delete(f);

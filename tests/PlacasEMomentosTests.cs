@@ -187,7 +187,8 @@ public class PlacasEMomentosTests
             h.Executar(Cenario.Partida);
             // Before kick-off: the floodlight show in the home colours, driven by the music.
             Cenario.Ate(() => Effects.ShowActive, 12);
-            Cenario.Ate(() => GameObject.Find("FM27StadiumMod_Music")?.GetComponent<AudioSource>()?.isPlaying == true, 2);
+            // The music file loads on a worker thread in real time, as in the game: each step lets some pass.
+            Cenario.Ate(() => { Thread.Sleep(100); return GameObject.Find("FM27StadiumMod_Music")?.GetComponent<AudioSource>()?.isPlaying == true; }, 8);
             var brilhos = new HashSet<float>();
             for (int i = 0; i < 8; i++) { h.Esperar(0.15f); foreach (var l in Refletores()) brilhos.Add(l.intensity); }
             Assert.True(brilhos.Count > 4);
