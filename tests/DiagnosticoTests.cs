@@ -26,7 +26,7 @@ public sealed class Rodada : IDisposable
         int antes = H.Saida.Length;
         H.Executar("match 8180 seed=5", "wait 23");
         Cena = H.Saida[antes..];
-        Pedido("""{"id":"a","espera":0.5,"angulos":[{"nome":"alto","pos":[0,60,-90],"olhar":[0,0,0]},{"nome":"lado","pos":[-80,20,0],"fov":30}]}""", 4);
+        Pedido("""{"id":"a","espera":0.5,"angulos":[{"nome":"alto","pos":[0,60,-90],"olhar":[0,0,0]},{"nome":"lado","pos":[-80,20,0],"fov":30},{"nome":"jogo","jogo":true}]}""", 5);
         Pedido("""{"ID":"b","Espera":0,"ANGULOS":[{"POS":[0,50,-80]},{"Nome":"vista lateral/1","pos":[-80,20,0],"FOV":1}]}""", 4);
         Pedido("""{"angulos":[{"nome":"x","pos":[0,1,2]}]}""", 2);
         H.Executar("end", "wait 2");
@@ -93,21 +93,22 @@ public class DiagnosticoTests : IClassFixture<Rodada>
         Assert.DoesNotContain("20200", nomes[5]);
     }
 
-    // V19: one PNG per angle and feito.json.
+    // V19: one PNG per angle and feito.json; the game's framing after another angle is the game camera's own pose.
     [Fact]
     public void FotografoTiraUmaFotoPorAngulo()
     {
         var saida = Path.Combine(_r.Fotos, "saida", "a");
-        foreach (var n in new[] { "alto", "lado" })
+        foreach (var n in new[] { "alto", "lado", "jogo" })
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(saida, n + ".png"))[..4]);
         using var feito = JsonDocument.Parse(File.ReadAllText(Path.Combine(saida, "feito.json")));
         var r = feito.RootElement;
         Assert.Equal("a", r.GetProperty("id").GetString());
-        Assert.Equal(new[] { "alto", "lado" }, r.GetProperty("fotos").EnumerateArray().Select(f => f.GetString()));
+        Assert.Equal(new[] { "alto", "lado", "jogo" }, r.GetProperty("fotos").EnumerateArray().Select(f => f.GetString()));
         Assert.Equal(JsonValueKind.Null, r.GetProperty("erro").ValueKind);
         Assert.StartsWith("t8diag", r.GetProperty("malha").GetString());
         Assert.Contains("fotógrafo: foto 'alto' com a câmera em [0.0, 60.0, -90.0]", _r.H.Saida);
         Assert.Contains("fotógrafo: foto 'lado' com a câmera em [-80.0, 20.0, 0.0] rot [14.0, 90.0, 360.0] fov 30", _r.H.Saida);
+        Assert.Contains("fotógrafo: foto 'jogo' com a câmera em [-70.0, 18.0, 0.0]", _r.H.Saida);
     }
 
     // The request: keys in any case; an angle without a name is angulo<i>, names keep only letters,

@@ -269,7 +269,7 @@ public class SetupTests
     public void V14_RepinturaDoEstadioEDesfeitaQuandoAReceitaMuda()
     {
         var apagar = Receita(Ambiente.Pasta, "i6_v14", """
-            {"Chave":"9214","Config":{"Stands":{"Sides":{"top":"00FF00"},"Slots":{"bottom":{"Hidden":true}}},"Dugouts":{"BodyColor":"222222"}}}
+            {"Chave":"9214","Config":{"Stands":{"Sides":{"top":"00FF00"},"ConcreteColor":"FF0000","Slots":{"bottom":{"Hidden":true}}},"Dugouts":{"BodyColor":"222222"}}}
             """);
         try
         {
@@ -280,6 +280,10 @@ public class SetupTests
             Assert.Equal(Color.green, Assento().GetColor("_PrimerColor"));
             Assert.Equal(new Color(0x22 / 255f, 0x22 / 255f, 0x22 / 255f), Banco().GetColor("_BaseColor"));
             Assert.False(Estadio.BottomStand!.gameObject.activeSelf);
+            // A cor de concreto vai só no concreto: os adereços do túnel ficam como o jogo fez.
+            Color BaseDe(string peca) => Estadio.TopStand!.GetComponentsInChildren<Renderer>().Single(r => r.name == peca).sharedMaterials[0]!.GetColor("_BaseColor");
+            Assert.Equal(Color.red, BaseDe("Concrete[c]_Base"));
+            Assert.Equal(Color.gray, BaseDe("Tunnel_Props"));
 
             var log = Ambiente.LogDurante(() => { Apagar(apagar); Ambiente.H.Esperar(2.5f); });
             Assert.Contains("(arquivos mudaram)", log);

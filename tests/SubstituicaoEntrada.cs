@@ -146,7 +146,7 @@ public static class Arena
         Directory.CreateDirectory(e3d);
         File.WriteAllText(Path.Combine(e3d, "modelo7.bundle"),
             "{\"prefabs\":{\"assets/modelo7.prefab\":{\"name\":\"Modelo7\",\"children\":[" +
-            "{\"name\":\"MESH_Pitch\",\"children\":[{\"name\":\"Grama\",\"mesh\":\"box\",\"size\":[68.16,0.1,105.16],\"color\":\"#2E7D32\"}]}," +
+            "{\"name\":\"MESH_Pitch\",\"children\":[{\"name\":\"Grama\",\"mesh\":\"box\",\"size\":[64,0.1,100],\"color\":\"#2E7D32\"}]}," +
             "{\"name\":\"Arquibancada\",\"position\":[-50,8,0],\"mesh\":\"box\",\"size\":[20,16,100],\"color\":\"#9E9E9E\"}]}}," +
             "\"textures\":{\"Lightmap-0_comp_light\":\"lm0.png\"}}");
         File.WriteAllBytes(Path.Combine(e3d, "lm0.png"), png.EncodeToPNG());

@@ -44,9 +44,10 @@ public class SubstituicaoTests : IDisposable
             Assert.True(Gerador.Find("Main Stands/Ground[Holder]")!.gameObject.activeSelf);
             Assert.False(Gerador.Find("Pitch/Quad")!.gameObject.activeSelf);
             Assert.False(Gerador.Find("PitchSurrounds[Holder]")!.gameObject.activeSelf);
+            // O gramado do modelo mede 100 x 64: a escala leva a medida ao campo do jogo.
             var escala = modelo.Find("MESH_Pitch")!.localScale;
-            Assert.Equal(70 / 68.16f, escala.x, 3);
-            Assert.Equal(110 / 105.16f, escala.z, 3);
+            Assert.Equal(70 / 64f, escala.x, 3);
+            Assert.Equal(110 / 100f, escala.z, 3);
             var r = modelo.Find("Arquibancada")!.GetComponent<Renderer>()!;
             Assert.Equal(0, r.lightmapIndex);
             Assert.Equal(new Vector4(0.5f, 0.5f, 0.25f, 0), r.lightmapScaleOffset);
@@ -59,6 +60,9 @@ public class SubstituicaoTests : IDisposable
         Assert.False(Modelo3D.Ativo);
         Assert.Empty(LightmapSettings.lightmaps);
         Assert.DoesNotContain(AssetBundle.GetAllLoadedAssetBundles(), b => b.name == "modelo7.bundle");
+        // A partida que acaba no meio da carga (a coroutine some com o construtor) também solta a tela de carregamento.
+        Jogar($"match {Arena.IdModelo}", 0.5f, _ => { });
+        Assert.Empty(SI.Core.LoadingScreenManager.Instance.Donos);
     }
 
     [Fact]
@@ -262,6 +266,10 @@ public class SubstituicaoTests : IDisposable
         Assert.Equal(new[] { 0, 1, 2 }, Assert.Single(parte.Triangulos));
         Assert.Equal("cor:#FF0000", Assert.Single(parte.Materiais));
         Assert.All(parte.Normais, n => Assert.Equal(Vector3.up, n));
+        // Escala diferente por eixo: a normal da face inclinada (no vértice 0, lida do acessor das posições) segue perpendicular a ela.
+        var face = Glb.Ler(GlbEscritor.Escrever(new[] { new GlbEscritor.Parte("f", new[] { new Vector3(1, 0, 1), new Vector3(2, 0, 0), new Vector3(1, 1, 1) },
+            new[] { ("m", new[] { 0, 1, 2 }) }, ",\"scale\":[2,1,1]") }, j => j.Replace("{\"POSITION\":0}", "{\"POSITION\":0,\"NORMAL\":0}"))).Partes[0];
+        Assert.Equal(0f, Vector3.Dot(face.Normais[0], face.Posicoes[1] - face.Posicoes[0]), 4);
     }
 
     [Fact]
@@ -329,9 +337,12 @@ public class SubstituicaoTests : IDisposable
         try
         {
             var m = Malha3(1);
+            m.uv = m.vertices.Select(v => new Vector2(v.x, v.z)).ToArray();
             var bloco = TetoCamera.Separar(go, m, new Material[1], 10f, pai.transform, criados)!;
             Assert.Equal("tetocam_top", bloco.name);
             Assert.Equal(new[] { 0, 1, 2 }, bloco.GetComponent<MeshFilter>()!.sharedMesh!.GetTriangles(0));
+            // O bloco leva as coordenadas de textura dos vértices.
+            Assert.Equal(m.uv, bloco.GetComponent<MeshFilter>()!.sharedMesh!.uv);
             Assert.Equal(new[] { 3, 4, 5, 6, 7, 8 }, m.GetTriangles(0));
             Assert.True(TetoCamera.Tem);
             // O lado bottom (sinal −1) espelha x: o mesmo teto em +x separa; em −x, não.

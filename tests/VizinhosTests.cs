@@ -67,6 +67,8 @@ public class VizinhosTests
         Assert.Equal("mapeamento 30:Time.bundle", JalvizoMapa.Motivo(semTroca, mapa, bundles, 5, 30));
         Assert.Null(JalvizoMapa.Motivo(semTroca, mapa, bundles, 9, 0));
         Assert.Equal("mapeamento 9:Falta.bundle", JalvizoMapa.Motivo(semTroca, mapa, null, 9, 0));
+        // The documented form names the bundle without its extension.
+        Assert.Equal("mapeamento 31:Time", JalvizoMapa.Motivo(semTroca, new() { [31] = "Time" }, bundles, 31, 0));
         Assert.Null(JalvizoMapa.Motivo(Cfg("[General]", "EnableCustomStadiums=false"), mapa, bundles, 8, 30));
         // Without a mapping: ReplaceAllStadiums (default on) with random selection or an existing DefaultBundle.
         Assert.Null(JalvizoMapa.Motivo(Cfg(), mapa, bundles, 5, 6));

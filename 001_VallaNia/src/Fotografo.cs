@@ -105,6 +105,7 @@ public sealed class Fotografo : MonoBehaviour
     /// the summary.
     /// </summary>
     private string _poseJogo;
+    private (Vector3 pos, Quaternion rot, float fov) _jogo; /// a mesma pose, para os ângulos do jogo
     private static bool _emPedido;
     private readonly List<string> _fotos = new();
     private readonly List<Behaviour> _desligados = new(); /// scripts da câmera do jogo desligados no pedido
@@ -277,6 +278,7 @@ public sealed class Fotografo : MonoBehaviour
         _cam = Camera.main; /// a do jogo
         // Vec formats position and Euler angles to one decimal, and the fov gets one decimal too.
         _poseJogo = _cam == null ? null : $"pos {Vec(_cam.transform.position)} rot {Vec(_cam.transform.eulerAngles)} fov {_cam.fieldOfView:0.0}";
+        if (_cam != null) _jogo = (_cam.transform.position, _cam.transform.rotation, _cam.fieldOfView);
         Directory.CreateDirectory(Saida(p.id));
         ListarCameras();
         ListarBancos();
@@ -302,14 +304,15 @@ public sealed class Fotografo : MonoBehaviour
         /// câmera do jogo: foto no enquadramento que o jogo já tem
         if (a.jogo || a.pos == null || a.pos.Length != 3)
         {
-            // Posicao is cleared first, so if Corrigir returns false no pose applies and the shot
-            // uses whatever the game cameras show.
+            // The pose comes from the game's camera as it was when the request began: its
+            // scripts are off, so the camera itself still holds the previous angle's pose.
+            // Corrigir lifts it when needed and otherwise gives it back unchanged.
             Posicao = null;
-            if (_cam != null && CameraAcima.Corrigir(_cam.transform.position, _cam.transform.rotation,
-                    out Vector3 cp, out Quaternion cr))
+            if (_cam != null)
             {
+                CameraAcima.Corrigir(_jogo.pos, _jogo.rot, out Vector3 cp, out Quaternion cr);
                 Rotacao = cr;
-                Fov = _cam.fieldOfView;
+                Fov = _jogo.fov;
                 Posicao = cp;
             }
         }
@@ -572,10 +575,14 @@ public sealed class Fotografo : MonoBehaviour
         };
         // The summary is written after scripts and lights have been restored and lists the file
         // names captured before any error.
-        File.WriteAllText(Path.Combine(Saida(_pedido.id), "feito.json"), JsonSerializer.Serialize(resumo));
-        Plugin.L.LogInfo($"fotógrafo: pedido '{_pedido.id}' {(erro == null ? "pronto" : "falhou: " + erro)}, {_fotos.Count} foto(s)");
-        // A null request sends Update back to polling for the next file.
-        _pedido = null;
+        try
+        {
+            File.WriteAllText(Path.Combine(Saida(_pedido.id), "feito.json"), JsonSerializer.Serialize(resumo));
+            Plugin.L.LogInfo($"fotógrafo: pedido '{_pedido.id}' {(erro == null ? "pronto" : "falhou: " + erro)}, {_fotos.Count} foto(s)");
+        }
+        // A null request sends Update back to polling for the next file, also when the summary
+        // could not be written.
+        finally { _pedido = null; }
     }
 
     private static string Saida(string id) => Path.Combine(Pasta, "saida", id);

@@ -90,6 +90,9 @@ internal sealed class Glb
             }
             // Vertices are baked into node space, so a part carries no separate transform.
             var m = Matriz(no);
+            // Normais vão pela inversa transposta: com escala diferente por eixo, a própria
+            // matriz as entortaria (uma matriz sem inversa fica como estava).
+            var mn = Matrix4x4.Invert(m, out var inv) ? Matrix4x4.Transpose(inv) : m;
             var mesh = malhas[meshIdx.GetInt32()];
             var parte = new Parte
             {
@@ -120,7 +123,7 @@ internal sealed class Glb
                         // TransformNormal ignores translation, and normalizing undoes length
                         // changes from scale.
                         var d = Vector3.Normalize(Vector3.TransformNormal(
-                            new Vector3(n3[v * 3], n3[v * 3 + 1], n3[v * 3 + 2]), m));
+                            new Vector3(n3[v * 3], n3[v * 3 + 1], n3[v * 3 + 2]), mn));
                         nor.Add(new UnityEngine.Vector3(d.X, d.Y, -d.Z));
                     }
                     else

@@ -72,11 +72,12 @@ internal static class JalvizoMapa
             return null;
         }
         // The stadium id is tried before the home team id, and zero ids are skipped. A mapped
-        // bundle counts only if its file name is available, or always when bundles is null.
+        // bundle counts only if its file name is available, with or without the .bundle
+        // extension (the documented form names it without), or always when bundles is null.
         foreach (var id in new[] { estadio, mandante })
         {
             if (id != 0 && mapa.TryGetValue(id, out var bundle)
-                && (bundles == null || bundles.Contains(Path.GetFileName(bundle))))
+                && (bundles == null || bundles.Contains(Path.GetFileName(bundle)) || bundles.Contains(Path.GetFileName(bundle) + ".bundle")))
             {
                 return $"mapeamento {id}:{bundle}";
             }

@@ -423,7 +423,7 @@ internal static class Malha
             }
             catch (Exception e) { Plugin.L.LogWarning($"malha: listar propriedades do shader: {e.Message}"); }
         }
-        m.SetOverrideTag("RenderType", "Opaque");
+        if (cor.a >= 0.99f) m.SetOverrideTag("RenderType", "Opaque"); // o transparente já tem a sua
         _criados.Add(m);
         return m;
     }

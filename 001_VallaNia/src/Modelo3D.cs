@@ -255,9 +255,9 @@ internal static class Modelo3D {
                 var dois = Enumerable.Range(0, 3).Where(i => i != fino).OrderByDescending(i => ext[i]).ToArray();
                 // Example: ext = [105.16, 0.1, 68.16] with PitchSize (68, 105) gives fino = 1,
                 // dois = [0, 2] and escala ≈ (0.9985, 1, 0.9977), so the thickness axis keeps
-                // scale 1.
-                escala[dois[0]] = campoJogo.y / 105.16f;
-                escala[dois[1]] = campoJogo.x / 68.16f;
+                // scale 1; a grass measured at 100 x 64 gets (1.05, 1, 1.0625).
+                escala[dois[0]] = campoJogo.y / ext[dois[0]];
+                escala[dois[1]] = campoJogo.x / ext[dois[1]];
             }
         }
         else escala = new Vector3(campoJogo.y / 105f, campoJogo.x / 68f, 1f);  // sem gramado no modelo: supõe o campo padrão de 105x68
@@ -406,6 +406,8 @@ internal static class Modelo3D {
     public static void Descarregar()
     {
         _pedidoId = 0;
+        // Uma carga que parou no meio (o construtor sumiu com a coroutine) ainda segura a tela de loading.
+        if (_carregando) Loading(false);
         _carregando = false;
         // Request state is reset even when nothing is loaded, so a later Setup can try the same
         // stadium again.

@@ -62,8 +62,9 @@ internal static class Pecas
     /// </summary>
     private static readonly HashSet<string> Avisados = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
-    /// Names that Buscar has already tried to load. A name is added before the attempt, so each
-    /// name gets at most one load attempt whatever the outcome.
+    /// Names that Buscar has already tried to load. A name is added before the attempt and stays
+    /// only if the load failed, so a failed name gets one attempt; a loaded one can be loaded
+    /// again once GuardarLista has emptied the cache.
     /// </summary>
     private static readonly HashSet<string> Falhas = new(StringComparer.OrdinalIgnoreCase);
 
@@ -241,8 +242,8 @@ internal static class Pecas
     {
         // A cached entry that is null is treated as missing.
         if (PorNome.TryGetValue(nome, out var so) && so != null) return so;
-        // Any name already attempted returns null right away. A name that loaded earlier is
-        // answered by the cache above and never reaches this line.
+        // Any name that already failed returns null right away. A name that loaded earlier is
+        // answered by the cache above, or loaded again if GuardarLista emptied the cache.
         if (!Falhas.Add(nome)) return null;                    // já tentamos
         // The recipe's name is tried as a key first, and the catalogue GUID only if that gives
         // nothing.
@@ -250,6 +251,7 @@ internal static class Pecas
         if (so == null && GuidPorNome.TryGetValue(nome, out var guid))
             so = Carregar(nome, guid);                         // pelo GUID do catálogo
         if (so == null) Plugin.L.LogWarning($"peça '{nome}' não carregou nem pelo nome nem pelo GUID");
+        else Falhas.Remove(nome);                              // carregou: não é falha
         return so;
     }
 
@@ -276,6 +278,7 @@ internal static class Pecas
                 return op.Result;
             }
             Plugin.L.LogWarning($"peça {nome} chave '{chave}': {op.Status} {op.OperationException?.Message}");
+            Addressables.Release(op);                          // a carga que falhou não fica presa
         }
         catch (Exception e) { Plugin.L.LogWarning($"peça {nome} chave '{chave}': {e.Message}"); }
         return null;
@@ -313,7 +316,7 @@ internal static class Pecas
             object bruto = handle.Result;
             if (bruto == null) return;
             // The cache is emptied before the list is read, so it holds only what this list
-            // supplies, including no pieces loaded earlier by key.
+            // supplies; pieces loaded earlier by key are loaded again by Buscar when asked for.
             PorNome.Clear();
             // The common case reads a native List by index. Any other result type goes through
             // reflection.

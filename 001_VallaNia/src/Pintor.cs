@@ -147,7 +147,7 @@ internal static class Pintor
                                 // pattern does not tint the flat colour.
                                 n += PorTextura(m, Solida(telha));
                             }
-                            else if (pintarConc && !EhAssento(m.name))
+                            else if (pintarConc && !EhAssento(m.name) && EhConcreto(m.name))
                             {
                                 n += PorCor(m, Base, concretoDoSetor);   // concreto do paredão
                                 n += PorTextura(m, Solida(concretoDoSetor)); // agora por textura!

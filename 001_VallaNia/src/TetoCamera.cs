@@ -122,9 +122,9 @@ namespace VallaNia
             }
             mesh.RecalculateBounds();
 
-            // The copy reuses the full vertex and normal arrays, so the indices collected in
-            // dentro stay valid without remapping. Above 65000 vertices the index format switches
-            // to 32-bit.
+            // The copy reuses the full vertex arrays (normals, UVs, tangents and colours too), so
+            // the indices collected in dentro stay valid without remapping. Above 65000 vertices
+            // the index format switches to 32-bit.
             var copia = new Mesh
             {
                 name = mesh.name + "_tetocam",
@@ -132,6 +132,9 @@ namespace VallaNia
                 indexFormat = vs.Length > 65000 ? IndexFormat.UInt32 : IndexFormat.UInt16,
                 vertices = vs,
                 normals = mesh.normals,
+                uv = mesh.uv,
+                tangents = mesh.tangents,
+                colors = mesh.colors,
                 subMeshCount = n,
             };
             for (int s = 0; s < n; s++)
