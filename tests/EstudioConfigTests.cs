@@ -84,6 +84,19 @@ public class EstudioConfigTests
             Assert.True(r.GetProperty("IsUserHome").GetBoolean());
         }
         finally { Ambiente.H.Executar("end"); Estudio.Apagar(); }
+
+        // A registry file with one entry the plug-in cannot read is kept as it is, not written over.
+        const string registro = """[{"Id":9299,"Name":"Eski Ev","Seen":40},{"Id":9298,"Capacity":"42,785"}]""";
+        string arquivo = "";
+        using var h = new HostSeparado("registro", "", j =>
+        {
+            arquivo = Path.Combine(j.Jogo, "BepInEx", "plugins", "SyveRia", "VallaNia", "atmosfera", "stadiums_seen.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(arquivo)!);
+            File.WriteAllText(arquivo, registro);
+        });
+        h.Executar("match 9201 home=7201", "end");
+        Assert.Contains("stadiums_seen.json: The JSON value could not be converted", h.Saida);
+        Assert.Equal(registro, File.ReadAllText(arquivo));
     }
 
     [Fact]

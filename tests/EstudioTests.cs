@@ -145,6 +145,19 @@ public class EstudioTests : IDisposable
         Assert.Equal("#A90411", UIElementsStandIn.FindAll<TextField>()[0].value);
         Assert.Equal("#A90411", (string?)Entrada("club:12/1012")?["stands"]?["seatColor"]);
 
+        // The per-stand roof chip, and one seat text typed on two stands, are saved as set.
+        Clicar("Open");
+        foreach (var tribuna in new[] { "Main stand (dugout side, seen on TV)", "Opposite stand (camera side)" })
+        {
+            var rotulo = UIElementsStandIn.FindByText(tribuna)!;
+            var irmaos = rotulo.hierarchy.parent!.hierarchy;
+            UIElementsStandIn.Click(irmaos.ElementAt(irmaos.IndexOf(rotulo) + 1)); H.Esperar(0.1f);
+            Digitar("GOL\n");
+        }
+        H.Esperar(1);
+        Assert.False((bool?)Entrada("club:12/1012")?["stands"]?["slots"]?["top"]?["roof"]);
+        Assert.Equal(new[] { "GOL", "GOL" }, new[] { "top", "bottom" }.Select(k => (string?)Entrada("club:12/1012")?["stands"]?["seatTexts"]?[k]));
+
         // "Use stadium name": the roof sign is rebuilt live and saved on both main stands.
         log = Ambiente.LogDurante(() => { Clicar("Çatı & Işık"); Clicar("Use stadium name"); H.Esperar(1); });
         Assert.Contains("Roof text rebuilt live: 'RAMS Park' on top,bottom", log);

@@ -152,6 +152,8 @@ public class PlacasEMomentosTests
             Assert.Equal(new[] { "FM27StadiumMod_Led0", "FM27StadiumMod_Led1" }, placas.Distinct().OrderBy(x => x));
             Assert.All(Cenario.Objetos("StandAdboard"), r => Assert.StartsWith("FM27StadiumMod_Led", r.sharedMaterial!.GetTexture("_BaseMap")!.name));
             Assert.Equal("FM27StadiumMod_LeagueBoard", Cenario.Tex("Adboard_30")!.name);
+            // A league name that is not Turkish keeps its plain I in capitals.
+            Assert.Equal(LeagueBoard.Texture("PREMIER LEAGUE").GetPixels32(), LeagueBoard.Texture("Premier League").GetPixels32());
             Assert.Equal(new[] { "12_a", "12_b" }, AdBoards.GameAds.Select(t => t.name));
             h.Executar("kickoff");
             h.Esperar(0.5f);

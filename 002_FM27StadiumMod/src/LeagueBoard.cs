@@ -7,6 +7,7 @@
  */
 using System.Collections.Generic;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using UnityEngine;
 
 namespace FM27StadiumMod;
@@ -75,8 +76,10 @@ internal static class LeagueBoard
             for (int x = 0; x < pw; x++) px[py * pw + x] = band ? text : c;
         }
 
-        // The Turkish culture uppercases i as İ.
-        var m = GdiText.Render((name ?? "").ToUpper(new CultureInfo("tr-TR")), "Bahnschrift SemiBold Condensed", 600, 104);
+        // The Turkish culture uppercases i as İ, so it is used only for a Turkish name (one with a
+        // Turkish letter or the word Lig); any other name keeps its plain I.
+        var tr = Regex.IsMatch(name ?? "", @"[ıİğĞşŞ]|\bLigi?\b");
+        var m = GdiText.Render((name ?? "").ToUpper(tr ? new CultureInfo("tr-TR") : CultureInfo.InvariantCulture), "Bahnschrift SemiBold Condensed", 600, 104);
         if (m != null)
         {
             // This leaves at least 80 px each side and never enlarges: a 2000 px wide mask on a

@@ -4,7 +4,7 @@
  * that changes a record rewrites the whole file straight away. A record is created by Record or
  * NoteHomeTeam, and RecordColours, MarkUser and Rename only change records that already exist.
  * Home picks the player's ground from the flag that MarkUser sets, and falls back to visit counts
- * when no ground is flagged.
+ * when no ground is flagged. A file that is there but cannot be read is never written over.
  */
 using System.Linq;
 using System.Text.Json;
@@ -25,6 +25,11 @@ internal static class StadiumRegistry
     /// missing or unreadable.
     /// </summary>
     private static Dictionary<int, Rec> _recs;
+    /// <summary>
+    /// Set when the file exists but could not be read; Save then leaves it alone, so the records
+    /// it holds are not overwritten.
+    /// </summary>
+    private static bool _unread;
 
 
     public class StandRec
@@ -105,7 +110,7 @@ internal static class StadiumRegistry
     private static void Load()
     {
         if (_recs != null) return;
-        // A bad or missing file leaves the table empty instead of throwing.
+        // A bad or missing file leaves the table empty instead of throwing; a bad one is kept.
         _recs = new();
         try
         {
@@ -113,11 +118,12 @@ internal static class StadiumRegistry
                 foreach (var r in JsonSerializer.Deserialize<List<Rec>>(File.ReadAllText(FilePath), Opt) ?? new())
                     _recs[r.Id] = r;
         }
-        catch (Exception ex) { Plugin.Logger.LogWarning($"stadiums_seen.json: {ex.Message}"); }
+        catch (Exception ex) { Plugin.Logger.LogWarning($"stadiums_seen.json: {ex.Message}"); _unread = true; }
     }
 
     private static void Save()
     {
+        if (_unread) return;
         // Sorting by Id keeps the file order stable between saves.
         try { File.WriteAllText(FilePath, JsonSerializer.Serialize(_recs.Values.OrderBy(r => r.Id).ToList(), Opt)); }
         catch (Exception ex) { Plugin.Logger.LogWarning($"stadiums_seen.json save: {ex.Message}"); }

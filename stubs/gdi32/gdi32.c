@@ -7,10 +7,11 @@
  * fonts and DIB sections are small heap objects; a DC starts with a stock font and a stock 1x1
  * bitmap selected, as on Windows. Text is drawn from a built-in 5x7 bitmap font (ASCII letters,
  * digits and punctuation, with descenders below the baseline; accented Latin and Turkish letters
- * use their base letter; other characters draw as a hollow box), scaled to the font's height and
- * thickened for weights of 600 and above. GetTextExtentPoint32W and GetTextMetricsW walk the same
- * layout TextOutW draws, so the measured box and the ink agree. The face name is not used: every
- * face draws with the built-in font. Drawing is immediate, with no anti-aliasing.
+ * use their base letter, and the dotted capital I keeps its dot; other characters draw as a hollow
+ * box), scaled to the font's height and thickened for weights of 600 and above.
+ * GetTextExtentPoint32W and GetTextMetricsW walk the same layout TextOutW draws, so the measured box
+ * and the ink agree. The face name is not used: every face draws with the built-in font. Drawing is
+ * immediate, with no anti-aliasing.
  */
 #include <stdint.h>
 #include <stdlib.h>
@@ -233,6 +234,12 @@ static int layout(const Scale *k, const uint16_t *s, int c, Bitmap *b, int x, in
                         fill(b, x + rnd(u * k->sx) + off, y + rnd((r + 2) * k->sy),
                              x + rnd((u + 1) * k->sx) + off + k->bold, y + rnd((r + 3) * k->sy), px);
                     }
+        /* the dotted capital I (U+0130) gets its dot in the leading above the letter */
+        if (b && ch == 0x130) {
+            int u = units + (hi - lo) / 2;
+            fill(b, x + rnd(u * k->sx) + off, y + rnd(0.5 * k->sy),
+                 x + rnd((u + 1) * k->sx) + off + k->bold, y + rnd(1.5 * k->sy), px);
+        }
         units += hi - lo + 2;
     }
     return rnd(units * k->sx) + glyphs * k->bold;
