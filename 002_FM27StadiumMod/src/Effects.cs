@@ -244,8 +244,8 @@ internal static class Effects
     }
 
     /// <summary>
-    /// Aborts a pending load and destroys the music object, which takes its AudioSource with it;
-    /// errors are swallowed and the fields are cleared either way.
+    /// Aborts a pending load and destroys the loaded clip and the music object, which takes its
+    /// AudioSource with it; errors are swallowed and the fields are cleared either way.
     /// </summary>
     private static void StopMusic()
     {
@@ -257,6 +257,7 @@ internal static class Effects
                 _musicReq.Dispose();
                 _musicReq = null;
             }
+            if (_music != null) UnityEngine.Object.Destroy(_music.clip);
             if (_musicGo != null) UnityEngine.Object.Destroy(_musicGo);
         }
         catch { }

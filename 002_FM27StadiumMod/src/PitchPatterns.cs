@@ -143,7 +143,7 @@ namespace FM27StadiumMod
             var src = new Texture2D(2, 2, TextureFormat.RGBA32, mipChain: false, linear: true);
             // LoadImage replaces the 2×2 size with the file's own dimensions; the texture stays
             // readable so that its pixels can be sampled.
-            if (!ImageConversion.LoadImage(src, File.ReadAllBytes(path), markNonReadable: false)) { error = "cannot decode " + path; return null; }
+            if (!ImageConversion.LoadImage(src, File.ReadAllBytes(path), markNonReadable: false)) { error = "cannot decode " + path; UnityEngine.Object.Destroy(src); return null; }
             // Grey levels 0..1 map to −1..1: black darkens, white lightens and mid grey is
             // neutral.
             var col = Fill((u, v) => src.GetPixelBilinear(u, v).grayscale * 2f - 1f);   // stretched over the whole pitch

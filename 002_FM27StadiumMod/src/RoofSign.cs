@@ -4,9 +4,9 @@
  * stand's when there is no roof. It then either passes the job to BuildOnRoof, which lays the
  * letters on the sloping roof face, or stands them upright along the top front. LetterMesh turns
  * text rendered by GdiText into a flat unit mesh of quads, and NewLetters gives that mesh a
- * solid-colour copy of a material borrowed from the stand. Every object, texture and mesh made for
- * a sign goes into the static lists, so RemoveAll can destroy them together; TintRoof keeps the
- * original colours in a dictionary the caller owns.
+ * solid-colour copy of a material borrowed from the stand. Every object, texture, mesh and material
+ * made for a sign goes into the static lists, so RemoveAll can destroy them together; TintRoof
+ * keeps the original colours in a dictionary the caller owns.
  */
 using UnityEngine;
 
@@ -19,11 +19,12 @@ namespace FM27StadiumMod;
 internal static class RoofSign
 {
     /// <summary>
-    /// RemoveAll destroys whatever is listed in _signs, _texs and _meshes and then empties the
-    /// lists.
+    /// RemoveAll destroys whatever is listed in _signs, _texs, _meshes and _mats and then empties
+    /// the lists.
     /// </summary>
     private static readonly List<GameObject> _signs = [];
     private static readonly List<Texture2D> _texs = [];
+    private static readonly List<Material> _mats = [];
     /// <summary>
     /// A cached property ID for the base colour, used by TintRoof's HasProperty, GetColor and
     /// SetColor calls.
@@ -172,6 +173,7 @@ internal static class RoofSign
         white.SetPixels32(px); white.Apply(false, true);   // non-readable
         _texs.Add(white);
         var mat = new Material(donor) { name = "FM27StadiumMod_RoofLetters" };
+        _mats.Add(mat);
         // The third argument is true only when fg's brightest channel is above 0.25.
         MatFix.Prepare(mat, white, fg.maxColorComponent > 0.25f);
         mat.SetOverrideTag("RenderType", "Opaque");
@@ -267,6 +269,7 @@ internal static class RoofSign
             logo.transform.SetParent(stand, true);
             if (layer >= 0) logo.layer = layer;
             var lmat = new Material(donor) { name = "FM27StadiumMod_RoofLogo" };
+            _mats.Add(lmat);
             MatFix.Prepare(lmat, logoTex, false);
             lmat.SetOverrideTag("RenderType", "Opaque");
             lr.sharedMaterial = lmat; lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -370,14 +373,16 @@ internal static class RoofSign
 
     public static void RemoveAll()
     {
-        // Objects are destroyed first, then the textures and meshes they used; Unity carries out
-        // Destroy at the end of the frame.
+        // Objects are destroyed first, then the textures, meshes and materials they used; Unity
+        // carries out Destroy at the end of the frame.
         foreach (var go in _signs) if (go != null) UnityEngine.Object.Destroy(go);
         _signs.Clear();
         foreach (var t in _texs) if (t != null) UnityEngine.Object.Destroy(t);
         _texs.Clear();
         foreach (var m in _meshes) if (m != null) UnityEngine.Object.Destroy(m);
         _meshes.Clear();
+        foreach (var m in _mats) if (m != null) UnityEngine.Object.Destroy(m);
+        _mats.Clear();
     }
 
     /// <summary>A unit quad (XY ±0.5 about the origin, -Z normal) shared by every roof logo image — rotated/scaled per site.</summary>

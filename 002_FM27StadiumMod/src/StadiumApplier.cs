@@ -155,7 +155,10 @@ internal static class StadiumApplier
             if (_patternKey != key)
             {
                 // The previous texture is destroyed before rebuilding, so each settings change
-                // leaves no extra texture behind.
+                // leaves no extra texture behind; the pitch first gets back its saved original (or
+                // none), so a build that gives nothing leaves no destroyed texture on it.
+                if (_patternTex != null && mat.GetTexture(PatternOverlay) == _patternTex)
+                    mat.SetTexture(PatternOverlay, _saved.TryGetValue(mat.GetInstanceID(), out var was) ? was.Textures.GetValueOrDefault(PatternOverlay) : null);
                 if (_patternTex != null) UnityEngine.Object.Destroy(_patternTex);
                 _patternTex = null;
                 // The key is stored before building, so a build that throws is not retried until

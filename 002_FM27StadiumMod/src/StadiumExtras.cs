@@ -92,7 +92,7 @@ internal static class StadiumExtras
             if (m != null) m.SetColor("_BaseColor", c);
         _dugSaved.Clear();
         foreach (var g in _dugBadges)
-            if (g != null) Object.Destroy(g);
+            if (g != null) { Object.Destroy(g.GetComponent<Renderer>().sharedMaterial); Object.Destroy(g); }
         _dugBadges.Clear();
         _dugKey = null;
     }
@@ -122,7 +122,7 @@ internal static class StadiumExtras
             if (m != null) m.SetColor("_BaseColor", c);
         _dugSaved.Clear();
         foreach (var g in _dugBadges)
-            if (g != null) Object.Destroy(g);
+            if (g != null) { Object.Destroy(g.GetComponent<Renderer>().sharedMaterial); Object.Destroy(g); }
         _dugBadges.Clear();
         var pitchSurrounds = s.transform.Find("PitchSurrounds[Holder]");
         // With no holder or no dugout config there is nothing to build or retry, so the key is

@@ -138,8 +138,11 @@ internal static class FlagStore
         };
         t.anisoLevel = 4;
         t.wrapMode = TextureWrapMode.Clamp;
-        // Passing false keeps the pixels readable on the CPU; a failed decode gives null.
-        return ImageConversion.LoadImage(t, png, false) ? t : null;
+        // Passing false keeps the pixels readable on the CPU; a failed decode destroys the texture
+        // and gives null.
+        if (ImageConversion.LoadImage(t, png, false)) return t;
+        UnityEngine.Object.Destroy(t);
+        return null;
     }
 
     /// <summary>

@@ -92,7 +92,7 @@ internal static class GameAdCache
     public static List<Texture2D>? Get(long team)
     {
         if (team <= 0) return null;
-        if (_mem.TryGetValue(team, out var m)) return m;
+        if (_mem.TryGetValue(team, out var m)) return m.Count > 0 ? m : null;
         try
         {
             var dir = Dir(team);
@@ -105,6 +105,7 @@ internal static class GameAdCache
                 { hideFlags = HideFlags.DontUnloadUnusedAsset };
                 t.wrapMode = TextureWrapMode.Repeat;
                 if (ImageConversion.LoadImage(t, File.ReadAllBytes(f), false)) list.Add(t);
+                else UnityEngine.Object.Destroy(t);
             }
             _mem[team] = list;
             return list.Count > 0 ? list : null;
