@@ -217,7 +217,7 @@ internal static class StadiumExtras
         // through asset unloads, and clamp wrapping stops edge pixels repeating.
         t = new Texture2D(2, 2, TextureFormat.RGBA32, true) { hideFlags = HideFlags.DontUnloadUnusedAsset };
         t.wrapMode = TextureWrapMode.Clamp;
-        if (!ImageConversion.LoadImage(t, System.IO.File.ReadAllBytes(path))) return null;
+        if (!ImageConversion.LoadImage(t, System.IO.File.ReadAllBytes(path))) { Object.Destroy(t); return null; }
         _files[file] = t;
         return t;
     }

@@ -90,6 +90,8 @@ internal static class FlagStore
         // this run.
         while (_arrived.TryDequeue(out var a))
         {
+            // A flag that Get already loaded from the freshly written file is kept, not replaced.
+            if (_tex.TryGetValue(a.code, out var had) && had != null) continue;
             var tex = Load(a.bytes, a.code);
             if (tex != null) { _tex[a.code] = tex; any = true; }
         }
