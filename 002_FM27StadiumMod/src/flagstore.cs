@@ -90,6 +90,8 @@ internal static class FlagStore
         // this run.
         while (_arrived.TryDequeue(out var a))
         {
+            // A flag that Get already loaded from the freshly written file is kept, not replaced.
+            if (_tex.TryGetValue(a.code, out var had) && had != null) continue;
             var tex = Load(a.bytes, a.code);
             if (tex != null) { _tex[a.code] = tex; any = true; }
         }
@@ -138,8 +140,11 @@ internal static class FlagStore
         };
         t.anisoLevel = 4;
         t.wrapMode = TextureWrapMode.Clamp;
-        // Passing false keeps the pixels readable on the CPU; a failed decode gives null.
-        return ImageConversion.LoadImage(t, png, false) ? t : null;
+        // Passing false keeps the pixels readable on the CPU; a failed decode destroys the texture
+        // and gives null.
+        if (ImageConversion.LoadImage(t, png, false)) return t;
+        UnityEngine.Object.Destroy(t);
+        return null;
     }
 
     /// <summary>
