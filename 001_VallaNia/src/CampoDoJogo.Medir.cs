@@ -2,7 +2,7 @@
  * The other half of CampoDoJogo: measures, in the mesh as it was modelled for 105 × 68, how far
  * each side must move outward so the mesh starts only after the room the official boards and the
  * goal net need. Only vertices in the low band (0.25 to 3 m, as PlacasAjuste uses) count. Per side
- * the nearest points beyond the line go through bf with the wanted room: EspacoLateral along the
+ * the nearest points beyond the line go through QuantoAfastar with the wanted room: EspacoLateral along the
  * touchlines, EspacoFundo behind the goal lines and EspacoGol in the zone behind the goal, and
  * EspacoCanto for points just past the corner. The result is one shift per side: 0 = x<0 (top),
  * 1 = x>0 (bottom), 2 = z<0 (left), 3 = z>0 (right).
@@ -44,8 +44,8 @@ internal static partial class CampoDoJogo
         {
             bool lateral = i < 2;
             float l = lateral ? MeiaLarguraMalha : MeioComprimentoMalha;
-            r[i] = Math.Max(bf(linha[i], l, lateral ? EspacoLateral : EspacoFundo), bf(canto[i], l, EspacoCanto));
-            if (!lateral) r[i] = Math.Max(r[i], bf(gol[i - 2], l, EspacoGol));
+            r[i] = Math.Max(QuantoAfastar(linha[i], l, lateral ? EspacoLateral : EspacoFundo), QuantoAfastar(canto[i], l, EspacoCanto));
+            if (!lateral) r[i] = Math.Max(r[i], QuantoAfastar(gol[i - 2], l, EspacoGol));
         }
         return r;
     }

@@ -52,7 +52,7 @@ namespace VallaNia
         /// Quanto afastar as placas: o ponto a 2% mais perto da linha tem
         /// de ficar a `espaco` dela; abaixo de 5 cm não afasta, e nunca
         /// mais que `MaxEspaco`.
-        internal static float bf(List<float> pontos, float linha, float espaco)
+        internal static float QuantoAfastar(List<float> pontos, float linha, float espaco)
         {
             // Fewer than 20 points give no shift; sorting reorders the caller's list in place.
             if (pontos.Count < 20) return 0f; // poucos pontos
