@@ -68,7 +68,7 @@ internal sealed class Glb
         using var doc = System.Text.Json.JsonDocument.Parse(json);
         var raiz = doc.RootElement;
         var glb = new Glb();
-        var vistas = raiz.GetProperty("accessors");
+        var acessores = raiz.GetProperty("accessors");
         var bufferViews = raiz.GetProperty("bufferViews");
         var malhas = raiz.GetProperty("meshes");
         var materiais = new List<string>();
@@ -107,9 +107,9 @@ internal sealed class Glb
                     continue; // só triângulos
                 }
                 var attrs = prim.GetProperty("attributes");
-                var p3 = Floats(b, binIni, vistas[attrs.GetProperty("POSITION").GetInt32()], bufferViews, 3);
+                var p3 = Floats(b, binIni, acessores[attrs.GetProperty("POSITION").GetInt32()], bufferViews, 3);
                 var n3 = attrs.TryGetProperty("NORMAL", out var nacc)
-                    ? Floats(b, binIni, vistas[nacc.GetInt32()], bufferViews, 3) : null;
+                    ? Floats(b, binIni, acessores[nacc.GetInt32()], bufferViews, 3) : null;
                 // All primitives of the node share one vertex list, so indices are shifted: after
                 // a first primitive of 24 vertices, index 0 of the second becomes 24.
                 int baseVert = pos.Count;
@@ -135,7 +135,7 @@ internal sealed class Glb
                 }
                 // Without indices the vertices are taken in order, 0 to n-1.
                 int[] idx = prim.TryGetProperty("indices", out var iacc)
-                    ? Inteiros(b, binIni, vistas[iacc.GetInt32()], bufferViews)
+                    ? Inteiros(b, binIni, acessores[iacc.GetInt32()], bufferViews)
                     : Enumerable.Range(0, n).ToArray();
                 // Checked against this primitive's own count n, before baseVert is added.
                 if (idx.Any(i => i < 0 || i >= n))
