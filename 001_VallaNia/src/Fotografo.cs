@@ -219,12 +219,12 @@ public sealed class Fotografo : MonoBehaviour
                     // Same filter as AntesDeDesenhar: only Game cameras, and no names containing
                     // UI or Reflection.
                     if (cc == null || cc.cameraType != CameraType.Game || cc == _fotoCam) continue;
-                    string nome2 = cc.name ?? "";
-                    if (nome2.IndexOf("UI", StringComparison.OrdinalIgnoreCase) < 0 &&
-                        nome2.IndexOf("Reflection", StringComparison.OrdinalIgnoreCase) < 0)
+                    string nome = cc.name ?? "";
+                    if (nome.IndexOf("UI", StringComparison.OrdinalIgnoreCase) < 0 &&
+                        nome.IndexOf("Reflection", StringComparison.OrdinalIgnoreCase) < 0)
                     {
-                        if (_vistas.Add("late:" + nome2))
-                            Plugin.L.LogInfo($"fotógrafo: câmera ativa (LateUpdate): '{nome2}'");
+                        if (_vistas.Add("late:" + nome))
+                            Plugin.L.LogInfo($"fotógrafo: câmera ativa (LateUpdate): '{nome}'");
                         Aplicar(cc);
                     }
                 }
