@@ -493,11 +493,11 @@ public sealed class Fotografo : MonoBehaviour
                 // Up to 8 names from the renderer up through its parents, joined as "self < parent
                 // < grandparent".
                 for (int i = 0; i < 8 && t != null; i++, t = t.parent) caminho.Add(t.name);
-                string cam = string.Join(" < ", caminho);
+                string hierarquia = string.Join(" < ", caminho);
                 /// fora da rota do mod: os painéis e a malha são outras coisas
-                if (cam.Contains("Adboard") || cam.Contains("TaoMalha_") || cam.Contains("TaoStadium")) continue;
+                if (hierarquia.Contains("Adboard") || hierarquia.Contains("TaoMalha_") || hierarquia.Contains("TaoStadium")) continue;
                 linhas.Add($"{r.GetIl2CppType().Name} ativo={(r.enabled && r.gameObject.activeInHierarchy ? 1 : 0)} " +
-                           $"min={Vec(b.min)} max={Vec(b.max)} :: {cam}");
+                           $"min={Vec(b.min)} max={Vec(b.max)} :: {hierarquia}");
                 // The log stops at 120 lines.
                 if (linhas.Count >= 120) break;
             }
