@@ -293,8 +293,8 @@ internal static class Dump
         // Seats are counted on the first StadiumSeats found under the root, including inactive
         // ones. The same rule is used in EscolherTribuna, so the numbers match.
         int assentos = root != null ? Contar(root.GetComponentInChildren<StadiumSeats>(true)) : 0;
-        string streid = dado.Stand != null ? dado.Stand.name : "";
-        sb.AppendLine($"{nome} cap={dado.m_capacity} teto={dado.HasRoof} peca={streid} " +
+        string peca = dado.Stand != null ? dado.Stand.name : "";
+        sb.AppendLine($"{nome} cap={dado.m_capacity} teto={dado.HasRoof} peca={peca} " +
                       $"root={(root != null ? root.name : "ausente")} pos={rootPos} " +
                       $"stand={(stand != null ? F(stand.position) : "ausente")} assentos={assentos}");
         if (eTop && root != null)
