@@ -143,12 +143,12 @@ public sealed class BancoGente : MonoBehaviour
                 }
             }
 
-            var sem = false;
+            var sumiu = false;
             foreach (var t in _gente)
             {
                 if (t == null)
                 {
-                    sem = true;
+                    sumiu = true;
                     continue;
                 }
                 // posição da pessoa no espaço do Builder
@@ -180,7 +180,7 @@ public sealed class BancoGente : MonoBehaviour
                 }
             }
             // Pessoa sumida: busca de novo em até 2 s.
-            if (sem && _proximaBusca > Time.unscaledTime + 2f)
+            if (sumiu && _proximaBusca > Time.unscaledTime + 2f)
             {
                 // Resetting the empty count gives the new search the full 2-second retry schedule
                 // again.
