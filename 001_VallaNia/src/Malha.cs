@@ -119,28 +119,28 @@ internal static class Malha
     public static void Garantir(Stadium s, Receita r)
     {
         if (s == null || string.IsNullOrWhiteSpace(r?.Malha)) return;
-        int obj = s.GetInstanceID();
+        int instancia = s.GetInstanceID();
         // O slug e a versão entram na chave: outra versão do mesmo estádio monta a malha de novo.
         string chave = $"{r.Malha}|{r.MalhaVersao}";
         // Early exit when the same instance already has this key either mounted or failed, so a
         // failure is not retried until the key or instance changes. If the root was lost without a
         // failure, the call falls through and mounts again.
-        if (obj == _instancia && chave == _chave && (_raiz != null || _falhou != null)) return;
+        if (instancia == _instancia && chave == _chave && (_raiz != null || _falhou != null)) return;
 
         // Mesma instância com outra chave: o estádio da partida foi trocado a quente.
-        if (obj == _instancia && _chave != null && chave != _chave)
+        if (instancia == _instancia && _chave != null && chave != _chave)
         {
             // Hot swap: what Torcida remembers belongs to the previous stadium. A call with a new
             // instance instead records that instance and key as the match's initial ones.
             Torcida.Esquecer();
             Plugin.L.LogInfo($"malha trocada com a partida aberta: {_chave} -> {chave}");
         }
-        else if (obj != _instanciaInicial) { _instanciaInicial = obj; _chaveInicial = chave; }
+        else if (instancia != _instanciaInicial) { _instanciaInicial = instancia; _chaveInicial = chave; }
 
         // Descarregar also resets _instancia, _chave and _falhou, which is why they are set again
         // right after it.
         Descarregar();
-        _instancia = obj; _chave = chave; _falhou = null;
+        _instancia = instancia; _chave = chave; _falhou = null;
 
         var arq = Arquivo(r.Malha);
         // The diagnostic scope is disposed when Garantir returns, on success or failure.
@@ -297,7 +297,7 @@ internal static class Malha
             Descarregar();
             // The rollback in Descarregar cleared the instance, key and error, so they are
             // restored here to make the next call with the same instance and key return early.
-            _instancia = obj; _chave = chave; _falhou = e.Message;
+            _instancia = instancia; _chave = chave; _falhou = e.Message;
             Montada = chave + "|falhou";
         }
     }
