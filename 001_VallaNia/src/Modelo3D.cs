@@ -182,10 +182,10 @@ internal static class Modelo3D {
     /// <summary>Esconde o estádio gerado por código, deixando de pé os outdoors, corners, gols, bandeiras, luzes e o Ground[Holder] das tribunas.</summary>
     private static void EsconderProcedural(StadiumBuilder builder)
     {
-        var campo = builder.transform;
-        for (var i = 0; i < campo.childCount; i++)
+        var tr = builder.transform;
+        for (var i = 0; i < tr.childCount; i++)
         {
-            var filho = campo.GetChild(i);
+            var filho = tr.GetChild(i);
             if (filho.name == "Pitch")
             {
                 // Renderers are switched off while the Pitch subtree stays active; the true
@@ -226,12 +226,12 @@ internal static class Modelo3D {
     {
         // All transforms of the instance, inactive ones and the root included, used both for the
         // pitch search and for the scaling loop.
-        var barreiras = estadio.GetComponentsInChildren<Transform>(true);
+        var pecas = estadio.GetComponentsInChildren<Transform>(true);
 
         // An exact MESH_Pitch wins; otherwise the first name that starts with "st" and contains
         // "_pitch" is taken, in hierarchy order.
-        var pitch = barreiras.FirstOrDefault(x => x.name == "MESH_Pitch")
-                 ?? barreiras.FirstOrDefault(x => x.name.StartsWith("st") && x.name.Contains("_pitch"));
+        var pitch = pecas.FirstOrDefault(x => x.name == "MESH_Pitch")
+                 ?? pecas.FirstOrDefault(x => x.name.StartsWith("st") && x.name.Contains("_pitch"));
         Vector3 escala = Vector3.one;
         if (pitch != null)
         {
@@ -263,7 +263,7 @@ internal static class Modelo3D {
         else escala = new Vector3(campoJogo.y / 105f, campoJogo.x / 68f, 1f);  // sem gramado no modelo: supõe o campo padrão de 105x68
 
         var ajustados = 0;
-        foreach (var t in barreiras)
+        foreach (var t in pecas)
         {
             // The pitch, any SCARECROW and any "st…_pitch" transform outside the pitch get scaled;
             // those inside the pitch already inherit its scale. With no pitch found no such
@@ -342,8 +342,8 @@ internal static class Modelo3D {
                 {
                     // Caminho direto falhou: busca pelo nome e escolhe o que ainda não tem lightmap (lightmapIndex < 0).
                     var nomeExato = item.path.Contains('/') ? item.path[(item.path.LastIndexOf('/') + 1)..] : item.path;
-                    if (porNome.TryGetValue(nomeExato, out var lista2))
-                        r = lista2.FirstOrDefault(x => x.lightmapIndex < 0);
+                    if (porNome.TryGetValue(nomeExato, out var mesmoNome))
+                        r = mesmoNome.FirstOrDefault(x => x.lightmapIndex < 0);
                 }
                 // Each match sets lightmapIndex, so with a non-negative index the next entry of
                 // the same name takes a different renderer.
