@@ -143,13 +143,13 @@ public sealed class Plugin : BasePlugin
             "câmera está atrás dele; arquibancada e torcida sempre aparecem. false = teto sempre visível."
         ).Value;
 
-        var cheio = Config.Bind("Torcida", "Publico", "jogo",
+        var publico = Config.Bind("Torcida", "Publico", "jogo",
             "jogo (padrão) = segue o público que o jogo manda, sobre os assentos da malha, com o piso " +
             "PisoPublico (com o modo leve, 50% no máximo). cheio = todo estádio lotado."
         ).Value?.Trim();
         // The trimmed value is compared without case, so "Jogo" or " JOGO " select following the
         // game; "cheio", an empty value or null all make SeguirJogo false.
-        Torcida.SeguirJogo = string.Equals(cheio, "jogo", StringComparison.OrdinalIgnoreCase);
+        Torcida.SeguirJogo = string.Equals(publico, "jogo", StringComparison.OrdinalIgnoreCase);
         // Out-of-range config values are clamped rather than rejected, e.g. a PisoPublico of 1.5
         // is stored as 1 and -0.2 as 0.
         Torcida.PisoLotacao = Math.Clamp(Config.Bind("Torcida", "PisoPublico", 0.25f,
