@@ -13,7 +13,7 @@ namespace VallaNia;
 internal static class ModoLeve
 {
     // Mesmo limite do aviso de pouca RAM no Plugin.Load (MB).
-    private const int RamMinima = 10000;
+    internal const int RamMinima = 10000;
 
     internal static bool Ativo { get; private set; }
 

@@ -74,7 +74,7 @@ public sealed class Plugin : BasePlugin
             var ram = SystemInfo.systemMemorySize;
             // systemMemorySize is in megabytes and a value of 0 is skipped; for example 8192 MB
             // triggers the warning, while 16384 MB does not.
-            if (ram > 0 && ram < 10000)
+            if (ram > 0 && ram < ModoLeve.RamMinima)
                 L.LogWarning($"pouca RAM ({ram} MB): o FM27 em partida 3D usa perto de 7 GB. Modo leve {(ModoLeve.Ativo ? "ligado" : "desligado")}. Feche o navegador e outros programas e use menos pacotes de faces e kits.");
         }
         catch { }
