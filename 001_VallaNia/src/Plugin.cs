@@ -93,7 +93,7 @@ public sealed class Plugin : BasePlugin
         {
             // A failed lookup or Patch is caught and logged, so the rest of Load still runs
             // without the 3D model hooks.
-            var setup = AccessTools.Method(typeof(FM.Graphics.StadiumBuilder.StadiumBuilder), "Setup")!;
+            var setup = AccessTools.Method(typeof(FM.Graphics.StadiumBuilder.StadiumBuilder), "Setup");
             if (setup == null)
             {
                 L.LogError("StadiumBuilder.Setup não existe: modelos 3D desligados");
