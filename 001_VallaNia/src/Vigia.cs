@@ -239,7 +239,6 @@ public sealed class Vigia : MonoBehaviour
             }
 
             if (!_semMalhaAvisado) { _semMalhaAvisado = true; Diag.Passo("Vigia: receita sem malha (pedido=" + (receita == null ? "nenhum" : receita.Chave) + ")"); }
-            var msg = receita;
             var assinatura = Receitas.Assinatura;
             // A changed signature undoes the earlier painting and extends the window to at least
             // 60 s from now. It never shortens a longer window left over from the stadium's
@@ -254,10 +253,10 @@ public sealed class Vigia : MonoBehaviour
             if (t > _pintarAte) return;
             // Aplicar runs on every check inside the window. The log line repeats only when
             // something was painted or after a signature change reset _avisado.
-            int pintados = Pintor.Aplicar(estadio, msg?.Config);
+            int pintados = Pintor.Aplicar(estadio, receita?.Config);
             if (!_avisado || pintados > 0)
             {
-                Plugin.L.LogInfo($"estádio {Ganchos.IdDe(estadio)}: {(msg == null ? "sem receita" : "receita '" + (msg.Nome ?? msg.Chave) + "'")}, {pintados} material(is) pintado(s)");
+                Plugin.L.LogInfo($"estádio {Ganchos.IdDe(estadio)}: {(receita == null ? "sem receita" : "receita '" + (receita.Nome ?? receita.Chave) + "'")}, {pintados} material(is) pintado(s)");
                 if (!Pecas.CatalogoChegou && !_avisoPeca) { _avisoPeca = true; Plugin.L.LogInfo("catálogo de peças não chegou: o jogo montou as tribunas no código nativo; a faixa é a da capacidade"); }
                 _avisado = true;
             }
