@@ -404,7 +404,7 @@ internal static class Pecas
         if (s == null) return null;
         // Compares native pointers rather than managed references, because the same native object
         // can be reached through different wrapper instances.
-        var p = ((Il2CppObjectBase)s).Pointer;
+        var p = s.Pointer;
         if (Igual(b.m_topStand, p)) return "top";
         if (Igual(b.m_bottomStand, p)) return "bottom";
         if (Igual(b.m_leftStand, p)) return "left";
@@ -420,5 +420,5 @@ internal static class Pecas
     /// A null field never matches, so an unset stand field is simply passed over.
     /// </summary>
     private static bool Igual(StadiumBuilder.StandAttributes a, nint p) =>
-        a != null && ((Il2CppObjectBase)a).Pointer == p;
+        a != null && a.Pointer == p;
 }

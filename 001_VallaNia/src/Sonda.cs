@@ -56,7 +56,7 @@ namespace VallaNia
                 // 40 appends it, and vista 0 never does.
                 Gravar($"  times: casa={c.HomeTeamUniqueID} (clube {c.HomeTeamContainerUniqueID}) " +
                     $"fora={c.AwayTeamUniqueID} (clube {c.AwayTeamContainerUniqueID}) competicao={c.CompetitionID}" +
-                    (vista != 0 && vista != (long)c.HomeTeamUniqueID ? $" NEUTRO? (estádio visto antes com o mandante {vista})" : ""));
+                    (vista != 0 && vista != c.HomeTeamUniqueID ? $" NEUTRO? (estádio visto antes com o mandante {vista})" : ""));
             }
             catch (Exception e) { Gravar("  times: GetStadiumColouringData falhou: " + e.Message); }
 

@@ -740,7 +740,7 @@ namespace VallaNia
             var encontrados = root.GetComponentsInChildren<StadiumSeats>(true);
             if (encontrados is null || encontrados.Length == 0)
                 return 0;
-            StadiumSeats[] todos = (StadiumSeats[])encontrados;
+            StadiumSeats[] todos = encontrados;
 
             StadiumSeats escolhido = EscolherSeats(todos, tunel);
             if (escolhido == null)
