@@ -233,8 +233,8 @@ internal static class PlacasAjuste
             prof = Mathf.Max(prof, Mathf.Abs(c.z));
         }
         // A zero campo falls back to 68 x 105 m.
-        float meiaLarg = campo.x > 1 ? campo.x / 2f : 34f;
-        float meiaProf = campo.y > 1 ? campo.y / 2f : 52.5f;
+        float meiaLarg = campo.x > 1 ? campo.x / 2f : CampoDoJogo.MeiaLarguraMalha;
+        float meiaProf = campo.y > 1 ? campo.y / 2f : CampoDoJogo.MeioComprimentoMalha;
         int puxadas = 0, sumidas = 0, cortadas = 0;
         foreach (var r in ren)
         {
@@ -386,7 +386,7 @@ internal static class PlacasAjuste
 
     private static void Bancos(StadiumBuilder builder, Vector2 campo)
     {
-        float meiaLarg = campo.x > 1 ? campo.x / 2f : 34f;
+        float meiaLarg = campo.x > 1 ? campo.x / 2f : CampoDoJogo.MeiaLarguraMalha;
         if (_bancosVistos.Count >= 2) return;
         foreach (var t in builder.GetComponentsInChildren<Transform>(true))
         {
