@@ -198,7 +198,7 @@ internal static class PlacasAjuste
         float larg = lateral ? r.bounds.extents.z : r.bounds.extents.x;
         if (larg * 2f < 0.1f) return;
         // Scale factor for the width: a 4 m board (larg 2) with a 3 m free stretch gets 0.75.
-        float folga = (fim - ini) / (larg * 2f);
+        float fator = (fim - ini) / (larg * 2f);
         float ex = Mathf.Abs(Vector3.Dot(t.right, eixoRot));
         float ey = Mathf.Abs(Vector3.Dot(t.up, eixoRot));
         float ez = Mathf.Abs(Vector3.Dot(t.forward, eixoRot));
@@ -208,13 +208,13 @@ internal static class PlacasAjuste
         _escalas[t.GetInstanceID()] = (t, sc);
         // Scales whichever local axis is most parallel to the builder's along-line axis, so
         // rotated board meshes shrink along their length.
-        if (ex >= ey && ex >= ez) sc.x *= folga; else if (ey >= ez) sc.y *= folga; else sc.z *= folga;
+        if (ex >= ey && ex >= ez) sc.x *= fator; else if (ey >= ez) sc.y *= fator; else sc.z *= fator;
         t.localScale = sc;
         float eixo = lateral ? centro.z : centro.x;
         float pivo = lateral ? pos.z : pos.x;
-        // Scaling about the pivot moves the bounds centre to pivo+(eixo-pivo)*folga. The shift
+        // Scaling about the pivot moves the bounds centre to pivo+(eixo-pivo)*fator. The shift
         // puts that centre at the middle of [ini, fim].
-        float novo = (ini + fim) / 2f - (pivo + (eixo - pivo) * folga);
+        float novo = (ini + fim) / 2f - (pivo + (eixo - pivo) * fator);
         t.position += builder.transform.TransformDirection(lateral ? new Vector3(0, 0, novo) : new Vector3(novo, 0, 0));
     }
     internal static void Passo(StadiumBuilder builder, Vector2 campo)
@@ -285,14 +285,14 @@ internal static class PlacasAjuste
             float sz = lateral ? r.bounds.extents.z : r.bounds.extents.x;
             // Checks the free stretch at the board's depth after the move, over its along-line
             // extent.
-            var (ppa, ppb) = Livre(lateral, lateral ? Mathf.Sign(c.x) : Mathf.Sign(c.z), distFinal, prx - sz, prx + sz);
+            var (livreIni, livreFim) = Livre(lateral, lateral ? Mathf.Sign(c.x) : Mathf.Sign(c.z), distFinal, prx - sz, prx + sz);
             bool ajusteDeTrecho = false;
             if (!afundada)
             {
                 // Sinks boards whose free stretch is under 35% of their width. Boards that are
                 // short by more than 0.25 m are marked for shortening instead.
-                if (ppb - ppa < 2f * sz * MinTrecho) afundada = true;
-                else ajusteDeTrecho = ppb - ppa < 2f * sz - 0.25f;
+                if (livreFim - livreIni < 2f * sz * MinTrecho) afundada = true;
+                else ajusteDeTrecho = livreFim - livreIni < 2f * sz - 0.25f;
             }
             if (afundada)
             {
@@ -307,7 +307,7 @@ internal static class PlacasAjuste
             t.position += builder.transform.TransformDirection(desloc);
             if (ajusteDeTrecho)
             {
-                Cortar(builder, r, lateral, ppa, ppb);
+                Cortar(builder, r, lateral, livreIni, livreFim);
                 cortadas++;
             }
         }
