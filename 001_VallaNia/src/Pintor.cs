@@ -100,8 +100,8 @@ internal static class Pintor
                 bool pintarConc = temConc;
                 // A per-sector override enables that pass for this sector even when the global
                 // colour is missing. An unparsable override keeps the global value.
-                if (a.ConcreteSides != null && a.ConcreteSides.TryGetValue(setor, out string fc) && Cor.Tentar(fc, out Color c3))
-                { concretoDoSetor = c3; pintarConc = true; }
+                if (a.ConcreteSides != null && a.ConcreteSides.TryGetValue(setor, out string fc) && Cor.Tentar(fc, out Color concretoDoLado))
+                { concretoDoSetor = concretoDoLado; pintarConc = true; }
                 if (a.Sides != null && a.Sides.TryGetValue(setor, out string fs) && Cor.Tentar(fs, out Color corDoLado))
                 {
                     corDoSetor = corDoLado; pintarDoSetor = true;
@@ -155,10 +155,10 @@ internal static class Pintor
                         }
                     }
                 }
-                if (a.Slots != null && a.Slots.TryGetValue(setor, out Tribuna cons) && cons != null)
+                if (a.Slots != null && a.Slots.TryGetValue(setor, out Tribuna tribuna) && tribuna != null)
                 {
                     // Ocultamento de arquibancadas
-                    if (cons.Hidden == true && raiz.gameObject.activeSelf)
+                    if (tribuna.Hidden == true && raiz.gameObject.activeSelf)
                     {
                         raiz.gameObject.SetActive(false);
                         _ocultos.Add(raiz.gameObject);
