@@ -358,11 +358,11 @@ internal static class Malha
         m.name = "TaoMalha_" + nome;
 
         // A cor entra como textura chapada no mapa base (ou a textura dada, se houver).
-        var temaTextura = textura ?? Solida(cor, false);
+        var mapaBase = textura ?? Solida(cor, false);
         foreach (var prop in new[] { "_BaseMap", "_MainTex" })
             if (m.HasProperty(prop))
             {
-                m.SetTexture(prop, temaTextura);
+                m.SetTexture(prop, mapaBase);
                 // Scale and offset are reset so the donor's tiling does not repeat or shift the
                 // map.
                 m.SetTextureScale(prop, Vector2.one);
