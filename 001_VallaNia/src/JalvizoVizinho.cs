@@ -97,8 +97,8 @@ namespace VallaNia
             if (File.Exists(cfg)) _cfg = JalvizoMapa.LerCfg(File.ReadAllLines(cfg));
             var linhas = new List<string>();
             var dir = Path.GetDirectoryName(info.Location);
-            var rod = dir == null ? null : Path.Combine(dir, "team_mappings.txt");
-            if (rod != null && File.Exists(rod)) linhas.AddRange(File.ReadAllLines(rod));
+            var mapeamentos = dir == null ? null : Path.Combine(dir, "team_mappings.txt");
+            if (mapeamentos != null && File.Exists(mapeamentos)) linhas.AddRange(File.ReadAllLines(mapeamentos));
             // Lines from the mappings file come first, then each non-blank config value is
             // appended as one extra line.
             foreach (var k in new[] { "TeamMappings.Mappings", "StadiumMappings.Mappings" })
