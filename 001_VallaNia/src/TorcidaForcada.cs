@@ -138,10 +138,10 @@ internal static class TorcidaForcada
             bool f = Forcar; Forcar = false;
             FM.Graphics.IURPQualityManager.CrowdQuality crowd;
             try { crowd = _q.Crowd; } finally { Forcar = f; }
-            if (PresetBaixo(_q, crowd, out var o)) Avisar(o);
+            if (PresetBaixo(_q, crowd, out var leitura)) Avisar(leitura);
             else
             { _avisou = true;
-              Plugin.L.LogInfo($"torcida na malha: gráfico normal ({o}); estádio com o público inteiro"); }
+              Plugin.L.LogInfo($"torcida na malha: gráfico normal ({leitura}); estádio com o público inteiro"); }
         }
         catch (Exception e)
         {
@@ -149,13 +149,13 @@ internal static class TorcidaForcada
         }
     }
 
-    static void Avisar(string o)
+    static void Avisar(string motivo)
     {
         GraficoBaixo = true;
         // GraficoBaixo is set on every call, but the message is logged only once per match.
         if (_avisou) return;
         _avisou = true;
-        Plugin.L.LogInfo($"torcida forçada na malha: gráfico baixo ({o}); nos estádios do Tao vale torcida com gente, {Fator:P0} do estádio");
+        Plugin.L.LogInfo($"torcida forçada na malha: gráfico baixo ({motivo}); nos estádios do Tao vale torcida com gente, {Fator:P0} do estádio");
     }
 
     private static void DepoisCrowd(
@@ -171,10 +171,10 @@ internal static class TorcidaForcada
         }
         if (!Forcar) return; // jogo comum: o que o método devolveu fica
         // O aviso conta o que de fato foi devolvido, antes da troca abaixo.
-        if (PresetBaixo(__instance, __result, out var o)) Avisar(o);
+        if (PresetBaixo(__instance, __result, out var leitura)) Avisar(leitura);
         else if (!_avisou)
         { _avisou = true;
-              Plugin.L.LogInfo($"torcida forçada na malha: gráfico normal ({o}); estádio com o público inteiro"); }
+              Plugin.L.LogInfo($"torcida forçada na malha: gráfico normal ({leitura}); estádio com o público inteiro"); }
         // Only Off is lifted, to Low. Low and other non-Default values pass through unchanged even
         // though PresetBaixo counts them as low.
         if (__result == FM.Graphics.IURPQualityManager.CrowdQuality.Off)
