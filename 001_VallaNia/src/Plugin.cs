@@ -74,7 +74,7 @@ public sealed class Plugin : BasePlugin
             var ram = SystemInfo.systemMemorySize;
             // systemMemorySize is in megabytes and a value of 0 is skipped; for example 8192 MB
             // triggers the warning, while 16384 MB does not.
-            if (ram > 0 && ram < 10000)
+            if (ram > 0 && ram < ModoLeve.RamMinima)
                 L.LogWarning($"pouca RAM ({ram} MB): o FM27 em partida 3D usa perto de 7 GB. Modo leve {(ModoLeve.Ativo ? "ligado" : "desligado")}. Feche o navegador e outros programas e use menos pacotes de faces e kits.");
         }
         catch { }
@@ -93,7 +93,7 @@ public sealed class Plugin : BasePlugin
         {
             // A failed lookup or Patch is caught and logged, so the rest of Load still runs
             // without the 3D model hooks.
-            var setup = AccessTools.Method(typeof(FM.Graphics.StadiumBuilder.StadiumBuilder), "Setup")!;
+            var setup = AccessTools.Method(typeof(FM.Graphics.StadiumBuilder.StadiumBuilder), "Setup");
             if (setup == null)
             {
                 L.LogError("StadiumBuilder.Setup não existe: modelos 3D desligados");
@@ -143,13 +143,13 @@ public sealed class Plugin : BasePlugin
             "câmera está atrás dele; arquibancada e torcida sempre aparecem. false = teto sempre visível."
         ).Value;
 
-        var cheio = Config.Bind("Torcida", "Publico", "jogo",
+        var publico = Config.Bind("Torcida", "Publico", "jogo",
             "jogo (padrão) = segue o público que o jogo manda, sobre os assentos da malha, com o piso " +
             "PisoPublico (com o modo leve, 50% no máximo). cheio = todo estádio lotado."
         ).Value?.Trim();
         // The trimmed value is compared without case, so "Jogo" or " JOGO " select following the
         // game; "cheio", an empty value or null all make SeguirJogo false.
-        Torcida.SeguirJogo = string.Equals(cheio, "jogo", StringComparison.OrdinalIgnoreCase);
+        Torcida.SeguirJogo = string.Equals(publico, "jogo", StringComparison.OrdinalIgnoreCase);
         // Out-of-range config values are clamped rather than rejected, e.g. a PisoPublico of 1.5
         // is stored as 1 and -0.2 as 0.
         Torcida.PisoLotacao = Math.Clamp(Config.Bind("Torcida", "PisoPublico", 0.25f,
