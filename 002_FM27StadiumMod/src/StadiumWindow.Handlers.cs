@@ -239,31 +239,31 @@ internal static partial class StadiumWindow
     /// <summary>
     /// The order list that DesignForm.RebuildOrder draws, shared by its rows.
     /// </summary>
-    private sealed class eb
+    private sealed class OrderEditor
     {
-        public DesignForm yv;
+        public DesignForm form;
         public List<string> list;
     }
 
     /// <summary>
-    /// One order row: yy moves its item up and yz moves it down; the list goes back to the form's
+    /// One order row: MoveUp moves its item up, MoveDown moves it down; the list goes back to the form's
     /// order and the rows are drawn again. A move past either end does nothing.
     /// </summary>
-    private sealed class ec
+    private sealed class OrderRow
     {
-        public eb yw;
+        public OrderEditor editor;
         public int idx;
 
-        internal void yy() => Move(idx - 1);
+        internal void MoveUp() => Move(idx - 1);
 
-        internal void yz() => Move(idx + 1);
+        internal void MoveDown() => Move(idx + 1);
 
         private void Move(int j)
         {
-            if (j < 0 || j >= yw.list.Count) return;
-            (yw.list[idx], yw.list[j]) = (yw.list[j], yw.list[idx]);
-            yw.yv.order = yw.list;
-            yw.yv.RebuildOrder();
+            if (j < 0 || j >= editor.list.Count) return;
+            (editor.list[idx], editor.list[j]) = (editor.list[j], editor.list[idx]);
+            editor.form.order = editor.list;
+            editor.form.RebuildOrder();
         }
     }
 
@@ -576,8 +576,8 @@ internal static partial class StadiumWindow
         /// </summary>
         internal void RebuildOrder()
         {
-            var state = new eb();
-            state.yv = this;
+            var state = new OrderEditor();
+            state.form = this;
             orderBox.Clear();
             var names = LedPreview.ItemNames.ToList();
             if (names.Count == 0)
@@ -590,8 +590,8 @@ internal static partial class StadiumWindow
             state.list = order.Where(names.Contains).Concat(names.Where(n => !order.Contains(n))).ToList();
             for (int i = 0; i < state.list.Count; i++)
             {
-                var item = new ec();
-                item.yw = state;
+                var item = new OrderRow();
+                item.editor = state;
                 item.idx = i;
                 var row = Row(); Radius(row, 8f); Pad(row, 2f, 8f); Bg(row, Surface);
                 row.style.marginTop = Px(2f); row.style.flexShrink = new StyleFloat(0f);
@@ -607,10 +607,10 @@ internal static partial class StadiumWindow
                 // built and the name is just clipped.
                 try { name.style.textOverflow = new StyleEnum<TextOverflow>(TextOverflow.Ellipsis); } catch { }
                 row.Add(name);
-                var up = Ghost("↑", item.yy);
+                var up = Ghost("↑", item.MoveUp);
                 up.style.height = Px(22f); up.style.width = Px(26f); Pad(up, 0f, 0f);
                 up.style.marginTop = Px(0f); up.style.marginRight = Px(2f);
-                var down = Ghost("↓", item.yz);
+                var down = Ghost("↓", item.MoveDown);
                 down.style.height = Px(22f); down.style.width = Px(26f); Pad(down, 0f, 0f);
                 down.style.marginTop = Px(0f); down.style.marginRight = Px(0f);
                 row.Add(up); row.Add(down);
