@@ -764,7 +764,7 @@ namespace FM27StadiumMod
                     // `cur` is this row's background key. It defaults to "auto" and changes
                     // through the background chips.
                     string cur = logoBg.TryGetValue(file, out string bg) ? bg : "auto";
-                    thumbBtn.Add(ImageBox(full, 96, 34, qc(cur), 1f));
+                    thumbBtn.Add(ImageBox(full, 96, 34, LogoBackgroundColour(cur), 1f));
                     head.Add(thumbBtn);
                     var nameCell = new VisualElement(); nameCell.style.flexGrow = 1;
                     head.Add(nameCell);
@@ -779,7 +779,7 @@ namespace FM27StadiumMod
                     void Preview(string bgKey, int pct)
                     {
                         big.Clear();
-                        big.Add(ImageBox(full, 2048, 220, qc(bgKey), pct / 100f));
+                        big.Add(ImageBox(full, 2048, 220, LogoBackgroundColour(bgKey), pct / 100f));
                     }
                     Preview(cur, curZoom);
                     pinSw.Add((file, Switch(bigSlot, "Her arada göster (sabit sponsor)", pinned.Contains(file))));

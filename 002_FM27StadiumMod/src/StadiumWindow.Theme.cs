@@ -139,7 +139,7 @@ namespace FM27StadiumMod
         /// "none" and "auto" become fixed near-black colours so they still show a visible swatch;
         /// any other string goes to ConfigStore.TryColor, and null is returned when that fails.
         /// </summary>
-        internal static Color? qc(string mode)
+        internal static Color? LogoBackgroundColour(string mode)
         {
             // hex stored directly, or none/auto markers; null = unset
             if (mode == "none") return new Color(0.12f, 0.12f, 0.15f);
