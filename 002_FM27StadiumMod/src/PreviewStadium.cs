@@ -133,7 +133,7 @@ namespace FM27StadiumMod
             var concrete = SchemaPreview.Col(st?.ConcreteColor, SchemaPreview.ConcreteDefault);
             var rails = SchemaPreview.Col(st?.Color, new Color(0.9f, 0.9f, 0.9f));
             var roof = SchemaPreview.Col(st?.RoofColor, new Color(0.82f, 0.83f, 0.86f));
-            foreach (var (slot, r) in SchemaPreview.EffectiveStandsPublic(st, _rec))
+            foreach (var (slot, r) in SchemaPreview.EffectiveStands(st, _rec))
                 if (SchemaPreview.Footprint(slot, r.Capacity, out var x0, out var x1, out var z0, out var z1))
                     Stand(x0, x1, z0, z1, r, r.Renovation ? concrete : seat, concrete, rails, roof);
 

@@ -1,5 +1,5 @@
 /*
- * The studio's flat plan of a stadium and the stand figures behind it. EffectiveStandsPublic turns
+ * The studio's flat plan of a stadium and the stand figures behind it. EffectiveStands turns
  * a registry record's stands into a StadiumSetupInfo, runs the real StandLayout.Apply on it (the
  * same layout, scale and slot rules the match build gets) and reads the eight stands back; the
  * last answer is kept, so the capacity line and the plan drawn for one edit share one run.
@@ -34,7 +34,7 @@ namespace FM27StadiumMod
         /// The record's stands after the config's Layout, Scale and Slots (StandLayout.Apply); a
         /// missing record starts from eight empty stands.
         /// </summary>
-        public static Dictionary<string, StadiumRegistry.StandRec> EffectiveStandsPublic(StandsConfig st, StadiumRegistry.Rec rec)
+        public static Dictionary<string, StadiumRegistry.StandRec> EffectiveStands(StandsConfig st, StadiumRegistry.Rec rec)
         {
             var key = JsonSerializer.Serialize(st) + "|" + (rec == null ? "" : rec.Capacity + JsonSerializer.Serialize(rec.Stands));
             if (key == _memoKey && _memo != null) return _memo;
@@ -147,7 +147,7 @@ namespace FM27StadiumMod
             var seat = Col(st?.SeatColor ?? rec?.SeatColor, SeatDefault);
             var concrete = (Color32)Col(st?.ConcreteColor, ConcreteDefault);
             int Pix(float m, int size) => Mathf.Clamp((int)(size / 2f + m * ppm), 0, size);
-            var stands = EffectiveStandsPublic(st, rec);
+            var stands = EffectiveStands(st, rec);
             foreach (var slot in SlotNames)
             {
                 var s = stands[slot];

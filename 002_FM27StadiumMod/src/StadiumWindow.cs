@@ -288,7 +288,7 @@ internal static partial class StadiumWindow
             // is shown.
             var rec = ResolveRec(Key) ?? ClubDirectory.Synth(ClubDirectory.ByKey(Key));
             int cur = rec?.Capacity ?? 0;
-            int newCap = SchemaPreview.EffectiveStandsPublic(_work.Stands, rec).Values.Sum(x => x.Capacity);
+            int newCap = SchemaPreview.EffectiveStands(_work.Stands, rec).Values.Sum(x => x.Capacity);
             // A positive Scale overrides the summed stands and is capped at 140,000, so a Scale of
             // 200,000 shows 140,000. A Scale that is null or 0 leaves the sum in place.
             if (_work.Stands?.Scale is int s && s > 0) newCap = Math.Min(140_000, s);
