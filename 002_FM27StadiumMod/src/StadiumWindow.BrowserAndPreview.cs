@@ -97,9 +97,9 @@ internal static partial class StadiumWindow
                 // shown with group separators only when positive; for example, 52000 appears as
                 // (52,000) under an en-US culture.
                 var k = c.Key;
-                var seed = c.Stadium ?? "?";
+                var stadium = c.Stadium ?? "?";
                 var cap = c.Capacity > 0 ? $"  ({c.Capacity:N0})" : "";
-                _results.Add(ListButton(c.Name + "   ·   " + seed + cap, () => Select(k), k == Key));
+                _results.Add(ListButton(c.Name + "   ·   " + stadium + cap, () => Select(k), k == Key));
             }
             return;
         }
@@ -122,9 +122,9 @@ internal static partial class StadiumWindow
                 foreach (var c in mine)
                 {
                     var k = c.Key;
-                    var seed = c.Stadium ?? "?";
+                    var stadium = c.Stadium ?? "?";
                     var cap = c.Capacity > 0 ? $"  ({c.Capacity:N0})" : "";
-                    _results.Add(ListButton(c.Name + "   ·   " + seed + cap, () => Select(k), k == Key));
+                    _results.Add(ListButton(c.Name + "   ·   " + stadium + cap, () => Select(k), k == Key));
                 }
 
                 Msg("Başka bir takım için yukarıdaki kutuya adını yaz.");
@@ -181,9 +181,9 @@ internal static partial class StadiumWindow
                     if (c.Name == null || c.ClubId == 0)
                         continue;
                     var k = c.Key;
-                    var seed = c.Stadium ?? "?";
+                    var stadium = c.Stadium ?? "?";
                     var cap = c.Capacity > 0 ? $"  ({c.Capacity:N0})" : "";
-                    _results.Add(ListButton(c.Name + "   ·   " + seed + cap, () => Select(k), k == Key));
+                    _results.Add(ListButton(c.Name + "   ·   " + stadium + cap, () => Select(k), k == Key));
                 }
                 break;
         }
@@ -296,13 +296,13 @@ internal static partial class StadiumWindow
 
                 // The team's game ads from the cache: auto = they play when the board
                 // has no content of its own, always = they always play.
-                var names = GameAdCache.Get(viewed);
-                if (names != null &&
+                var ads = GameAdCache.Get(viewed);
+                if (ads != null &&
                     (gameAds == "always" || (gameAds == "auto" && !LedPreview.HasOwnContent)))
                 {
                     // Textures listed in ClubAdsOff are removed first; if nothing remains, no game
                     // ads are set on the board.
-                    var owned = LedBoard.WithoutOff(names.Cast<UnityEngine.Texture>().ToList(), snapshot.ClubAdsOff);
+                    var owned = LedBoard.WithoutOff(ads.Cast<UnityEngine.Texture>().ToList(), snapshot.ClubAdsOff);
                     if (owned.Count > 0)
                         LedPreview.SetGameAds(owned, !LedPreview.HasOwnContent);
                 }
