@@ -237,7 +237,7 @@ namespace FM27StadiumMod
                 // Corners count as closed when the `topLeft` slot has capacity zero or less. A
                 // missing slot, or a null slot with no capacity (treated as 1), counts as open.
                 bool noCorners = s.Slots.TryGetValue("topLeft", out var tlProbe) && (tlProbe?.Capacity ?? 1) <= 0;
-                var c0 = Switch(c, "Köşeleri kapat", noCorners);
+                var closeCorners = Switch(c, "Köşeleri kapat", noCorners);
                 var seatsOnlySw = Switch(c, "Tamamen koltuklu (ayakta tribün yok)", s.SeatsOnly == true);
                 var concrete = ColorRow(c, "Merdiven ve beton rengi", s.ConcreteColor);
                 string flags = s.Flags;
@@ -338,7 +338,7 @@ namespace FM27StadiumMod
                             // A slot with every setting at its default is deleted, except corner
                             // slots while "Köşeleri kapat" is on. Deleting those would discard the
                             // zero capacity the corner loop just wrote.
-                            if (era == null && seat0 == null && roof == null && reno.value == false && !(key == "corners" && c0.value)) { s.Slots.Remove(slot); continue; }
+                            if (era == null && seat0 == null && roof == null && reno.value == false && !(key == "corners" && closeCorners.value)) { s.Slots.Remove(slot); continue; }
                             if (!s.Slots.TryGetValue(slot, out var one) || one == null) one = new StandSlotConfig();
                             one.Age = era == null ? null : (era == "old" ? 50 : (era == "mid" ? 25 : 5));
                             one.Roof = roof;
@@ -393,10 +393,10 @@ namespace FM27StadiumMod
                     {
                         if (!s.Slots.TryGetValue(k, out var sk) || sk == null)
                         {
-                            if (!c0.value) continue;
+                            if (!closeCorners.value) continue;
                             s.Slots[k] = sk = new StandSlotConfig();
                         }
-                        sk.Capacity = c0.value ? 0 : null;
+                        sk.Capacity = closeCorners.value ? 0 : null;
                     }
                     foreach (var read in standRead) read();
                     // All three seat-text fields are cleared, then refilled from whichever side
@@ -487,14 +487,14 @@ namespace FM27StadiumMod
                 var curClub = ClubDirectory.ByKey(Key);
                 // The stadium name comes from the selected club, or from the registry record when
                 // the key is numeric. Without a name, no button is shown.
-                string _stadName = curClub?.Stadium ?? (int.TryParse(Key, out var sidN) ? StadiumRegistry.Get(sidN)?.Name : null);
-                if (!string.IsNullOrEmpty(_stadName))
-                    c.Add(Ghost("Stad adını kullan", () => { Snapshot(); roofText.value = _stadName;
+                string stadName = curClub?.Stadium ?? (int.TryParse(Key, out var sidN) ? StadiumRegistry.Get(sidN)?.Name : null);
+                if (!string.IsNullOrEmpty(stadName))
+                    c.Add(Ghost("Stad adını kullan", () => { Snapshot(); roofText.value = stadName;
                         // The controls are read first, then the old roof-text settings are copied
                         // before `s` is changed, so `LiveRebuildRoofText` receives both the old and
                         // the new state.
                         var oldLive = new StandsConfig { RoofText = s.RoofText, RoofTextSlot = s.RoofTextSlot, RoofTextColor = s.RoofTextColor, RoofTextMode = s.RoofTextMode, RoofLogo = s.RoofLogo };
-                        s.RoofText = _stadName;
+                        s.RoofText = stadName;
                         // When unset, the slot and colour get defaults ("top,bottom" and white),
                         // and any roof logo is cleared. The cards are redrawn from `s`, so the
                         // readers keep these values and the next LiveSave writes them. The live
@@ -608,10 +608,10 @@ namespace FM27StadiumMod
                 void BuildOrder()
                 {
                     orderBox.Clear();
-                    for (int i2 = 0; i2 < order.Count; i2++)
+                    for (int i = 0; i < order.Count; i++)
                     {
                         // The loop index is copied so each row's closures keep their own position.
-                        int idx = i2;
+                        int idx = i;
                         // Known keys get Turkish names, and unknown keys are shown raw. `texts`,
                         // `logo` and `logos` have names here but no entry in the add list, so they
                         // only appear when the stored order already contains them.
