@@ -346,8 +346,8 @@ internal static partial class StadiumWindow
             // The screen position is scaled by the host's size relative to the screen, and y is
             // flipped. For example, with a 1920×1080 screen and a 960×540 host, the mouse at (400,
             // 1000) maps to (200, 40).
-            float kx = b.width / Screen.width, ky2 = b.height / Screen.height;
-            var pp = new Vector2(p.x * kx, (Screen.height - p.y) * ky2);
+            float kx = b.width / Screen.width, ky = b.height / Screen.height;
+            var pp = new Vector2(p.x * kx, (Screen.height - p.y) * ky);
             bool inView = _view.worldBound.Contains(pp);
             // The LED strip sits inside the view but stays clear of the 3D controls.
             return inView && !(_ledStrip?.parent?.worldBound.Contains(pp) ?? false);
