@@ -226,14 +226,14 @@ internal static partial class StadiumWindow
 
     private sealed class TabClick
     {
-        public string tt;
+        public string tab;
         public TabCard outer;
 
         /// <summary>
         /// The button's own tab name is passed on to the strip two levels up, which sets the
         /// visible card.
         /// </summary>
-        internal void Click() => outer.outer.Show(tt);
+        internal void Click() => outer.outer.Show(tab);
     }
 
     /// <summary>
@@ -284,7 +284,7 @@ internal static partial class StadiumWindow
         /// <summary>
         /// The starting scale value; the scale presets are compared against it as text.
         /// </summary>
-        public int sv0;
+        public int startScale;
         public string scale;
         public TextField capField;
         public string flagMode;
@@ -398,7 +398,7 @@ internal static partial class StadiumWindow
 
         internal void SetLayout(string v) => layout = v;
 
-        internal bool IsOtherScale((string, string) p0) => p0.Item2 != sv0.ToString();
+        internal bool IsOtherScale((string, string) preset) => preset.Item2 != startScale.ToString();
 
         /// <summary>
         /// The capacity field is cleared because ApplyStands prefers a positive number typed there
