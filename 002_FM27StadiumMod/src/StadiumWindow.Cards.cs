@@ -656,8 +656,7 @@ namespace FM27StadiumMod
                 string font = a.Font ?? "sport";
                 // Font names no longer offered ("classic", "bold", "narrow", "wide") show as
                 // "sport" and are saved as "sport".
-                string font0 = font == "classic" || font == "bold" || font == "narrow" || font == "wide" ? "sport" : font;
-                font = font0;
+                font = font == "classic" || font == "bold" || font == "narrow" || font == "wide" ? "sport" : font;
                 c.Add(Caption("Font"));
                 c.Add(Chips(new[] { ("Spor", "sport"), ("Dar", "condensed"), ("Impact", "impact"), ("Kalın", "black"), ("Klasik LED", "dot") }, font, v => font = v));
                 var txtCol = ColorRow(c, "Yazı rengi", a.TextColor ?? "#FFFFFF");
@@ -671,8 +670,7 @@ namespace FM27StadiumMod
                 var c = Card(_right, "LOGOLAR");
                 c.Add(Caption("Her logo: arka plan, boyut · 'Her arada' = sabit sponsor"));
                 // `SideBySide` is clamped to 1–5 so one chip is always selected.
-                int sc0 = Math.Clamp(a.SideBySide, 1, 5);
-                string sideBy = sc0.ToString();
+                string sideBy = Math.Clamp(a.SideBySide, 1, 5).ToString();
                 c.Add(Caption("Panoda yan yana logo"));
                 c.Add(Chips(new[] { ("1", "1"), ("2", "2"), ("3", "3"), ("4", "4"), ("5", "5") }, sideBy, v => { sideBy = v; }));
                 _readers.Add(() => { a.SideBySide = int.Parse(sideBy); });

@@ -309,10 +309,9 @@ namespace FM27StadiumMod
             // screen gives 0.5.
             float toPhys = worldR.width / Screen.width;
             const float LedCard = 256f;
-            float logicalPerCard = 1f;
             // The Max keeps the division away from zero or tiny widths. Example: a 512-unit-wide
             // strip gives 256/512 = 0.5 LED px per unit.
-            float perCard = LedCard / Math.Max(logicalPerCard, _ledStrip.worldBound.width);
+            float perCard = LedCard / Math.Max(1f, _ledStrip.worldBound.width);
 
             // Example: a 10 px mouse move with toPhys 0.5 and perCard 0.5 gives 2.5 LED px. The y
             // delta is added as the Input System reports it.
