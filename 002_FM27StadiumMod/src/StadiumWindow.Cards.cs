@@ -812,7 +812,7 @@ namespace FM27StadiumMod
                     bigSlot.Add(acts);
                     // Clicking a thumbnail only changes the selection and toggles row visibility,
                     // with no rebuild.
-                    thumbBtn.clicked += (Il2CppSystem.Action)new Action(() => { _selLogo = file; ShowSelected(); });
+                    thumbBtn.clicked += new Action(() => { _selLogo = file; ShowSelected(); });
                     logoRows.Add((file, row, bigSlot));
                     scroll.Add(row);
                 }

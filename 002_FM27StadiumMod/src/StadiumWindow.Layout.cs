@@ -120,7 +120,7 @@ internal static partial class StadiumWindow
                 Size(strip, 3f, 14f); Radius(strip, 2f); Bg(strip, Accent);
                 b.Add(strip);
                 // Storing _rightTab lets a later FinishTabs reopen the same category.
-                b.clicked += (Il2CppSystem.Action)new Action(() => { _rightTab = tab; tabs.Show(tab); });
+                b.clicked += new Action(() => { _rightTab = tab; tabs.Show(tab); });
                 buttons.Add((b, strip, t));
                 bar.Add(b);
             }

@@ -197,7 +197,7 @@ namespace FM27StadiumMod
             t.style.fontSize = Px(12);
             t.style.minHeight = Px(30);
             // placing the caret must not select the whole value
-            try { ((TextInputBaseField<string>)t).textSelection.selectAllOnFocus = false; ((TextInputBaseField<string>)t).textSelection.selectAllOnMouseUp = false; }
+            try { t.textSelection.selectAllOnFocus = false; t.textSelection.selectAllOnMouseUp = false; }
             catch { /* the flag not present in this engine version */ }
             // Being read-only and non-focusable stops the engine from starting its own focus or
             // typing, so TickFieldFocus and TextEntry stay the only way into the box.
@@ -308,7 +308,7 @@ namespace FM27StadiumMod
         // move keyboard focus without an in-game pointer click
         static void FocusField(TextField f, bool toEnd)
         {
-            (Inner(f) ?? (VisualElement)f).Focus();
+            (Inner(f) ?? f).Focus();
             // The inner input is focused first, then the field itself.
             f.Focus();
             if (toEnd)
