@@ -19,7 +19,7 @@ namespace FM27StadiumMod
     /// <summary>3-D preview stadium for the studio outside a match.</summary>
     internal static class PreviewStadium
     {
-        private const int Layer = 30;
+        internal const int Layer = 30;
 
         /// <summary>World position of the model's pitch centre; the studio camera orbits it.</summary>
         public static Vector3 Origin => new Vector3(0f, -500f, 0f);

@@ -94,7 +94,7 @@ namespace FM27StadiumMod
                 {
                     // Preview model renders on layer 30 only, against a plain
                     // daylight background.
-                    _cam.cullingMask = 1 << 30;
+                    _cam.cullingMask = 1 << PreviewStadium.Layer;
                     _cam.clearFlags = CameraClearFlags.SolidColor;
                     _cam.backgroundColor = new Color(0.36f, 0.50f, 0.68f);
                     _cam.farClipPlane = 1500f;
