@@ -564,7 +564,7 @@ internal static partial class StadiumWindow
             {
                 var sel = v == cur;
                 Bg(b, sel ? new Color(1f, 0.82f, 0.31f) : new Color(1, 1, 1, 0.07f));
-                b.style.color = sel ? new StyleColor((new Color(0.08f, 0.16f, 0.25f))) : new StyleColor(Muted);
+                b.style.color = sel ? new StyleColor(new Color(0.08f, 0.16f, 0.25f)) : new StyleColor(Muted);
             }
         }
         foreach (var (label, value) in opts)
