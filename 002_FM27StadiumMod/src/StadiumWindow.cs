@@ -288,7 +288,7 @@ internal static partial class StadiumWindow
             // is shown.
             var rec = ResolveRec(Key) ?? ClubDirectory.Synth(ClubDirectory.ByKey(Key));
             int cur = rec?.Capacity ?? 0;
-            int newCap = SchemaPreview.EffectiveStandsPublic(_work.Stands, rec).Values.Sum(x => x.Capacity);
+            int newCap = SchemaPreview.EffectiveStands(_work.Stands, rec).Values.Sum(x => x.Capacity);
             // A positive Scale overrides the summed stands and is capped at 140,000, so a Scale of
             // 200,000 shows 140,000. A Scale that is null or 0 leaves the sum in place.
             if (_work.Stands?.Scale is int s && s > 0) newCap = Math.Min(140_000, s);
@@ -346,8 +346,8 @@ internal static partial class StadiumWindow
             // The screen position is scaled by the host's size relative to the screen, and y is
             // flipped. For example, with a 1920×1080 screen and a 960×540 host, the mouse at (400,
             // 1000) maps to (200, 40).
-            float kx = b.width / Screen.width, ky2 = b.height / Screen.height;
-            var pp = new Vector2(p.x * kx, (Screen.height - p.y) * ky2);
+            float kx = b.width / Screen.width, ky = b.height / Screen.height;
+            var pp = new Vector2(p.x * kx, (Screen.height - p.y) * ky);
             bool inView = _view.worldBound.Contains(pp);
             // The LED strip sits inside the view but stays clear of the 3D controls.
             return inView && !(_ledStrip?.parent?.worldBound.Contains(pp) ?? false);
