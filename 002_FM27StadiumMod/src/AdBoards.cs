@@ -323,7 +323,6 @@ internal static class AdBoards
                 // Bands follow the order of the scan list, and a skipped centre board still uses
                 // up its place in a band.
                 var tex = texs[(i / per) % n];
-                Texture? tex2 = tex;
                 if (m == null) continue;
 
                 // The stock material is grey only because the vanilla ad's
@@ -333,11 +332,11 @@ internal static class AdBoards
                 // so the blue run stays blue and red/white runs stay theirs.
                 bool cur1 = m.GetTexture(BaseMap) == tex;
                 // A material with no second slot counts as already matching in that slot.
-                bool cur2 = !m.HasProperty(AdTexture2) || m.GetTexture(AdTexture2) == tex2;
+                bool cur2 = !m.HasProperty(AdTexture2) || m.GetTexture(AdTexture2) == tex;
                 if (cur1 && cur2) continue;
                 Save(m);
                 m.SetTexture(BaseMap, tex);
-                if (m.HasProperty(AdTexture2)) m.SetTexture(AdTexture2, tex2);
+                if (m.HasProperty(AdTexture2)) m.SetTexture(AdTexture2, tex);
                 if (m.HasProperty(HasTwoAds)) m.SetFloat(HasTwoAds, 1f);
             }
         }
