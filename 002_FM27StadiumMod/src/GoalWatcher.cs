@@ -322,14 +322,14 @@ internal static class GoalWatcher
             var e = ents[i];
             // Non-player entries and players in tracksuits are not on the pitch.
             if (e.kind != SI.Match.EntityKind.Player || e.teamIndex != team
-                || (bool)e.isWearingTracksuit)
+                || e.isWearingTracksuit)
             {
                 continue;
             }
             string n = NameOf(e.uniqueID);
             if (n != null)
             {
-                list.Add((e.shirtNumber, n, (bool)e.isWearingGoalKeeperKit));
+                list.Add((e.shirtNumber, n, e.isWearingGoalKeeperKit));
             }
         }
         // Goalkeeper kits sort before everyone else, and each group sorts by ascending shirt
