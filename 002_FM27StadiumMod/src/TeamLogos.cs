@@ -96,10 +96,9 @@ namespace FM27StadiumMod
             var read = new Texture2D(128, 128, TextureFormat.RGBA32, false);
             try
             {
-                var clearPrev = RenderTexture.active;
                 RenderTexture.active = rt;
                 GL.Clear(true, true, new Color(0f, 0f, 0f, 0f)); // transparent, not rt's prior contents
-                RenderTexture.active = clearPrev;
+                RenderTexture.active = prev;
                 // Copies only the part of the logo selected by scale and offset, stretched over
                 // the 128x128 target.
                 Graphics.Blit(tex, rt, scale, off);
