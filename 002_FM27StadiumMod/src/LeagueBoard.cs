@@ -68,7 +68,7 @@ internal static class LeagueBoard
         for (int py = 0; py < H; py++)
         {
             // Darker towards the top and bottom edges.
-            float lift = 1f - Mathf.Abs(py - 96f) / 192f * 0.5f;
+            float lift = 1f - Mathf.Abs(py - 96f) / H * 0.5f;
             var c = new Color32((byte)Mathf.Min(255, bg.r * lift), (byte)Mathf.Min(255, bg.g * lift), (byte)Mathf.Min(255, bg.b * lift), 255);
             // The stripes, rows 10–14 and 177–181, take the text colour, while the lettering below
             // takes the accent colour.
