@@ -270,8 +270,8 @@ internal static class SponsorData
             {
                 entry.Qid = qid;
                 var ent = await GetAsync($"{Plugin.WikidataApi.Value}?action=wbgetentities&format=json&props=claims&ids={qid}");
-                using var doc2 = JsonDocument.Parse(ent);
-                var claims = doc2.RootElement.GetProperty("entities").GetProperty(qid).GetProperty("claims");
+                using var claimsDoc = JsonDocument.Parse(ent);
+                var claims = claimsDoc.RootElement.GetProperty("entities").GetProperty(qid).GetProperty("claims");
                 var sponsorIds = new List<string>();
 
                 // Only current sponsors: skip deprecated statements, and keep only the
@@ -303,11 +303,11 @@ internal static class SponsorData
                     // response and get skipped by the TryGetProperty check in the loop.
                     var labels = await GetAsync(
                         $"{Plugin.WikidataApi.Value}?action=wbgetentities&format=json&props=labels&languages=en|tr|de|es|it|fr&ids={string.Join("|", sponsorIds.Distinct().Take(40))}");
-                    using var doc3 = JsonDocument.Parse(labels);
+                    using var labelsDoc = JsonDocument.Parse(labels);
                     foreach (var sid in sponsorIds.Distinct())
                     {
-                        var ent3 = doc3.RootElement.GetProperty("entities");
-                        if (!ent3.TryGetProperty(sid, out var e3) || !e3.TryGetProperty("labels", out var lab)) continue;
+                        var ents = labelsDoc.RootElement.GetProperty("entities");
+                        if (!ents.TryGetProperty(sid, out var sponsorEnt) || !sponsorEnt.TryGetProperty("labels", out var lab)) continue;
                         string name = null;
                         foreach (var lang in new[] { "en", "tr", "de", "es", "it", "fr" })
                             if (lab.TryGetProperty(lang, out var nm)) { name = nm.GetProperty("value").GetString(); break; }
