@@ -27,7 +27,7 @@ internal static class Loc
     /// The path is rebuilt from Plugin.DataDir on every use, so the getter's read and the setter's
     /// write always target the same ui_language.txt in that folder.
     /// </summary>
-    private static string File_ => Path.Combine(Plugin.DataDir, "ui_language.txt");
+    private static string LanguageFile => Path.Combine(Plugin.DataDir, "ui_language.txt");
 
     /// <summary>
     /// Public language code. Reading it can only yield "tr" or "en". The first read resolves and
@@ -43,7 +43,7 @@ internal static class Loc
             // The saved text is trimmed and lowercased, so a file holding "EN" plus a newline
             // reads as "en". Any exception from the existence check or the read is swallowed,
             // which leaves _lang null so the culture fallback below decides.
-            try { if (File.Exists(File_)) _lang = File.ReadAllText(File_).Trim().ToLowerInvariant(); } catch { }
+            try { if (File.Exists(LanguageFile)) _lang = File.ReadAllText(LanguageFile).Trim().ToLowerInvariant(); } catch { }
             // Anything but exactly "tr" or "en" falls back to the system UI culture. That covers a
             // missing file, a failed read, or text such as "english". A Turkish UI culture gives
             // "tr" and every other culture gives "en". This fallback is only cached and never
@@ -62,7 +62,7 @@ internal static class Loc
             // The folder is created first so that the write does not fail when it is missing.
             // Failures of either step are swallowed. The in-memory choice still holds for this
             // run, but a later fresh read would find the old file or fall back to the culture.
-            try { Directory.CreateDirectory(Plugin.DataDir); File.WriteAllText(File_, _lang); } catch { }
+            try { Directory.CreateDirectory(Plugin.DataDir); File.WriteAllText(LanguageFile, _lang); } catch { }
         }
     }
 
