@@ -213,12 +213,12 @@ internal static class ClubDirectory
         List<ulong>? bindList = null, List<ulong>? nodeList = null)
     {
         var node = $"{Plugin.Root}C{++_gen}";
-        ulong c;
-        try { c = GameData.Set(node, value); }
+        ulong nid;
+        try { nid = GameData.Set(node, value); }
         catch (Exception e) { Plugin.Logger.LogWarning($"Clubs: {e.Message}"); return null; }
         // A zero node id means nothing was stored, so no bindings are made.
-        if (c == 0) return null;
-        (nodeList ?? (search ? _searchNodes : _nodes)).Add(c);
+        if (nid == 0) return null;
+        (nodeList ?? (search ? _searchNodes : _nodes)).Add(nid);
         var binds = bindList ?? (search ? _searchBinds : _binds);
 
         var club = new Club();
