@@ -143,12 +143,12 @@ internal static partial class GameData {
     public static void Unbind(ulong key) {
         // Handles unknown to _live are ignored: never bound here, already unbound, or dropped. A
         // second Unbind of the same handle therefore does nothing.
-        if (key == 0 || !_live.TryGetValue(key, out var cb)) return;
+        if (key == 0 || !_live.TryGetValue(key, out var entry)) return;
         try {
             var k = new BindModel.Key(key);
             // The handle is wrapped back into a Key, and the same delegate instance stored at bind
             // time is passed.
-            Data?.Unbind(ref k, cb.cb);
+            Data?.Unbind(ref k, entry.cb);
         } catch { }
         // The entry is removed even when the native unbind threw or the store was gone, so it
         // never outlives this call.
