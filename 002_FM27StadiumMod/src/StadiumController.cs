@@ -154,8 +154,8 @@ namespace FM27StadiumMod
             }
             // Failures are logged and swallowed every frame so they never reach the stadium
             // polling below.
-            try { GameAdCache.Tick(); } catch (Exception e) { Plugin.Logger.LogWarning((object)$"Advert cache: {e.Message}"); }
-            try { StadiumWindow.Tick(); } catch (Exception e) { Plugin.Logger.LogError((object)$"Window: {e}"); }
+            try { GameAdCache.Tick(); } catch (Exception e) { Plugin.Logger.LogWarning($"Advert cache: {e.Message}"); }
+            try { StadiumWindow.Tick(); } catch (Exception e) { Plugin.Logger.LogError($"Window: {e}"); }
             // Independent of Stadium instances (also used from the menu).
             LiveRebuild.Tick();
 
@@ -220,7 +220,7 @@ namespace FM27StadiumMod
                     // steps run again on their next comparison, provided ConfigStore.Version is
                     // never -1.
                     _appliedConfigVersion = _ledConfigVersion = _gameAdsVersion = -1;
-                    Plugin.Logger.LogInfo((object)$"Stadium detected (instance {instanceId}); waiting {SettleDelay}s for stands to load");
+                    Plugin.Logger.LogInfo($"Stadium detected (instance {instanceId}); waiting {SettleDelay}s for stands to load");
                     return;
                 }
 
@@ -470,9 +470,9 @@ namespace FM27StadiumMod
                 Effects.Fireworks(_stadium, bg, fg);
                 // Title matches get a second burst with the two colours swapped.
                 if (GoalWatcher.TitleOnTheLine) Effects.Fireworks(_stadium, fg, bg);
-                Plugin.Logger.LogInfo((object)$"Fireworks ({mine}-{yours}{(GoalWatcher.TitleOnTheLine ? ", title" : "")})");
+                Plugin.Logger.LogInfo($"Fireworks ({mine}-{yours}{(GoalWatcher.TitleOnTheLine ? ", title" : "")})");
             }
-            catch (Exception e) { Plugin.Logger.LogWarning((object)$"Fireworks: {e.Message}"); }
+            catch (Exception e) { Plugin.Logger.LogWarning($"Fireworks: {e.Message}"); }
         }
 
         /// <summary>
@@ -538,7 +538,7 @@ namespace FM27StadiumMod
                 if (home && _stadium != null && ConfigStore.For(_stadium.StadiumID)?.Effects?.Confetti != false)
                     Effects.Confetti(_stadium, GoalWatcher.HomeBg, GoalWatcher.HomeFg);
             }
-            catch (Exception e) { Plugin.Logger.LogWarning((object)$"Confetti: {e.Message}"); }
+            catch (Exception e) { Plugin.Logger.LogWarning($"Confetti: {e.Message}"); }
 
             var ads = CurrentAds();
             if (ads == null || ads.Goal == null || !ads.Goal.Enabled) return;
