@@ -143,7 +143,7 @@ internal static class StadiumDumper
                 // reports a destroyed object as null even though the reference is not null. A live
                 // value prints as, for example, Material:'Pitch'.
                 if (v == null) val = "null";
-                else if (v is Object o) val = o == null ? "null(destroyed)" : $"{((Il2CppSystem.Object)o).GetIl2CppType().Name}:'{o.name}'";
+                else if (v is Object o) val = o == null ? "null(destroyed)" : $"{o.GetIl2CppType().Name}:'{o.name}'";
                 else if (v is Il2CppSystem.Object i) val = $"{i.GetIl2CppType().FullName}: {SafeToString(i)}";
                 else val = v.ToString()!;
             }
@@ -180,7 +180,7 @@ internal static class StadiumDumper
             // A null entry is shown as <missing> rather than dropped, so the gap stays visible in
             // the list.
             if (c == null) { names.Add("<missing>"); continue; }
-            var tn = ((Il2CppSystem.Object)c).GetIl2CppType().FullName;
+            var tn = c.GetIl2CppType().FullName;
             if (tn == "UnityEngine.Transform") continue; // every transform has one
             names.Add(tn);
         }
