@@ -414,13 +414,13 @@ namespace FM27StadiumMod
                     // no competition gives mixed.
                     var mode = (ads.GameAds ?? "auto").ToLowerInvariant();
                     if (mode == "cups") mode = "auto";
-                    bool cup        = _leds.Count > 0 && _leds[0].HasOwnContent;
+                    bool ownContent = _leds.Count > 0 && _leds[0].HasOwnContent;
                     bool competition = SeatColorOverride.IsBrandedCompetition;
                     bool game       = mode == "always"
                                       || (mode == "cupsonly" || mode == "auto") && competition
-                                      || mode == "auto" && !cup;
-                    bool only       = competition || (mode == "auto" && !cup);
-                    Plugin.Logger.LogInfo($"Game adverts on LED: mode={mode}, competition={SeatColorOverride.Competition}, own content={cup} -> {(game ? (only ? "only game ads" : "mixed") : "no")}");
+                                      || mode == "auto" && !ownContent;
+                    bool only       = competition || (mode == "auto" && !ownContent);
+                    Plugin.Logger.LogInfo($"Game adverts on LED: mode={mode}, competition={SeatColorOverride.Competition}, own content={ownContent} -> {(game ? (only ? "only game ads" : "mixed") : "no")}");
                     // Competitions keep all their adverts; otherwise the
                     // switched-off club adverts are left out.
                     var gameTextures = competition
