@@ -767,10 +767,10 @@ namespace FM27StadiumMod
             if (ads.LeagueBoard && !SeatColorOverride.IsBrandedCompetition &&
                 (mode == "league" || (mode == "auto" && !gameIsCompetition)))
             {
-                string league2 = LeagueBoard.CompetitionName;
-                league = LeagueBoard.Texture(league2, 0);
-                l1     = LeagueBoard.Texture(league2, -1);
-                l2     = LeagueBoard.Texture(league2, 1);
+                string leagueName = LeagueBoard.CompetitionName;
+                league = LeagueBoard.Texture(leagueName, 0);
+                l1     = LeagueBoard.Texture(leagueName, -1);
+                l2     = LeagueBoard.Texture(leagueName, 1);
             }
             AdBoards.ApplyCentre(_stadium, league, l1, l2);
         }
