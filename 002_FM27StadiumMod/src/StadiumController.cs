@@ -133,7 +133,7 @@ namespace FM27StadiumMod
                     // are used when a club or its short name is not found.
                     var home = ClubDirectory.FindById(SeatColorOverride.HomeTeamId)?.Short ?? "EV";
                     var away = ClubDirectory.FindById(SeatColorOverride.AwayTeamId)?.Short ?? "DEP";
-                    Dressing.UpdateBoards(Short3(home), Short3(away),
+                    Dressing.UpdateBoards(ScoreboardName(home), ScoreboardName(away),
                         GoalWatcher.HomeScore, GoalWatcher.AwayScore, (int)GoalWatcher.Minute);
                 }
                 catch { }
@@ -446,7 +446,7 @@ namespace FM27StadiumMod
         /// empty. E.g. ' inter city fc ' becomes 'İNTER CİTY FC' (13 characters) and then 'İNTER
         /// CİTY F'.
         /// </summary>
-        private static string Short3(string n)
+        private static string ScoreboardName(string n)
         {
             n = (n ?? "").Trim().ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
             return n.Length > 12 ? n.Substring(0, 12) : n;
