@@ -487,7 +487,7 @@ internal static class StadiumExtras
     {
         // A comma list of slots flagged for renovation, such as "left,right"; it feeds the key and
         // counts as a request.
-        var lastText = st?.Slots == null ? "" : string.Join(",",
+        var renovating = st?.Slots == null ? "" : string.Join(",",
             System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(st.Slots,
                 x => x.Value?.Renovation == true), x => x.Key));
         var cfg = ConfigStore.For(s.StadiumID);
@@ -495,7 +495,7 @@ internal static class StadiumExtras
         // instance. Any setting change, a new stadium or new flags therefore forces a full
         // rebuild.
         var key = st == null ? "" :
-            $"{st.RoofColor}|{st.RoofText}|{st.RoofTextSlot}|{st.RoofTextColor}|{st.RoofTextBg}|{st.RoofTextMode}|{st.RoofLogo}|{st.SeatText}|{st.SeatTextSlot}|{(st.SeatTexts == null ? "" : string.Join(",", System.Linq.Enumerable.Select(st.SeatTexts, x => x.Key + "=" + x.Value)))}|{st.SeatTextColor}|{st.SeatSecondaryColor}|{lastText}|{st.ConcreteColor}|{st.Flags}|{st.FlagSlots}|{st.FlagPoles}|{string.Join(",", st.FlagList ?? System.Array.Empty<string>())}|{st.BigFlag}|{st.Scoreboard}|{st.ScoreboardStyle}|{cfg?.Pitch?.Surround}|{cfg?.Dugouts?.Style}|{cfg?.Dugouts?.BodyColor}|{FlagStore.Version}|{s.GetInstanceID()}";
+            $"{st.RoofColor}|{st.RoofText}|{st.RoofTextSlot}|{st.RoofTextColor}|{st.RoofTextBg}|{st.RoofTextMode}|{st.RoofLogo}|{st.SeatText}|{st.SeatTextSlot}|{(st.SeatTexts == null ? "" : string.Join(",", System.Linq.Enumerable.Select(st.SeatTexts, x => x.Key + "=" + x.Value)))}|{st.SeatTextColor}|{st.SeatSecondaryColor}|{renovating}|{st.ConcreteColor}|{st.Flags}|{st.FlagSlots}|{st.FlagPoles}|{string.Join(",", st.FlagList ?? System.Array.Empty<string>())}|{st.BigFlag}|{st.Scoreboard}|{st.ScoreboardStyle}|{cfg?.Pitch?.Surround}|{cfg?.Dugouts?.Style}|{cfg?.Dugouts?.BodyColor}|{FlagStore.Version}|{s.GetInstanceID()}";
         if (key == _roofKey) return;
         // Undoes everything from the last pass before building, so removed settings leave nothing
         // behind.
@@ -535,7 +535,7 @@ internal static class StadiumExtras
         bool more = ConfigStore.TryColor(st.RoofColor, out _)
                     || !string.IsNullOrWhiteSpace(st.RoofText)
                     || SeatTextPlan(st).Count > 0
-                    || lastText.Length > 0
+                    || renovating.Length > 0
                     || st.ConcreteColor != null
                     || (st.Flags ?? "none") != "none" || st.FlagPoles == true || st.BigFlag == true
                     || (st.Scoreboard ?? "none") != "none";
