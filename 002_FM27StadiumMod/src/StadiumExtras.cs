@@ -532,7 +532,7 @@ internal static class StadiumExtras
 
         // This is true when anything at all was requested; flags and the scoreboard count unless
         // they are "none".
-        bool more = ConfigStore.TryColor(st.RoofColor, out _)
+        bool requested = ConfigStore.TryColor(st.RoofColor, out _)
                     || !string.IsNullOrWhiteSpace(st.RoofText)
                     || SeatTextPlan(st).Count > 0
                     || renovating.Length > 0
@@ -540,7 +540,7 @@ internal static class StadiumExtras
                     || (st.Flags ?? "none") != "none" || st.FlagPoles == true || st.BigFlag == true
                     || (st.Scoreboard ?? "none") != "none";
         // Leaving the key unset makes the next Apply repeat the whole pass.
-        if (!more || applied > 0) _roofKey = key; // keep retrying until the bays exist
+        if (!requested || applied > 0) _roofKey = key; // keep retrying until the bays exist
         if (applied > 0) Plugin.Logger.LogInfo($"Roofs: tint/sign applied ({applied})");
     }
 
