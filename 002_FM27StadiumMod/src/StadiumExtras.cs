@@ -438,9 +438,9 @@ internal static class StadiumExtras
 
         // Without heating the originals are written back, so turning heating off restores any snow
         // or frost.
-        foreach (var p2 in new[] { "_SnowIntensity", "_Snow", "_Frost", "_FrostIntensity" })
-            if (Is(m, p2, FLOAT))
-                Set(m, p2, p?.Heating == true ? 0f : OrigF(m, p2)); // heated pitch: no snow/frost
+        foreach (var prop in new[] { "_SnowIntensity", "_Snow", "_Frost", "_FrostIntensity" })
+            if (Is(m, prop, FLOAT))
+                Set(m, prop, p?.Heating == true ? 0f : OrigF(m, prop)); // heated pitch: no snow/frost
     }
 
     /// <summary>
