@@ -419,8 +419,8 @@ internal static class StadiumExtras
             OrigC(m, "_LineColor");
             Set(m, "_LineColor", lc);
         }
-        else if (_pitchSaved.TryGetValue("_LineColor", out var o0))
-            Set(m, "_LineColor", (Color)o0);
+        else if (_pitchSaved.TryGetValue("_LineColor", out var original))
+            Set(m, "_LineColor", (Color)original);
         // The width percent, held to 60–160, scales the original thickness; a setting of 200 is
         // treated as 160, giving 1.6 times.
         if (Is(m, "_LineThickness", FLOAT))
