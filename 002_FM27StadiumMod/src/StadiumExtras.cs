@@ -83,8 +83,8 @@ internal static class StadiumExtras
         // colour, and destroys badges, signs and the stand dressing. It nulls the roof and dugout
         // keys so the next Apply rebuilds from scratch instead of seeing an unchanged key.
         UndoRoofs();
-        foreach (var (m, (c, k)) in _lightSaved)
-            if (m != null) { m.color = c; m.intensity = k; }
+        foreach (var (l, (c, i)) in _lightSaved)
+            if (l != null) { l.color = c; l.intensity = i; }
         _lightSaved.Clear();
         _roofKey = null;
         RestorePitch();
