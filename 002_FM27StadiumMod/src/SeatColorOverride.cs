@@ -214,29 +214,29 @@ namespace FM27StadiumMod
             ConfigStore.Poll();
 
             var stadium = setup.Stadium;
-            var info2 = stadium.stadiumSetupInfo;
+            var stadiumInfo = stadium.stadiumSetupInfo;
 
-            Plugin.Logger.LogInfo($"[{source}] Match setup: stadiumID={info2.stadiumID} capacity={info2.stadiumCapacity} age={info2.stadiumAge} " +
-                $"enclosed={info2.isEnclosed} seatsOnly={info2.usesSeatsOnly} " +
-                $"seat1={Hex(info2.primarySeatColor)} seat2={Hex(info2.secondarySeatColor)} " +
-                $"stands T={S(info2.topStandSetupInfo)} B={S(info2.botStandSetupInfo)} L={S(info2.leftStandSetupInfo)} R={S(info2.rightStandSetupInfo)} " +
+            Plugin.Logger.LogInfo($"[{source}] Match setup: stadiumID={stadiumInfo.stadiumID} capacity={stadiumInfo.stadiumCapacity} age={stadiumInfo.stadiumAge} " +
+                $"enclosed={stadiumInfo.isEnclosed} seatsOnly={stadiumInfo.usesSeatsOnly} " +
+                $"seat1={Hex(stadiumInfo.primarySeatColor)} seat2={Hex(stadiumInfo.secondarySeatColor)} " +
+                $"stands T={S(stadiumInfo.topStandSetupInfo)} B={S(stadiumInfo.botStandSetupInfo)} L={S(stadiumInfo.leftStandSetupInfo)} R={S(stadiumInfo.rightStandSetupInfo)} " +
                 $"pitch type={stadium.pitchSetupInfo.pitchType} pattern={stadium.pitchSetupInfo.pitchPattern}");
 
             // Only seat colours are applied on this path; the stand layout is applied only in
             // GetStadiumSetupPostfix.
-            var cfg = ConfigStore.For(info2.stadiumID)?.Stands;
+            var cfg = ConfigStore.For(stadiumInfo.stadiumID)?.Stands;
             if (cfg == null) return;
 
             bool changed = false;
-            if (ConfigStore.TryColor(cfg.SeatColor, out var seat1)) { info2.primarySeatColor = seat1; changed = true; }
-            if (ConfigStore.TryColor(cfg.SeatSecondaryColor, out var seat2)) { info2.secondarySeatColor = seat2; changed = true; }
+            if (ConfigStore.TryColor(cfg.SeatColor, out var seat1)) { stadiumInfo.primarySeatColor = seat1; changed = true; }
+            if (ConfigStore.TryColor(cfg.SeatSecondaryColor, out var seat2)) { stadiumInfo.secondarySeatColor = seat2; changed = true; }
 
             // When neither colour parses, nothing is written back to the setup.
             if (!changed) return;
 
             // Both levels are written back: the info into the stadium copy, then the stadium into
             // the setup, since each read handed out a copy.
-            stadium.stadiumSetupInfo = info2;
+            stadium.stadiumSetupInfo = stadiumInfo;
             setup.Stadium = stadium;
 
             // read it back to confirm it stuck (struct copy gotcha)
