@@ -80,19 +80,19 @@ namespace FM27StadiumMod
                 }
 
                 int seats = -1;
-                object bag = null;
+                object seatsController = null;
                 try
                 {
-                    // If m_crowdController is null, bag stays null and SeatCount reports -1.
-                    bag = _api.m_crowdController?.m_crowdSeatsController;
-                    seats = SeatCount(bag);
+                    // If m_crowdController is null, seatsController stays null and SeatCount reports -1.
+                    seatsController = _api.m_crowdController?.m_crowdSeatsController;
+                    seats = SeatCount(seatsController);
                 }
                 catch { }
 
                 // Dumps when stands go from none (0, or -1 before the first tick) to some. This
                 // happens once per binding, and again if the stands disappear and come back.
                 if (stands > 0 && _lastStands <= 0 && stadium != null)
-                    SeatDump.Write(stadium, bag, new[] { stadium.TopStand, stadium.BottomStand, stadium.LeftStand, stadium.RightStand });
+                    SeatDump.Write(stadium, seatsController, new[] { stadium.TopStand, stadium.BottomStand, stadium.LeftStand, stadium.RightStand });
                 if (stands != _lastStands || seats != _lastSeats || locators != _lastLocators)
                 {
                     // Locator names are appended only when the locator count itself changed.
@@ -101,13 +101,13 @@ namespace FM27StadiumMod
                 }
 
                 // Poll the controller's flags - only log when they change.
-                string sig = Values(bag) + " | " + Values(_api.m_crowdController);
+                string sig = Values(seatsController) + " | " + Values(_api.m_crowdController);
                 if (sig != _lastSig)
                 {
                     Plugin.Logger.LogInfo($"[seats] t={t:0.00}s frame={Time.frameCount} state: {Diff(_lastSig, sig)}");
                     // A rebuild just finished (Building True -> False): dump the layout again.
                     if (_lastSig != null && _lastSig.Contains("IsBuilding=True") && sig.Contains("IsBuilding=False") && stadium != null)
-                        SeatDump.Write(stadium, bag, new[] { stadium.TopStand, stadium.BottomStand, stadium.LeftStand, stadium.RightStand });
+                        SeatDump.Write(stadium, seatsController, new[] { stadium.TopStand, stadium.BottomStand, stadium.LeftStand, stadium.RightStand });
                     // The baseline is updated only after the diff, so each state line shows what
                     // changed since the previous logged state.
                     _lastSig = sig;
