@@ -175,10 +175,10 @@ namespace FM27StadiumMod
             // Going from "IsBuilding=True;N=3;" to "IsBuilding=False;N=3;" yields
             // "IsBuilding=False". Entries that disappeared are not shown.
             var prev = new System.Collections.Generic.HashSet<string>(a.Split(';'));
-            var sb = new System.Collections.Generic.List<string>();
+            var added = new System.Collections.Generic.List<string>();
             foreach (var part in b.Split(';'))
-                if (!prev.Contains(part)) sb.Add(part); // we want the NEW values printed
-            var s = string.Join(";", sb);
+                if (!prev.Contains(part)) added.Add(part); // we want the NEW values printed
+            var s = string.Join(";", added);
             return s.Length > 1500 ? s.Substring(0, 1500) : s;
         }
 
