@@ -115,20 +115,20 @@ internal static class Research
             }
 
             sb.AppendLine("\n## head / face objects (first 40)");
-            int n2 = 0;
+            int headObjects = 0;
             foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
             {
                 var nm = t.name;
                 if (nm.IndexOf("Head", StringComparison.OrdinalIgnoreCase) < 0 &&
                     nm.IndexOf("Face", StringComparison.OrdinalIgnoreCase) < 0) continue;
-                // n2 counts every match but only the first 40 are printed. For example, 55 matches
+                // headObjects counts every match but only the first 40 are printed. For example, 55 matches
                 // give 40 paths and "total 55".
-                if (n2++ < 40) sb.AppendLine(Path(t));
+                if (headObjects++ < 40) sb.AppendLine(Path(t));
             }
-            sb.AppendLine($"total {n2}");
+            sb.AppendLine($"total {headObjects}");
 
             sb.AppendLine("\n## textures with face/portrait/photo in the name (first 40)");
-            int n3 = 0;
+            int faceTextures = 0;
             // FindObjectsOfTypeAll also returns loaded textures that are not in any scene.
             foreach (var tex in Resources.FindObjectsOfTypeAll<Texture2D>())
             {
@@ -137,9 +137,9 @@ internal static class Research
                     nm.IndexOf("portrait", StringComparison.OrdinalIgnoreCase) < 0 &&
                     nm.IndexOf("photo", StringComparison.OrdinalIgnoreCase) < 0 &&
                     nm.IndexOf("headshot", StringComparison.OrdinalIgnoreCase) < 0) continue;
-                if (n3++ < 40) sb.AppendLine($"{nm} {tex.width}x{tex.height} readable={tex.isReadable}");
+                if (faceTextures++ < 40) sb.AppendLine($"{nm} {tex.width}x{tex.height} readable={tex.isReadable}");
             }
-            sb.AppendLine($"total {n3}");
+            sb.AppendLine($"total {faceTextures}");
         }
         catch (Exception ex) { sb.AppendLine("ERROR " + ex); }
 
