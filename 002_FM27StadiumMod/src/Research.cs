@@ -147,10 +147,10 @@ internal static class Research
         {
             // System.IO is spelled out because the class's own Path method hides System.IO.Path
             // here.
-            var out_ = System.IO.Path.Combine(Plugin.DataDir, $"research_{s.StadiumID}.txt");
+            var file = System.IO.Path.Combine(Plugin.DataDir, $"research_{s.StadiumID}.txt");
             // A file left by an earlier process for the same ID is overwritten.
-            File.WriteAllText(out_, sb.ToString());
-            Plugin.Logger.LogInfo($"Research dump written: {out_}");
+            File.WriteAllText(file, sb.ToString());
+            Plugin.Logger.LogInfo($"Research dump written: {file}");
         }
         catch (Exception ex) { Plugin.Logger.LogWarning("Research dump: " + ex.Message); }
     }
