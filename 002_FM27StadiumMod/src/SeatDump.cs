@@ -125,7 +125,7 @@ namespace FM27StadiumMod
                         }
                     }
                 }
-                catch (Exception e2) { sb.AppendLine("config: " + e2.Message); }
+                catch (Exception e) { sb.AppendLine("config: " + e.Message); }
 
                 // The name carries only hours, minutes and seconds, so a second dump in the same
                 // second gets the same path and replaces the first.
