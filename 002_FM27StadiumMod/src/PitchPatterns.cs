@@ -54,7 +54,7 @@ namespace FM27StadiumMod
                     int i = v * Size + u;
                     byte a = 127;                             // surround ring: no tint
                     byte g = 127;
-                    bool pitch = u >= BorderU && u < 512 - BorderU && v >= BorderV && v < 512 - BorderV;
+                    bool pitch = u >= BorderU && u < Size - BorderU && v >= BorderV && v < Size - BorderV;
                     if (f != null && pitch)
                     {
                         float t = f[i];
@@ -87,10 +87,10 @@ namespace FM27StadiumMod
             {
                 // Row 10 gives 0 and row 501 about 0.998; rows outside the band clamp, so the
                 // margins repeat the edge value.
-                float z = (v - BorderV) / (float)(512 - 2 * BorderV);
+                float z = (v - BorderV) / (float)(Size - 2 * BorderV);
                 for (int u = 0; u < Size; u++)
                 {
-                    float x = (u - BorderU) / (float)(512 - 2 * BorderU);
+                    float x = (u - BorderU) / (float)(Size - 2 * BorderU);
                     a[v * Size + u] = f(Mathf.Clamp01(x), Mathf.Clamp01(z));
                 }
             }
