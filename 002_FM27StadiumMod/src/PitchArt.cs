@@ -36,7 +36,7 @@ namespace FM27StadiumMod
             int nx = p?.CountAcross ?? Mathf.RoundToInt(n * 0.65f);
             bool horizontal = string.Equals(p?.Direction, "width", StringComparison.OrdinalIgnoreCase);
             // darkness 0.5..4 -> contrast; flat is plain grass
-            float k4 = Mathf.Clamp(p?.Intensity ?? 2.5f, 0.5f, 4f) / 4f;
+            float k4 = Mathf.Clamp(p?.Intensity ?? 2.5f, PitchPatterns.MinIntensity, PitchPatterns.MaxIntensity) / PitchPatterns.MaxIntensity;
             // Example: stripes at intensity 2.5 and strength 0.16 give k4 0.625 and contrast 0.04
             // + 0.05 = 0.09, so the bands shade the grass ×1.09 and ×0.91; game fixes 0.06 before
             // the strength factor, and flat gives 0.

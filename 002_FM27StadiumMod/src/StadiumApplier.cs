@@ -193,10 +193,10 @@ internal static class StadiumApplier
         {
             // Intensity is clamped to 0.5–4 before comparing and setting: a config value of 6 is
             // written as 4, and a material already at 4 counts as unchanged.
-            if (!Mathf.Approximately(mat.GetFloat(PatternIntensity), Mathf.Clamp(intensity, 0.5f, 4f)))
+            if (!Mathf.Approximately(mat.GetFloat(PatternIntensity), Mathf.Clamp(intensity, PitchPatterns.MinIntensity, PitchPatterns.MaxIntensity)))
             {
                 Save(mat).Floats.TryAdd(PatternIntensity, mat.GetFloat(PatternIntensity));
-                mat.SetFloat(PatternIntensity, Mathf.Clamp(intensity, 0.5f, 4f));
+                mat.SetFloat(PatternIntensity, Mathf.Clamp(intensity, PitchPatterns.MinIntensity, PitchPatterns.MaxIntensity));
                 n++;
             }
         }
