@@ -69,7 +69,7 @@ namespace FM27StadiumMod
                     // the margins; tx likewise spans 4.5..72.5 m.
                     float tz = (fz - byZ) / PitchL;
                     float tx = (fx - fieldZ) / PitchW;
-                    float dy = pattern switch
+                    float band = pattern switch
                     {
                         "stripes" => Sgn(horizontal ? tx : tz, n),
                         "checks" => Sgn(tz, n) * Sgn(tx, Math.Max(1, nx)),
@@ -78,7 +78,7 @@ namespace FM27StadiumMod
                         "game" => Sgn(tz, 20),                 // 20 bands along the pitch
                         _ => 0f,                               // flat
                     };
-                    var col = baseCol * (1f + dy * contrast);
+                    var col = baseCol * (1f + band * contrast);
                     if (dirt || village || sparse)
                     {
                         // patchy surfaces: dirt = bare; village = grass patches on dirt; sparse = mostly grass with dirt patches
