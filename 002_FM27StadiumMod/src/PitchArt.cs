@@ -91,14 +91,14 @@ namespace FM27StadiumMod
                     if (wear > 0.01f)
                     {
                         // worn areas: goal mouths and the centre circle
-                        float g1 = fx - fieldZ - PitchW / 2f;
+                        float across = fx - fieldZ - PitchW / 2f;
                         float h = fz - byZ;
                         float along = Mathf.Min(Mathf.Abs(h), Mathf.Abs(h - PitchL));
                         // The first term is 1 at the middle of each goal line and reaches 0 once
-                        // |g1|/9 + along/7 hits 1.25; the second peaks at 0.6 on the centre spot
+                        // |across|/9 + along/7 hits 1.25; the second peaks at 0.6 on the centre spot
                         // and fades to 0 over 10 m.
-                        float path = Mathf.Max(Mathf.Clamp01(1f - (Mathf.Abs(g1) / 9f + along / 7f) * 0.8f),
-                                               Mathf.Clamp01(1f - Mathf.Sqrt(g1 * g1 + (h - 52.5f) * (h - 52.5f)) / 10f) * 0.6f);
+                        float path = Mathf.Max(Mathf.Clamp01(1f - (Mathf.Abs(across) / 9f + along / 7f) * 0.8f),
+                                               Mathf.Clamp01(1f - Mathf.Sqrt(across * across + (h - 52.5f) * (h - 52.5f)) / 10f) * 0.6f);
                         float nz = Mathf.PerlinNoise(fx * 0.35f, fz * 0.35f);
                         // Example: path 1 and noise 0.5 give (0.9 − 0.35) × 2.2 = 1.21, clamped to
                         // 1, then multiplied by wear × 0.6, so even full wear blends at most 60%
