@@ -168,14 +168,14 @@ internal static class RoofSign
         if (layer >= 0) go.layer = layer;
         // Each sign gets its own 4×4 texture filled with fg, which gives the letters a flat colour
         // through MatFix.Prepare.
-        var white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { hideFlags = HideFlags.DontUnloadUnusedAsset };
+        var solid = new Texture2D(4, 4, TextureFormat.RGBA32, false) { hideFlags = HideFlags.DontUnloadUnusedAsset };
         var px = new Color32[16]; for (int i = 0; i < 16; i++) px[i] = fg;
-        white.SetPixels32(px); white.Apply(false, true);   // non-readable
-        _texs.Add(white);
+        solid.SetPixels32(px); solid.Apply(false, true);   // non-readable
+        _texs.Add(solid);
         var mat = new Material(donor) { name = "FM27StadiumMod_RoofLetters" };
         _mats.Add(mat);
         // The third argument is true only when fg's brightest channel is above 0.25.
-        MatFix.Prepare(mat, white, fg.maxColorComponent > 0.25f);
+        MatFix.Prepare(mat, solid, fg.maxColorComponent > 0.25f);
         mat.SetOverrideTag("RenderType", "Opaque");
         var r = go.GetComponent<MeshRenderer>();
         r.sharedMaterial = mat; r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
