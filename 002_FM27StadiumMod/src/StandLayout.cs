@@ -144,16 +144,16 @@ namespace FM27StadiumMod
                 {
                     if (sc == null) continue;
                     if (sc.Capacity is int cap)
-                        Edit(ref info, slot, s => { s.capacity = Math.Max(0, sc.Capacity!.Value); return s; },
+                        Edit(ref info, slot, s => { s.capacity = Math.Max(0, cap); return s; },
                             applied, $"capacity={sc.Capacity}");
                     if (sc.Age is int age)
-                        Edit(ref info, slot, s => { s.age = Math.Max(0, sc.Age!.Value); return s; },
+                        Edit(ref info, slot, s => { s.age = Math.Max(0, age); return s; },
                             applied, $"age={sc.Age}");
                     if (sc.Roof is bool roof)
-                        Edit(ref info, slot, s => { s.hasRoof = (sbyte)(sc.Roof!.Value ? 1 : 0); return s; },
+                        Edit(ref info, slot, s => { s.hasRoof = (sbyte)(roof ? 1 : 0); return s; },
                             applied, $"roof={sc.Roof}");
                     if (sc.Renovation is bool reno)
-                        Edit(ref info, slot, s => { s.isUnderRennovation = (sbyte)(sc.Renovation!.Value ? 1 : 0); return s; },
+                        Edit(ref info, slot, s => { s.isUnderRennovation = (sbyte)(reno ? 1 : 0); return s; },
                             applied, $"renovation={sc.Renovation}");
                 }
             }
