@@ -36,7 +36,7 @@ namespace FM27StadiumMod
             int nx = p?.CountAcross ?? Mathf.RoundToInt(n * 0.65f);
             bool horizontal = string.Equals(p?.Direction, "width", StringComparison.OrdinalIgnoreCase);
             // darkness 0.5..4 -> contrast; flat is plain grass
-            float k4 = Mathf.Clamp(p?.Intensity ?? 2.5f, 0.5f, 4f) / 4f;
+            float k4 = Mathf.Clamp(p?.Intensity ?? 2.5f, PitchPatterns.MinIntensity, PitchPatterns.MaxIntensity) / PitchPatterns.MaxIntensity;
             // Example: stripes at intensity 2.5 and strength 0.16 give k4 0.625 and contrast 0.04
             // + 0.05 = 0.09, so the bands shade the grass ×1.09 and ×0.91; game fixes 0.06 before
             // the strength factor, and flat gives 0.
@@ -69,7 +69,7 @@ namespace FM27StadiumMod
                     // the margins; tx likewise spans 4.5..72.5 m.
                     float tz = (fz - byZ) / PitchL;
                     float tx = (fx - fieldZ) / PitchW;
-                    float dy = pattern switch
+                    float band = pattern switch
                     {
                         "stripes" => Sgn(horizontal ? tx : tz, n),
                         "checks" => Sgn(tz, n) * Sgn(tx, Math.Max(1, nx)),
@@ -78,7 +78,7 @@ namespace FM27StadiumMod
                         "game" => Sgn(tz, 20),                 // 20 bands along the pitch
                         _ => 0f,                               // flat
                     };
-                    var col = baseCol * (1f + dy * contrast);
+                    var col = baseCol * (1f + band * contrast);
                     if (dirt || village || sparse)
                     {
                         // patchy surfaces: dirt = bare; village = grass patches on dirt; sparse = mostly grass with dirt patches
@@ -91,14 +91,14 @@ namespace FM27StadiumMod
                     if (wear > 0.01f)
                     {
                         // worn areas: goal mouths and the centre circle
-                        float g1 = fx - fieldZ - PitchW / 2f;
+                        float across = fx - fieldZ - PitchW / 2f;
                         float h = fz - byZ;
                         float along = Mathf.Min(Mathf.Abs(h), Mathf.Abs(h - PitchL));
                         // The first term is 1 at the middle of each goal line and reaches 0 once
-                        // |g1|/9 + along/7 hits 1.25; the second peaks at 0.6 on the centre spot
+                        // |across|/9 + along/7 hits 1.25; the second peaks at 0.6 on the centre spot
                         // and fades to 0 over 10 m.
-                        float path = Mathf.Max(Mathf.Clamp01(1f - (Mathf.Abs(g1) / 9f + along / 7f) * 0.8f),
-                                               Mathf.Clamp01(1f - Mathf.Sqrt(g1 * g1 + (h - 52.5f) * (h - 52.5f)) / 10f) * 0.6f);
+                        float path = Mathf.Max(Mathf.Clamp01(1f - (Mathf.Abs(across) / 9f + along / 7f) * 0.8f),
+                                               Mathf.Clamp01(1f - Mathf.Sqrt(across * across + (h - 52.5f) * (h - 52.5f)) / 10f) * 0.6f);
                         float nz = Mathf.PerlinNoise(fx * 0.35f, fz * 0.35f);
                         // Example: path 1 and noise 0.5 give (0.9 − 0.35) × 2.2 = 1.21, clamped to
                         // 1, then multiplied by wear × 0.6, so even full wear blends at most 60%

@@ -133,7 +133,7 @@ namespace FM27StadiumMod
                     // are used when a club or its short name is not found.
                     var home = ClubDirectory.FindById(SeatColorOverride.HomeTeamId)?.Short ?? "EV";
                     var away = ClubDirectory.FindById(SeatColorOverride.AwayTeamId)?.Short ?? "DEP";
-                    Dressing.UpdateBoards(Short3(home), Short3(away),
+                    Dressing.UpdateBoards(ScoreboardName(home), ScoreboardName(away),
                         GoalWatcher.HomeScore, GoalWatcher.AwayScore, (int)GoalWatcher.Minute);
                 }
                 catch { }
@@ -154,8 +154,8 @@ namespace FM27StadiumMod
             }
             // Failures are logged and swallowed every frame so they never reach the stadium
             // polling below.
-            try { GameAdCache.Tick(); } catch (Exception e) { Plugin.Logger.LogWarning((object)$"Advert cache: {e.Message}"); }
-            try { StadiumWindow.Tick(); } catch (Exception e) { Plugin.Logger.LogError((object)$"Window: {e}"); }
+            try { GameAdCache.Tick(); } catch (Exception e) { Plugin.Logger.LogWarning($"Advert cache: {e.Message}"); }
+            try { StadiumWindow.Tick(); } catch (Exception e) { Plugin.Logger.LogError($"Window: {e}"); }
             // Independent of Stadium instances (also used from the menu).
             LiveRebuild.Tick();
 
@@ -220,7 +220,7 @@ namespace FM27StadiumMod
                     // steps run again on their next comparison, provided ConfigStore.Version is
                     // never -1.
                     _appliedConfigVersion = _ledConfigVersion = _gameAdsVersion = -1;
-                    Plugin.Logger.LogInfo((object)$"Stadium detected (instance {instanceId}); waiting {SettleDelay}s for stands to load");
+                    Plugin.Logger.LogInfo($"Stadium detected (instance {instanceId}); waiting {SettleDelay}s for stands to load");
                     return;
                 }
 
@@ -414,13 +414,13 @@ namespace FM27StadiumMod
                     // no competition gives mixed.
                     var mode = (ads.GameAds ?? "auto").ToLowerInvariant();
                     if (mode == "cups") mode = "auto";
-                    bool cup        = _leds.Count > 0 && _leds[0].HasOwnContent;
+                    bool ownContent = _leds.Count > 0 && _leds[0].HasOwnContent;
                     bool competition = SeatColorOverride.IsBrandedCompetition;
                     bool game       = mode == "always"
                                       || (mode == "cupsonly" || mode == "auto") && competition
-                                      || mode == "auto" && !cup;
-                    bool only       = competition || (mode == "auto" && !cup);
-                    Plugin.Logger.LogInfo($"Game adverts on LED: mode={mode}, competition={SeatColorOverride.Competition}, own content={cup} -> {(game ? (only ? "only game ads" : "mixed") : "no")}");
+                                      || mode == "auto" && !ownContent;
+                    bool only       = competition || (mode == "auto" && !ownContent);
+                    Plugin.Logger.LogInfo($"Game adverts on LED: mode={mode}, competition={SeatColorOverride.Competition}, own content={ownContent} -> {(game ? (only ? "only game ads" : "mixed") : "no")}");
                     // Competitions keep all their adverts; otherwise the
                     // switched-off club adverts are left out.
                     var gameTextures = competition
@@ -446,7 +446,7 @@ namespace FM27StadiumMod
         /// empty. E.g. ' inter city fc ' becomes 'İNTER CİTY FC' (13 characters) and then 'İNTER
         /// CİTY F'.
         /// </summary>
-        private static string Short3(string n)
+        private static string ScoreboardName(string n)
         {
             n = (n ?? "").Trim().ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
             return n.Length > 12 ? n.Substring(0, 12) : n;
@@ -470,9 +470,9 @@ namespace FM27StadiumMod
                 Effects.Fireworks(_stadium, bg, fg);
                 // Title matches get a second burst with the two colours swapped.
                 if (GoalWatcher.TitleOnTheLine) Effects.Fireworks(_stadium, fg, bg);
-                Plugin.Logger.LogInfo((object)$"Fireworks ({mine}-{yours}{(GoalWatcher.TitleOnTheLine ? ", title" : "")})");
+                Plugin.Logger.LogInfo($"Fireworks ({mine}-{yours}{(GoalWatcher.TitleOnTheLine ? ", title" : "")})");
             }
-            catch (Exception e) { Plugin.Logger.LogWarning((object)$"Fireworks: {e.Message}"); }
+            catch (Exception e) { Plugin.Logger.LogWarning($"Fireworks: {e.Message}"); }
         }
 
         /// <summary>
@@ -538,7 +538,7 @@ namespace FM27StadiumMod
                 if (home && _stadium != null && ConfigStore.For(_stadium.StadiumID)?.Effects?.Confetti != false)
                     Effects.Confetti(_stadium, GoalWatcher.HomeBg, GoalWatcher.HomeFg);
             }
-            catch (Exception e) { Plugin.Logger.LogWarning((object)$"Confetti: {e.Message}"); }
+            catch (Exception e) { Plugin.Logger.LogWarning($"Confetti: {e.Message}"); }
 
             var ads = CurrentAds();
             if (ads == null || ads.Goal == null || !ads.Goal.Enabled) return;
@@ -767,10 +767,10 @@ namespace FM27StadiumMod
             if (ads.LeagueBoard && !SeatColorOverride.IsBrandedCompetition &&
                 (mode == "league" || (mode == "auto" && !gameIsCompetition)))
             {
-                string league2 = LeagueBoard.CompetitionName;
-                league = LeagueBoard.Texture(league2, 0);
-                l1     = LeagueBoard.Texture(league2, -1);
-                l2     = LeagueBoard.Texture(league2, 1);
+                string leagueName = LeagueBoard.CompetitionName;
+                league = LeagueBoard.Texture(leagueName, 0);
+                l1     = LeagueBoard.Texture(leagueName, -1);
+                l2     = LeagueBoard.Texture(leagueName, 1);
             }
             AdBoards.ApplyCentre(_stadium, league, l1, l2);
         }

@@ -83,8 +83,8 @@ internal static class StadiumExtras
         // colour, and destroys badges, signs and the stand dressing. It nulls the roof and dugout
         // keys so the next Apply rebuilds from scratch instead of seeing an unchanged key.
         UndoRoofs();
-        foreach (var (m, (c, k)) in _lightSaved)
-            if (m != null) { m.color = c; m.intensity = k; }
+        foreach (var (l, (c, i)) in _lightSaved)
+            if (l != null) { l.color = c; l.intensity = i; }
         _lightSaved.Clear();
         _roofKey = null;
         RestorePitch();
@@ -419,8 +419,8 @@ internal static class StadiumExtras
             OrigC(m, "_LineColor");
             Set(m, "_LineColor", lc);
         }
-        else if (_pitchSaved.TryGetValue("_LineColor", out var o0))
-            Set(m, "_LineColor", (Color)o0);
+        else if (_pitchSaved.TryGetValue("_LineColor", out var original))
+            Set(m, "_LineColor", (Color)original);
         // The width percent, held to 60–160, scales the original thickness; a setting of 200 is
         // treated as 160, giving 1.6 times.
         if (Is(m, "_LineThickness", FLOAT))
@@ -438,9 +438,9 @@ internal static class StadiumExtras
 
         // Without heating the originals are written back, so turning heating off restores any snow
         // or frost.
-        foreach (var p2 in new[] { "_SnowIntensity", "_Snow", "_Frost", "_FrostIntensity" })
-            if (Is(m, p2, FLOAT))
-                Set(m, p2, p?.Heating == true ? 0f : OrigF(m, p2)); // heated pitch: no snow/frost
+        foreach (var prop in new[] { "_SnowIntensity", "_Snow", "_Frost", "_FrostIntensity" })
+            if (Is(m, prop, FLOAT))
+                Set(m, prop, p?.Heating == true ? 0f : OrigF(m, prop)); // heated pitch: no snow/frost
     }
 
     /// <summary>
@@ -487,7 +487,7 @@ internal static class StadiumExtras
     {
         // A comma list of slots flagged for renovation, such as "left,right"; it feeds the key and
         // counts as a request.
-        var lastText = st?.Slots == null ? "" : string.Join(",",
+        var renovating = st?.Slots == null ? "" : string.Join(",",
             System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(st.Slots,
                 x => x.Value?.Renovation == true), x => x.Key));
         var cfg = ConfigStore.For(s.StadiumID);
@@ -495,7 +495,7 @@ internal static class StadiumExtras
         // instance. Any setting change, a new stadium or new flags therefore forces a full
         // rebuild.
         var key = st == null ? "" :
-            $"{st.RoofColor}|{st.RoofText}|{st.RoofTextSlot}|{st.RoofTextColor}|{st.RoofTextBg}|{st.RoofTextMode}|{st.RoofLogo}|{st.SeatText}|{st.SeatTextSlot}|{(st.SeatTexts == null ? "" : string.Join(",", System.Linq.Enumerable.Select(st.SeatTexts, x => x.Key + "=" + x.Value)))}|{st.SeatTextColor}|{st.SeatSecondaryColor}|{lastText}|{st.ConcreteColor}|{st.Flags}|{st.FlagSlots}|{st.FlagPoles}|{string.Join(",", st.FlagList ?? System.Array.Empty<string>())}|{st.BigFlag}|{st.Scoreboard}|{st.ScoreboardStyle}|{cfg?.Pitch?.Surround}|{cfg?.Dugouts?.Style}|{cfg?.Dugouts?.BodyColor}|{FlagStore.Version}|{s.GetInstanceID()}";
+            $"{st.RoofColor}|{st.RoofText}|{st.RoofTextSlot}|{st.RoofTextColor}|{st.RoofTextBg}|{st.RoofTextMode}|{st.RoofLogo}|{st.SeatText}|{st.SeatTextSlot}|{(st.SeatTexts == null ? "" : string.Join(",", System.Linq.Enumerable.Select(st.SeatTexts, x => x.Key + "=" + x.Value)))}|{st.SeatTextColor}|{st.SeatSecondaryColor}|{renovating}|{st.ConcreteColor}|{st.Flags}|{st.FlagSlots}|{st.FlagPoles}|{string.Join(",", st.FlagList ?? System.Array.Empty<string>())}|{st.BigFlag}|{st.Scoreboard}|{st.ScoreboardStyle}|{cfg?.Pitch?.Surround}|{cfg?.Dugouts?.Style}|{cfg?.Dugouts?.BodyColor}|{FlagStore.Version}|{s.GetInstanceID()}";
         if (key == _roofKey) return;
         // Undoes everything from the last pass before building, so removed settings leave nothing
         // behind.
@@ -532,15 +532,15 @@ internal static class StadiumExtras
 
         // This is true when anything at all was requested; flags and the scoreboard count unless
         // they are "none".
-        bool more = ConfigStore.TryColor(st.RoofColor, out _)
+        bool requested = ConfigStore.TryColor(st.RoofColor, out _)
                     || !string.IsNullOrWhiteSpace(st.RoofText)
                     || SeatTextPlan(st).Count > 0
-                    || lastText.Length > 0
+                    || renovating.Length > 0
                     || st.ConcreteColor != null
                     || (st.Flags ?? "none") != "none" || st.FlagPoles == true || st.BigFlag == true
                     || (st.Scoreboard ?? "none") != "none";
         // Leaving the key unset makes the next Apply repeat the whole pass.
-        if (!more || applied > 0) _roofKey = key; // keep retrying until the bays exist
+        if (!requested || applied > 0) _roofKey = key; // keep retrying until the bays exist
         if (applied > 0) Plugin.Logger.LogInfo($"Roofs: tint/sign applied ({applied})");
     }
 
