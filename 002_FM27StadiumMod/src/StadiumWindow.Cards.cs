@@ -167,7 +167,7 @@ namespace FM27StadiumMod
                 // Slider ranges cap what can be written: count 4–40, intensity 0.5–4 (2.5 when
                 // unset), strength 0.05–0.25.
                 var count = IntSlider("Şerit / kare sayısı", 4, 40, p.Count);
-                var intensity = FloatSlider("Belirginlik", 0.5f, 4f, p.Intensity ?? 2.5f);
+                var intensity = FloatSlider("Belirginlik", PitchPatterns.MinIntensity, PitchPatterns.MaxIntensity, p.Intensity ?? 2.5f);
                 var strength = FloatSlider("Çim yatıklığı", 0.05f, 0.25f, p.Strength);
                 c.Add(count); c.Add(intensity); c.Add(strength);
                 _readers.Add(() => { p.Pattern = pat; p.Direction = dir; p.Count = count.value; p.Intensity = intensity.value; p.Strength = strength.value; });
